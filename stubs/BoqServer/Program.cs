@@ -1,0 +1,1 @@
+namespace BoqServer { internal static class Program { private static void Main() { } } }

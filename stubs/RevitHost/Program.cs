@@ -1,0 +1,1 @@
+namespace RevitHost { internal static class Program { private static void Main() { } } }
