@@ -196,10 +196,10 @@ namespace BrateRix.Revit.Core
         }
 
         /// <summary>Invariant-culture number for JSON (avoids "1,5" on Thai locales).</summary>
-        private static string Num(double v)
+        private static decimal Num(double v)
         {
             // Up to twelve decimals with no trailing zeros, so 1.50 is sent as 1.5 and 3.0 as 3.
-            return v.ToString("0.############", CultureInfo.InvariantCulture);
+            return decimal.Parse(v.ToString("0.############", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
         }
 
         private static string Truncate(string s, int max)
