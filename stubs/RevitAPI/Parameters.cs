@@ -1,0 +1,75 @@
+// Stand-in for Revit's API: parameters, stored on their element.
+namespace Autodesk.Revit.DB;
+
+/// <summary>One parameter's definition and value; replaced whole when set, so snapshots stay cheap.</summary>
+internal sealed record ParamSlot(string Name, StorageType Type, object? Value, bool ReadOnly, Func<Element, object?>? Compute = null);
+
+public partial class Parameter
+{
+    private readonly Element element;
+    private readonly string key;
+    internal Parameter(Element element, string key) { this.element = element; this.key = key; }
+    private ParamSlot Slot => element.Params[key];
+    private object? Value => Slot.Compute != null ? Slot.Compute(element) : Slot.Value;
+    public Element Element => element;
+    public StorageType StorageType => Slot.Type;
+    public bool IsReadOnly => Slot.ReadOnly || Slot.Compute != null;
+    public bool HasValue => Value != null;
+    public string? AsString() => Value as string;
+    public double AsDouble() => Value is double d ? d : 0;
+    public int AsInteger() => Value is int i ? i : 0;
+    public ElementId AsElementId() => Value as ElementId ?? ElementId.InvalidElementId;
+    public string? AsValueString() => Value switch
+    {
+        null => null,
+        double d => d.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture),
+        ElementId id => element.Document?.GetElement(id)?.Name,
+        var v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture),
+    };
+    public bool Set(string value) => Write(StorageType.String, value);
+    public bool Set(double value) => Write(StorageType.Double, value);
+    public bool Set(int value) => Write(StorageType.Integer, value);
+    public bool Set(ElementId value) => Write(StorageType.ElementId, value);
+    private bool Write(StorageType type, object? value)
+    {
+        var slot = Slot;
+        if (IsReadOnly || slot.Type != type) return false;
+        element.Params[key] = slot with { Value = value };
+        return true;
+    }
+}
+
+public partial class Element
+{
+    internal Dictionary<string, ParamSlot> Params = new(StringComparer.Ordinal);
+    private static string Key(BuiltInParameter p) => "#" + (int)p;
+
+    public Parameter? get_Parameter(BuiltInParameter p) => Params.ContainsKey(Key(p)) ? new Parameter(this, Key(p)) : null;
+    public Parameter? LookupParameter(string name)
+    {
+        if (Params.ContainsKey(name)) return new Parameter(this, name);
+        var key = Params.FirstOrDefault(x => x.Value.Name == name).Key;
+        return key == null ? null : new Parameter(this, key);
+    }
+    /// <summary>Adds (or replaces) a named parameter, as a shared or project parameter bound to this element would give.</summary>
+    public Parameter AddParameter(string name, StorageType type, object? value = null, bool readOnly = false)
+    {
+        Params[name] = new ParamSlot(name, type, value == null ? null : type switch
+        {
+            StorageType.Double => Convert.ToDouble(value),
+            StorageType.Integer => Convert.ToInt32(value),
+            _ => value,
+        }, readOnly);
+        return new Parameter(this, name);
+    }
+    internal void Define(BuiltInParameter p, StorageType type, object? value, bool readOnly = false) =>
+        Params[Key(p)] = new ParamSlot(p.ToString(), type, value, readOnly);
+    internal void Computed(BuiltInParameter p, StorageType type, Func<Element, object?> compute) =>
+        Params[Key(p)] = new ParamSlot(p.ToString(), type, null, true, compute);
+    internal void DefineNamed(string name, StorageType type, object? value) => Params[name] = new ParamSlot(name, type, value, false);
+    internal object? Get(BuiltInParameter p) => Params.TryGetValue(Key(p), out var s) ? s.Compute?.Invoke(this) ?? s.Value : null;
+    internal double Double(BuiltInParameter p) => Get(p) is double d ? d : 0;
+    internal double Double(string name) => Params.TryGetValue(name, out var s) && s.Value is double d ? d : 0;
+    internal ElementId IdParam(BuiltInParameter p) => Get(p) as ElementId ?? ElementId.InvalidElementId;
+    internal void SetValue(BuiltInParameter p, object? value) { if (Params.TryGetValue(Key(p), out var s)) Params[Key(p)] = s with { Value = value }; }
+}
