@@ -59,11 +59,12 @@ public class BoundingBoxIntersectsFilter : ElementFilter
 public class ElementIntersectsElementFilter : ElementFilter
 {
     private readonly Element element;
-    public ElementIntersectsElementFilter(Element element) { this.element = element; }
+    private readonly Solid? shape;
+    public ElementIntersectsElementFilter(Element element) { this.element = element; shape = element.Shape(); }
     internal override bool Passes(Element e)
     {
         if (e.Id == element.Id) return false;
-        var a = element.Shape(); var b = e.Shape();
+        var a = shape; var b = e.Shape();
         return a != null && b != null && a.Intersects(b);
     }
 }

@@ -40,7 +40,7 @@ public class Arc : Curve
     }
     public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
         new(center, radius, startAngle, endAngle, xAxis, yAxis);
-    public XYZ Center { get; }
+    internal XYZ Center { get; }
     private XYZ At(double angle) => Center + xAxis * (radius * Math.Cos(angle)) + yAxis * (radius * Math.Sin(angle));
     public override XYZ GetEndPoint(int index) => At(index == 0 ? startAngle : endAngle);
     public override double Length => radius * Math.Abs(endAngle - startAngle);
@@ -69,6 +69,6 @@ public class CurveArray : IEnumerable
 {
     internal readonly List<Curve> Items = new();
     public void Append(Curve curve) => Items.Add(curve);
-    public int Size => Items.Count;
+    internal int Size => Items.Count;
     public IEnumerator GetEnumerator() => Items.GetEnumerator();
 }

@@ -57,7 +57,7 @@ public partial class Document
 
     public void Regenerate() { }
 
-    // Transactions, groups and sub-transactions all push a snapshot of every element's state;
+    // Transactions and transaction groups push a snapshot of every element's state;
     // a roll-back writes it back into the same objects, so references held by callers stay valid.
     internal void Push() => undo.Push(new Snapshot(this));
     internal void Pop(bool restore)
@@ -89,7 +89,7 @@ public partial class Document
     }
 }
 
-/// <summary>Copies an element's fields, with its collections and location copied too.</summary>
+/// <summary>Copies an element's fields, with its collections copied too.</summary>
 internal static class State
 {
     private static readonly Dictionary<Type, FieldInfo[]> fields = new();
@@ -106,7 +106,6 @@ internal static class State
     }
     private static object? Dup(object? v) => v switch
     {
-        Location l => l.Clone(),
         System.Collections.ICollection c when v.GetType().IsGenericType => Activator.CreateInstance(v.GetType(), c),
         _ => v,
     };

@@ -7,7 +7,8 @@ public partial class Element
     public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
     public Document Document { get; internal set; } = null!;
     public Category? Category { get; internal set; }
-    public virtual string Name { get => name; set => name = value; }
+    /// <summary>Its own name, or else (for instances) the name of its type.</summary>
+    public virtual string Name { get => name != "" ? name : Document?.GetElement(TypeId)?.Name ?? ""; set => name = value; }
     public Location? Location { get; internal set; }
     public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
     /// <summary>The element this one is hosted by or depends on; deleting the host deletes it.</summary>
@@ -17,12 +18,31 @@ public partial class Element
     internal ElementId OwnerViewId = ElementId.InvalidElementId;
     public ElementId GetTypeId() => CurrentTypeId;
     internal virtual ElementId CurrentTypeId => TypeId;
-    public virtual void ChangeTypeId(ElementId typeId) => TypeId = typeId;
+    public void ChangeTypeId(ElementId typeId) => TypeId = typeId;
     public ICollection<ElementId> GetDependentElements(ElementFilter? filter) =>
         Document.Dependents(Id).Where(e => filter == null || filter.Passes(e)).Select(e => e.Id).ToList();
+    /// <summary>Other elements whose deletion deletes this one too.</summary>
+    internal virtual bool DependsOn(HashSet<ElementId> ids) => false;
+
+    /// <summary>The element's simple solid (a box or vertical prism), or null when it has no body.</summary>
+    internal virtual Solid? Shape() => null;
+    public BoundingBoxXYZ? get_BoundingBox(View? view) => Shape()?.Box;
+    public GeometryElement? get_Geometry(Options options) => Shape() is { } s ? new GeometryElement(new[] { s }) : null;
 }
 
-public class ElementType : Element { }
+public class ElementType : Element
+{
+    /// <summary>A copy of this type under a new name, with the same parameters.</summary>
+    public ElementType Duplicate(string name)
+    {
+        if (Document.All.Any(e => e is ElementType && e.GetType() == GetType() && e.Category == Category && e.Name == name))
+            throw new Exceptions.ArgumentException($"The name \"{name}\" is already in use.");
+        var copy = (ElementType)State.Copy(this);
+        copy.Entities = new();
+        copy.Name = name;
+        return Document.Add(copy);
+    }
+}
 
 public class Category
 {
@@ -54,34 +74,17 @@ public class Category
     private static string Spell(string s) => System.Text.RegularExpressions.Regex.Replace(s.Replace("OST_", ""), "(?<=[a-z])(?=[A-Z])", " ");
 }
 
-public class Location
-{
-    internal Location Clone() => (Location)MemberwiseClone();
-}
+public class Location { }
 
 public class LocationPoint : Location
 {
-    public LocationPoint(XYZ point, double rotation = 0) { Point = point; Rotation = rotation; }
-    public XYZ Point { get; set; }
-    public double Rotation { get; internal set; }
+    internal LocationPoint(XYZ point, double rotation = 0) { Point = point; Rotation = rotation; }
+    public XYZ Point { get; }
+    public double Rotation { get; }
 }
 
 public class LocationCurve : Location
 {
-    public LocationCurve(Curve curve) { Curve = curve; }
-    public Curve Curve { get; set; }
-}
-
-public partial class Element
-{
-    internal virtual bool DependsOn(HashSet<ElementId> ids) => false;
-}
-
-public partial class Element
-{
-    /// <summary>The element's simple solid (a box or vertical prism), or null when it has no body.</summary>
-    internal virtual Solid? Shape() => null;
-    public BoundingBoxXYZ? get_BoundingBox(View? view) => Shape()?.Box ?? ExtraBox();
-    internal virtual BoundingBoxXYZ? ExtraBox() => null;
-    public GeometryElement? get_Geometry(Options options) => Shape() is { } s ? new GeometryElement(new[] { s }) : null;
+    internal LocationCurve(Curve curve) { Curve = curve; }
+    public Curve Curve { get; }
 }

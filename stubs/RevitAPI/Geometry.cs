@@ -20,6 +20,7 @@ public class XYZ
     public double GetLength() => Math.Sqrt(DotProduct(this));
     public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : this / l; }
     public double DistanceTo(XYZ o) => (this - o).GetLength();
+    internal bool IsZeroLength() => GetLength() < 1e-12;
     public override string ToString() => FormattableString.Invariant($"({X:0.000000000}, {Y:0.000000000}, {Z:0.000000000})");
 }
 
@@ -30,8 +31,6 @@ public class Transform
     public XYZ BasisX { get; set; } = XYZ.BasisX;
     public XYZ BasisY { get; set; } = XYZ.BasisY;
     public XYZ BasisZ { get; set; } = XYZ.BasisZ;
-    internal XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
-    internal XYZ OfPoint(XYZ p) => Origin + OfVector(p);
 }
 
 public class BoundingBoxXYZ

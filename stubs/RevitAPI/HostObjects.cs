@@ -86,6 +86,9 @@ public partial class Wall : Element
 public partial class RoofBase : Element
 {
     internal Solid? Body;
+    /// <summary>For tests and the host: a roof whose body is a profile (e.g. a gable triangle in a vertical plane) extruded along a vector.</summary>
+    public static RoofBase Create(Document document, ElementId levelId, IList<XYZ> profile, XYZ extrusion) =>
+        document.Add(new RoofBase { LevelId = levelId, Body = new Solid(new[] { profile }, extrusion), Category = Category.Get(-3913, "Roofs") });
     internal override Solid? Shape() => Body;
 }
 

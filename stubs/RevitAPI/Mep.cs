@@ -3,12 +3,12 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB;
 
-public enum ConnectorType { End, Curve, Physical, Logical }
+public enum ConnectorType { End, Curve }
 
 public class Connector
 {
     internal Connector(XYZ origin) { Origin = origin; }
-    public XYZ Origin { get; }
+    internal XYZ Origin { get; }
     public ConnectorType ConnectorType => ConnectorType.End;
     internal MEPCurve Owner = null!;
     /// <summary>Connected when another run of the same kind has an end at the same point.</summary>
@@ -20,7 +20,6 @@ public class ConnectorSet : IEnumerable
 {
     private readonly List<Connector> items;
     internal ConnectorSet(IEnumerable<Connector> items) { this.items = items.ToList(); }
-    public int Size => items.Count;
     public IEnumerator GetEnumerator() => items.GetEnumerator();
 }
 

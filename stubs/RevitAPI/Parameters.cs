@@ -2,7 +2,7 @@
 namespace Autodesk.Revit.DB;
 
 /// <summary>One parameter's definition and value; replaced whole when set, so snapshots stay cheap.</summary>
-internal sealed record ParamSlot(string Name, StorageType Type, object? Value, bool ReadOnly, Func<Element, object?>? Compute = null);
+internal sealed record ParamSlot(string Name, StorageType Type, object? Value, bool ReadOnly);
 
 public partial class Parameter
 {
@@ -10,10 +10,9 @@ public partial class Parameter
     private readonly string key;
     internal Parameter(Element element, string key) { this.element = element; this.key = key; }
     private ParamSlot Slot => element.Params[key];
-    private object? Value => Slot.Compute != null ? Slot.Compute(element) : Slot.Value;
-    public Element Element => element;
+    private object? Value => Slot.Value;
     public StorageType StorageType => Slot.Type;
-    public bool IsReadOnly => Slot.ReadOnly || Slot.Compute != null;
+    public bool IsReadOnly => Slot.ReadOnly;
     public bool HasValue => Value != null;
     public string? AsString() => Value as string;
     public double AsDouble() => Value is double d ? d : 0;
@@ -42,7 +41,11 @@ public partial class Parameter
 public partial class Element
 {
     internal Dictionary<string, ParamSlot> Params = new(StringComparer.Ordinal);
-    private static string Key(BuiltInParameter p) => "#" + (int)p;
+    private static readonly Dictionary<BuiltInParameter, string> keys = new();
+    private static string Key(BuiltInParameter p)
+    {
+        lock (keys) return keys.TryGetValue(p, out var k) ? k : keys[p] = "#" + (int)p;
+    }
 
     public Parameter? get_Parameter(BuiltInParameter p) => Params.ContainsKey(Key(p)) ? new Parameter(this, Key(p)) : null;
     public Parameter? LookupParameter(string name)
@@ -64,10 +67,8 @@ public partial class Element
     }
     internal void Define(BuiltInParameter p, StorageType type, object? value, bool readOnly = false) =>
         Params[Key(p)] = new ParamSlot(p.ToString(), type, value, readOnly);
-    internal void Computed(BuiltInParameter p, StorageType type, Func<Element, object?> compute) =>
-        Params[Key(p)] = new ParamSlot(p.ToString(), type, null, true, compute);
     internal void DefineNamed(string name, StorageType type, object? value) => Params[name] = new ParamSlot(name, type, value, false);
-    internal object? Get(BuiltInParameter p) => Params.TryGetValue(Key(p), out var s) ? s.Compute?.Invoke(this) ?? s.Value : null;
+    internal object? Get(BuiltInParameter p) => Params.TryGetValue(Key(p), out var s) ? s.Value : null;
     internal double Double(BuiltInParameter p) => Get(p) is double d ? d : 0;
     internal double Double(string name) => Params.TryGetValue(name, out var s) && s.Value is double d ? d : 0;
     internal ElementId IdParam(BuiltInParameter p) => Get(p) as ElementId ?? ElementId.InvalidElementId;

@@ -34,17 +34,24 @@ public class Solid : GeometryObject
 {
     internal readonly List<List<XYZ>> Loops;
     internal readonly XYZ Extrusion;
-    private readonly List<Face> faces = new();
-    private readonly List<Edge> edges = new();
+    private List<Face>? faces;
+    private List<Edge>? edges;
 
     internal Solid(IEnumerable<IList<XYZ>> loops, XYZ extrusion)
     {
         Loops = loops.Select(l => l.ToList()).Where(l => l.Count >= 3).ToList();
         Extrusion = extrusion;
+    }
+
+    /// <summary>Builds the faces (bottom, top, one per loop edge) and edges on first use.</summary>
+    private void Build()
+    {
+        if (faces != null) return;
+        faces = new(); edges = new();
         if (Loops.Count == 0) return;
         var n = Polygon.Normal(Loops[0]);
-        var outward = n.DotProduct(extrusion) > 0 ? -n : n;
-        var top = Loops.Select(l => l.Select(p => p + extrusion).ToList()).ToList();
+        var outward = n.DotProduct(Extrusion) > 0 ? -n : n;
+        var top = Loops.Select(l => l.Select(p => p + Extrusion).ToList()).ToList();
         faces.Add(new PlanarFace(outward, Loops));
         faces.Add(new PlanarFace(-outward, top));
         for (int k = 0; k < Loops.Count; k++)
@@ -54,31 +61,46 @@ public class Solid : GeometryObject
             {
                 XYZ a = loop[i], b = loop[(i + 1) % loop.Count];
                 if (a.DistanceTo(b) < 1e-9) continue;
-                var m = (b - a).CrossProduct(extrusion).Normalize();
+                var m = (b - a).CrossProduct(Extrusion).Normalize();
                 var probe = (a + b) / 2 + m * 1e-4;
                 bool inside = Polygon.Contains(loop, probe, n);
                 if (k == 0 ? inside : !inside) m = -m;
-                faces.Add(new PlanarFace(m, new List<List<XYZ>> { new() { a, b, b + extrusion, a + extrusion } }));
+                faces.Add(new PlanarFace(m, new List<List<XYZ>> { new() { a, b, b + Extrusion, a + Extrusion } }));
                 edges.Add(new Edge(Line.CreateBound(a, b)));
-                edges.Add(new Edge(Line.CreateBound(a + extrusion, b + extrusion)));
-                edges.Add(new Edge(Line.CreateBound(a, a + extrusion)));
+                edges.Add(new Edge(Line.CreateBound(a + Extrusion, b + Extrusion)));
+                edges.Add(new Edge(Line.CreateBound(a, a + Extrusion)));
             }
         }
     }
-    public IEnumerable<Face> Faces => faces;
-    public IEnumerable<Edge> Edges => edges;
+    public IEnumerable<Face> Faces { get { Build(); return faces!; } }
+    public IEnumerable<Edge> Edges { get { Build(); return edges!; } }
     private double BaseArea => Loops.Count == 0 ? 0 : Polygon.Area(Loops[0]) - Loops.Skip(1).Sum(Polygon.Area);
     public double Volume => Loops.Count == 0 ? 0 : BaseArea * Math.Abs(Extrusion.DotProduct(Polygon.Normal(Loops[0])));
     internal IEnumerable<XYZ> Vertices => Loops.SelectMany(l => l.Concat(l.Select(p => p + Extrusion)));
     internal BoundingBoxXYZ? Box => BoundingBoxXYZ.Of(Vertices);
 
+    /// <summary>The distinct edge directions: those of the loops' edges and the extrusion.</summary>
+    private List<XYZ> Directions()
+    {
+        var found = new List<XYZ> { Extrusion.Normalize() };
+        foreach (var l in Loops)
+            for (int i = 0; i < l.Count; i++)
+            {
+                var d = (l[(i + 1) % l.Count] - l[i]).Normalize();
+                if (!d.IsZeroLength() && !found.Any(f => Math.Abs(Math.Abs(f.DotProduct(d)) - 1) < 1e-9)) found.Add(d);
+            }
+        return found;
+    }
+
     /// <summary>Separating-axis test on the convex hulls of two prisms; touching counts as no overlap.</summary>
     internal bool Intersects(Solid other, double tolerance = 1e-6)
     {
         if (Loops.Count == 0 || other.Loops.Count == 0) return false;
-        var axes = faces.Concat(other.faces).OfType<PlanarFace>().Select(f => f.FaceNormal).ToList();
-        var dirs = edges.Select(e => e.Direction).Concat(other.edges.Select(e => e.Direction)).ToList();
-        foreach (var d1 in edges.Select(e => e.Direction)) foreach (var d2 in other.edges.Select(e => e.Direction))
+        BoundingBoxXYZ p = Box!, q = other.Box!;
+        if (p.Max.X <= q.Min.X + tolerance || q.Max.X <= p.Min.X + tolerance || p.Max.Y <= q.Min.Y + tolerance
+            || q.Max.Y <= p.Min.Y + tolerance || p.Max.Z <= q.Min.Z + tolerance || q.Max.Z <= p.Min.Z + tolerance) return false;
+        var axes = Faces.Concat(other.Faces).OfType<PlanarFace>().Select(f => f.FaceNormal).ToList();
+        foreach (var d1 in Directions()) foreach (var d2 in other.Directions())
             { var c = d1.CrossProduct(d2); if (c.GetLength() > 1e-9) axes.Add(c.Normalize()); }
         var a = Vertices.ToList(); var b = other.Vertices.ToList();
         foreach (var axis in axes)

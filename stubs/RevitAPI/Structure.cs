@@ -8,8 +8,8 @@ namespace Autodesk.Revit.DB.Structure
     {
         public double BarModelDiameter { get; set; }
         public double BarNominalDiameter { get; set; }
-        internal readonly HashSet<ElementId> DeniedHooks = new();
-        public bool GetHookPermission(ElementId hookId) => !DeniedHooks.Contains(hookId);
+        /// <summary>Every hook type may be used with every bar type here.</summary>
+        public bool GetHookPermission(ElementId hookId) => Document.GetElement(hookId) is RebarHookType;
     }
 
     public partial class RebarHookType : ElementType

@@ -35,7 +35,8 @@ public partial class Document
             var s = Add(new FamilySymbol { Name = name, Category = Category.Get(category), FamilyId = family.Id });
             return s;
         }
-        Family NewFamily(string name, BuiltInCategory category) => Add(new Family { Name = name, Category = Category.Get(category) });
+        // A family has no category of its own; its types and instances carry the family's category.
+        Family NewFamily(string name, BuiltInCategory category) => Add(new Family { Name = name });
         void Section(Family family, BuiltInCategory category, double b, double h)
         {
             var s = Symbol(family, $"{b} x {h}mm", category);

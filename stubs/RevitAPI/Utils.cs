@@ -68,7 +68,13 @@ public static class ElementTransformUtils
         }
         switch (e.Location)
         {
-            case LocationPoint lp: e.Location = new LocationPoint(map(lp.Point), lp.Rotation + angle); break;
+            case LocationPoint lp:
+                e.Location = new LocationPoint(map(lp.Point), lp.Rotation + angle);
+                // A column keeps its levels and takes a vertical move into its offsets.
+                double dz = map(lp.Point).Z - lp.Point.Z;
+                foreach (var p in new[] { BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM, BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM })
+                    if (e.Get(p) is double offset) e.SetValue(p, offset + dz);
+                break;
             case LocationCurve lc: e.Location = new LocationCurve(lc.Curve.Transformed(map)); break;
         }
     }
