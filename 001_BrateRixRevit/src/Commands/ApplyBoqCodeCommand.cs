@@ -35,8 +35,8 @@ namespace BrateRix.Revit.Commands
             }
 
             var window = new BoqManagerWindow(items,
-                load: (structure, architecture, mep) => LoadTree(doc, structure, architecture, mep),
-                workModeLabel: mode.Label);
+                loader: (structure, architecture, mep) => LoadTree(doc, structure, architecture, mep),
+                modeLabel: mode.Label);
             window.ShowDialog();
             // Nothing is written unless the user pressed Apply in the window.
             if (!window.Applied) return Result.Cancelled;

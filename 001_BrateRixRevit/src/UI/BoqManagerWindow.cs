@@ -263,9 +263,9 @@ public sealed class BoqManagerWindow : Window
 
         textbox.TextChanged += (_, _) =>
         {
-            // An exact label match returns early; this also runs when a pick sets the text, so
-            // that pick is not removed again.
-            if (_codeByLabel.ContainsKey(textbox.Text)) return;   // exact label = just a pick, no list needed
+            // An exact label, typed in full or set by a pick from the list, is the row's pick; no
+            // list is needed then.
+            if (_codeByLabel.ContainsKey(textbox.Text)) { Selection[key] = textbox.Text; return; }
             // Any free text that is not a label clears the row's pick, so a half-typed value is
             // never applied.
             Selection.Remove(key);                                 // typing invalidates any earlier pick
