@@ -1,8 +1,10 @@
 using System.IO;
 using System.Reflection;
+using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using BoqServer;
+using BrateRix.Revit;
 using BrateRix.Revit.Commands;
 using BrateRix.Revit.Core;
 using BrateRix.Revit.RevitIntegration;
@@ -32,6 +34,15 @@ public class BoqJobsTests
         beamType.Activate();
         return (doc, Wall.Create(doc, X10, level.Id, 10, false), doc.Create.NewFamilyInstance(X10, beamType, level, StructuralType.Beam),
             MEPCurve.Create(doc, BuiltInCategory.OST_PipeCurves, X10, 0.5, level.Id));
+    }
+
+    [Fact]
+    public void J1_BoqRibbon_ManifestNamesTheApplicationInTheAddinsBrateRixFolder()
+    {
+        XElement addIn = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BrateRix.Revit.addin")).Root.Element("AddIn");
+        Assert.Equal(("Application", @"BrateRix\BrateRix.Revit.dll"), ((string)addIn.Attribute("Type"), (string)addIn.Element("Assembly")));
+        Type app = typeof(App).Assembly.GetType((string)addIn.Element("FullClassName"), true);
+        Assert.True(typeof(Autodesk.Revit.UI.IExternalApplication).IsAssignableFrom(app));
     }
 
     [Fact]
