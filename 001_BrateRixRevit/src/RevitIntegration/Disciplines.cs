@@ -6,18 +6,18 @@ namespace BrateRix.Revit.RevitIntegration
     /// <summary>The model categories behind the discipline boxes of the BOQ Material Manager.</summary>
     public static class Disciplines
     {
-        public static readonly BuiltInCategory[] Structure =
+        private static readonly BuiltInCategory[] Structure =
         {
             BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_StructuralFraming,
             BuiltInCategory.OST_StructuralFoundation, BuiltInCategory.OST_Floors,
         };
 
-        public static readonly BuiltInCategory[] Architecture =
+        private static readonly BuiltInCategory[] Architecture =
         {
             BuiltInCategory.OST_Walls, BuiltInCategory.OST_Floors, BuiltInCategory.OST_Ceilings,
         };
 
-        public static readonly BuiltInCategory[] Mep =
+        private static readonly BuiltInCategory[] Mep =
         {
             BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_PipeCurves,
             BuiltInCategory.OST_CableTray, BuiltInCategory.OST_Conduit,

@@ -17,7 +17,7 @@ namespace BrateRix.Revit.UI
 
         public SettingsWindow(BoqSettings settings)
         {
-            _settings = settings ?? BoqSettings.Load();
+            _settings = settings;
             Ui.Prepare(this, "BrateRix-th — บัญชีและการเชื่อมต่อ", 480, 520);
             SizeToContent = SizeToContent.Height;
             ResizeMode = ResizeMode.NoResize;
