@@ -27,9 +27,9 @@ public sealed class BarBendingSchedule : IExternalCommand
         try
         {
             using var win = new SetupForm("Bar Bending Schedule", RevitWindow.Scale(520));
-            var scope = win.Choice("Rebar to include", "All rebar in the project",
+            var scope = win.Choice("Rebar to include", new[] { "All rebar in the project",
                                    "Rebar in / of the selected elements",
-                                   "Only rebar created by BrateRix");
+                                   "Only rebar created by BrateRix" });
             // With something selected the scope defaults to the selection, but the user can still
             // change it before confirming.
             if (data.Application.ActiveUIDocument.Selection.GetElementIds().Count > 0) scope.SelectedIndex = 1;

@@ -68,7 +68,7 @@ public sealed class ConcreteFormworkReport : IExternalCommand
             var picked = uidoc.Selection.GetElementIds();
 
             using var setup = new SetupForm("Concrete & Formwork Report", 520, false);
-            var scope = setup.Choice("Elements", "Whole project", "Selected elements only");
+            var scope = setup.Choice("Elements", new[] { "Whole project", "Selected elements only" });
             // A non-empty selection preselects the narrower scope, but the user can still switch
             // back to the whole project.
             if (picked.Count > 0)

@@ -25,7 +25,7 @@ public sealed class MepClashCheckCmd : IExternalCommand
         if (doc is null) return Result.Cancelled;
         var length = new ProjectLength(doc.GetUnits());
 
-        using var form = new SetupForm("MEP Clash Check", 440, working: false);
+        using var form = new SetupForm("MEP Clash Check", 440, generalTool: false);
         var gap = form.Input("Required Clearance", length.Format(length.DefaultMillimeters(50)));
         form.Note("Checks Pipe, Duct, Conduit and Cable Tray against structural columns, framing and floors. Matching MEP elements are selected after the check.");
         form.Finish("Check");

@@ -14,7 +14,7 @@ internal static class StructuralCalculation {
         string Mark, string Type, double LengthM, double WidthM, double ThicknessM,
         int PileCount, double MinPileSpacingM, double ServiceLoadKn, double CapacityKn, string PileResult);
     internal sealed record BeamChange(FamilyInstance Beam, FamilySymbol Type);
-    internal static ReportData Build(Document doc, double pileAllowableTons, double defaultColumnLoadKn) {
+    internal static ReportData Build(Document doc, double pileAllowableTons = 8, double defaultColumnLoadKn = 0) {
         List<BeamRow> beams = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralFraming)
             .WhereElementIsNotElementType().OfType<FamilyInstance>().Select(b => {
                 double span = (b.Location as LocationCurve)?.Curve.Length ?? 0;

@@ -5,8 +5,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using TalvoLix.AddinShell;
-using static TalvoLix.AddinShell.Creation;
+using static TalvoLix.Creation;
 using forms = System.Windows.Forms;
 
 namespace TalvoLix.GridGenerator
