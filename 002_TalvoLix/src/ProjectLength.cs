@@ -19,7 +19,7 @@ sealed class ProjectLength(Units units)
     {
         // Trimming lets padded input parse; non-finite results are rejected with the field name in
         // the message.
-        if (!UnitFormatUtils.TryParse(projectUnits, SpecTypeId.Length, text.Trim(), out var feet) || !double.IsFinite(feet))
+        if (!UnitFormatUtils.TryParse(projectUnits, SpecTypeId.Length, text.Trim(), out var feet) || double.IsNaN(feet) || double.IsInfinity(feet))
             throw new ArgumentException(field + ": enter a valid length using the current Project Units.");
         return feet;
     }
