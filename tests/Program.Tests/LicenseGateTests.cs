@@ -18,7 +18,11 @@ public sealed class LicenseGateTests : IDisposable
 
     public LicenseGateTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Profile);
 
-    public void Dispose() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
+        if (Directory.Exists(Profile)) Directory.Delete(Profile, true);
+    }
 
     public static TheoryData<Document?> Refused => new() { null, new Document { IsFamilyDocument = true }, new Document() };
 
