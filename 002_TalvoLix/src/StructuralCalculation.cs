@@ -25,7 +25,7 @@ internal static class StructuralCalculation {
                 // A missing section height gives 0, which sends the beam to a type-data check
                 // instead of a resize. The 0.1 mm tolerance stops a type that meets the limit from
                 // failing on rounding.
-                string status = h <= 0 ? "ตรวจด้วยข้อมูลชนิดชิ้นส่วน" : h + .1 >= required ? "ผ่านเกณฑ์คัดกรอง" : "เสนอปรับขนาด";
+                string status = h <= 0 ? "ตรวจด้วยข้อมูลชนิดชิ้นส่วน" : MM(h) + .1 >= required ? "ผ่านเกณฑ์คัดกรอง" : "เสนอปรับขนาด";
                 return new BeamRow(b, Mark(b), b.Symbol?.Name ?? "-", M(span), MM(w), MM(h), required, status);
             }).OrderBy(x => x.Mark).ToList();
         List<ColumnRow> columns = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns)
@@ -48,7 +48,7 @@ internal static class StructuralCalculation {
         beams.Where(b => b.Status == "เสนอปรับขนาด")
             .Select(b => new { b, Type = types.Where(t => MM(Size(t, BuiltInParameter.STRUCTURAL_SECTION_COMMON_WIDTH)) + .1 >= b.WidthMm && MM(Size(t, BuiltInParameter.STRUCTURAL_SECTION_COMMON_HEIGHT)) + .1 >= b.RequiredDepthMm).OrderBy(t => MM(Size(t, BuiltInParameter.STRUCTURAL_SECTION_COMMON_HEIGHT))).FirstOrDefault() })
             .Where(x => x.Type != null && x.Type.Id != x.b.Beam.Symbol.Id).Select(x => new BeamChange(x.b.Beam, x.Type!)).ToList();
-    private static double Size(Element e, BuiltInParameter parameter) => e.get_Parameter(parameter)?.AsDouble() ?? 0;
+    private static double Size(Element e, BuiltInParameter parameter) => (e.get_Parameter(parameter) ?? (e as FamilyInstance)?.Symbol?.get_Parameter(parameter))?.AsDouble() ?? 0;
     private static double MM(double feet) => feet <= 0 ? 0 : UnitUtils.ConvertFromInternalUnits(feet, UnitTypeId.Millimeters);
     private static double M(double feet) => feet <= 0 ? 0 : UnitUtils.ConvertFromInternalUnits(feet, UnitTypeId.Meters);
     /// <summary>

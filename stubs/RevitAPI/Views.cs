@@ -51,6 +51,9 @@ public partial class ViewSheet : View
     {
         var sheet = Make<ViewSheet>(document, ElementId.InvalidElementId, "Unnamed");
         sheet.SheetNumber = Naming.Next(document, "A", e => (e as ViewSheet)?.SheetNumber);
+        // The title block is an instance of the given type drawn on the sheet.
+        if (document.GetElement(titleBlockTypeId) is FamilySymbol titleBlock)
+            document.Add(new FamilyInstance { Category = titleBlock.Category, TypeId = titleBlock.Id, OwnerViewId = sheet.Id });
         return sheet;
     }
 }
