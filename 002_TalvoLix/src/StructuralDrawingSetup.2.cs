@@ -21,7 +21,7 @@ public sealed partial class StructuralDrawingSetup
       return Result.Cancelled;
     }
 
-    Level[] levels = ModelSetup.Levels(doc);
+    Level[] levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.ProjectElevation).ToArray();
     List<Element> members = new FilteredElementCollector(doc).WhereElementIsNotElementType()
       .WherePasses(new ElementMulticategoryFilter(MemberCategories)).ToList();
     ViewFamilyType? planType = ViewType(doc, ViewFamily.StructuralPlan);
