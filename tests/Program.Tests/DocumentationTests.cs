@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using BoqServer;
 using TalvoLix;
 
 namespace Program.Tests;
@@ -141,36 +140,45 @@ public class DocumentationTests
         }
     }
 
+    /// <summary>Runs Check BOQ API's proxy in the AppDomain it is made in.</summary>
+    public sealed class ProxyRun : MarshalByRefObject
+    {
+        public (Result Result, string Message, string Output, string Module) Run()
+        {
+            var (result, message, output) = DocumentationTests.Run(new CheckBoqApiProxy(), new Document());
+            return (result, message, output, string.Join("|", AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == "BrateRix.Revit").Select(a => a.Location)));
+        }
+    }
+
     [Fact]
     public void J39_BoqProxy_RunsTheModuleInTheAddinsFolder_OrSaysItIsMissing()
     {
         string home = Path.Combine(Path.GetTempPath(), "talvolix-home-" + Guid.NewGuid().ToString("N"));
         string dll = Path.Combine(home, "Autodesk", "Revit", "Addins", "2025", "BrateRix", "BrateRix.Revit.dll");
-        var names = new[] { "XDG_CONFIG_HOME", "DALNEVEX_BOQ_API_URL", "DALNEVEX_BOQ_SOURCE", "DALNEVEX_BOQ_LICENSE_KEY" };
-        var old = names.Select(Environment.GetEnvironmentVariable).ToArray();
-        using var server = StandInServer.Start();
-        using var folder = new TestFolder();
+        string? old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        // This AppDomain holds the module the tests reference; a new one, as Revit's, holds none.
+        AppDomain revit = AppDomain.CreateDomain("Revit", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
         try
         {
-            foreach (var (name, value) in names.Zip(new[] { home, server.BaseUrl, "LEGACY", "anything" }, (n, v) => (n, v)))
-                Environment.SetEnvironmentVariable(name, value);
-            var doc = new Document();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+            var proxy = (ProxyRun)revit.CreateInstanceAndUnwrap(typeof(ProxyRun).Assembly.FullName, typeof(ProxyRun).FullName!);
 
-            var missing = Run(new CheckBoqApiProxy(), doc);
-            Assert.Equal((Result.Failed, "BOQ module was not found: " + dll), (missing.Result, missing.Message));
+            var missing = proxy.Run();
+            Assert.Equal((Result.Failed, "BOQ module was not found: " + dll, ""), (missing.Result, missing.Message, missing.Module));
 
             Directory.CreateDirectory(Path.GetDirectoryName(dll)!);
             File.Copy(typeof(BrateRix.Revit.Core.BoqSettings).Assembly.Location, dll);
-            var run = Run(new CheckBoqApiProxy(), doc, "Close\n");
-            // 001's Check BOQ API: the stand-in's health answers, its licensed route refuses the key.
+            var run = proxy.Run();
+            // 001's Check BOQ API runs from that file, up to its windows, which need WPF: its own error dialog says so.
+            Assert.Equal(dll, run.Module);
             Assert.Equal(Result.Failed, run.Result);
-            Assert.Contains("Revit BOQ", run.Output);
-            Assert.Contains("URL: " + server.BaseUrl, run.Output);
-            Assert.Contains("Invalid license key", run.Output);
+            Assert.Contains("[TaskDialog] เกิดข้อผิดพลาด", run.Output);
+            Assert.Contains("PresentationFramework", run.Output);
         }
         finally
         {
-            for (int i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], old[i]);
+            AppDomain.Unload(revit);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old);
             try { Directory.Delete(home, true); } catch (IOException) { }
         }
     }
