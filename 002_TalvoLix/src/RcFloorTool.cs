@@ -75,7 +75,7 @@ internal sealed class RcFloorDialog : IDisposable
             var width = length.Parse(beamWidth.Text, "Beam Width");
             if (width <= 0) throw new ArgumentException("Beam Width must be greater than zero.");
             Settings = new RcFloorSettings(type, ids, length.Parse(offset.Text, "Height Offset"),
-                placement.SelectedIndex == 0 ? FloorBoundaryPlacement.Sides : FloorBoundaryPlacement.Cores, width,
+                placement.SelectedIndex == 0 ? FloorBoundaryPlacement.OnBeam : FloorBoundaryPlacement.InsideBeam, width,
                 workflow.SelectedIndex == 1, joinColumns.Checked);
             return null;
         }
