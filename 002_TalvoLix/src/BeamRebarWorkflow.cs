@@ -864,7 +864,7 @@ internal static class BeamRebarWorkflow
             if (s.Bottom) z += s.BottomType.BarModelDiameter + Creation.Millimeters(10);
             if (z >= section.MaxZ - s.Cover)
                 throw new InvalidOperationException($"Beam {beam.Id.Value}: no vertical space for midspan bottom bars.");
-            double ratio = s.MidspanLengthPercent / 100;
+            double ratio = s.MidspanLengthPercent / 100.0;
             for (int clearSpan = 0; clearSpan < clearSpans.Count; clearSpan++)
             {
                 var span = clearSpans[clearSpan];
@@ -888,7 +888,7 @@ internal static class BeamRebarWorkflow
             if (s.Top) z -= s.TopType.BarModelDiameter + Creation.Millimeters(10);
             if (z <= section.MinZ + s.Cover)
                 throw new InvalidOperationException($"Beam {beam.Id.Value}: no vertical space for support top bars.");
-            double ratio = s.SupportExtensionPercent / 100;
+            double ratio = s.SupportExtensionPercent / 100.0;
             for (int column = 0; column < columns.Count; column++)
             {
                 var columnRange = columns[column];

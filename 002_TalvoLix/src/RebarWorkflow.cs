@@ -36,7 +36,7 @@ internal static class RebarWorkflow
     /// resizing a host, or changing any input, gives a new key, so the old bars count as stale and
     /// are rebuilt.
     /// </summary>
-    public static string Signature(Element host, RebarBarType type, double cover, double spacing)
+    public static string Signature(Element host, RebarBarType type, double cover, double spacing = 0)
     {
         string P(XYZ p) => $"{SyncTags.Number(p.X)},{SyncTags.Number(p.Y)},{SyncTags.Number(p.Z)}";
         var box = host.get_BoundingBox(null) ?? throw new InvalidOperationException($"Host {host.Id.Value} has no bounding box.");

@@ -13,8 +13,8 @@ public sealed class ColumnRebarViewModel : ObservableObject
 {
     // ---- Column context (set by the host before showing the dialog) ----
     private double _width = 400, _depth = 600, _height = 3000;
-    public double ColumnWidthMm { get => _width; set { if (Set(ref _width, value)) Changed(); } }
-    public double ColumnDepthMm { get => _depth; set { if (Set(ref _depth, value)) Changed(); } }
+    public double ColumnWidthMm { get => _width; set { if (Set(ref _width, value)) { RecalcZones(); Changed(); } } }
+    public double ColumnDepthMm { get => _depth; set { if (Set(ref _depth, value)) { RecalcZones(); Changed(); } } }
     public double ColumnHeightMm
     {
         get => _height;

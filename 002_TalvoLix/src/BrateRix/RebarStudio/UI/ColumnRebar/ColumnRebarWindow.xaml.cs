@@ -1,4 +1,3 @@
-using BrateRix.RebarStudio.Models.ColumnRebar;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -104,9 +104,9 @@ public static class RebarPreviewBuilder
                 {
                     P(-hx, -hy, z), P(hx, -hy, z), P(hx, hy, z), P(-hx, hy, z)
                 }, r * U, closed: true);
-                // This depends on the enum order: every shape declared at or after SRotatingX also
+                // This depends on the enum order: every shape declared at or after HoopYTies also
                 // gets the X-direction ties.
-                if (vm.StirrupShape >= StirrupShape.SRotatingX)
+                if (vm.StirrupShape >= StirrupShape.HoopYTies)
                     foreach (double x in innerX)
                         AddPolyline(tieMesh, new List<Point3D> { P(x, -hy, z + 2 * r), P(x, hy, z + 2 * r) }, r * U);
                 if (vm.StirrupShape == StirrupShape.HoopXYTies)

@@ -132,7 +132,7 @@ namespace BrateRix.RebarStudio.UI.ColumnRebar
                 ResolveHook(doc, s.StirrupHookStart),
                 ResolveHook(doc, s.StirrupHookEnd),
                 zoneArray.Length,
-                true,
+                false,
                 zoneArray.Select(zone => UnitUtils.ConvertToInternalUnits(zone.LengthMm, UnitTypeId.Millimeters)).ToArray(),
                 zoneArray.Select(zone => UnitUtils.ConvertToInternalUnits(zone.SpacingMm, UnitTypeId.Millimeters)).ToArray(),
                 ResolveBarType(doc, s.MainBar),
@@ -145,7 +145,7 @@ namespace BrateRix.RebarStudio.UI.ColumnRebar
                 ResolveBarType(doc, s.DowelBar),
                 (int)s.LapFactor,
                 (int)s.Standard,
-                s.MemberModeIndex == 1 ? TalvoLix.RebarMemberMode.BimMember : TalvoLix.RebarMemberMode.Independent);
+                s.MemberModeIndex == 1 ? TalvoLix.RebarMemberMode.Continuous : TalvoLix.RebarMemberMode.Simple);
             TalvoLix.ColumnRebarWorkflow.Apply(doc, columns, settings);
         }
         static RebarBarType ResolveBarType(Document doc, BarTypeItem item)

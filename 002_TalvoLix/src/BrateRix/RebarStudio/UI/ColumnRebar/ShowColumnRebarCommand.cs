@@ -12,8 +12,6 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using TalvoLix;
-using StirrupShape = TalvoLix.StirrupShape;
-using DistributionStandard = TalvoLix.DistributionStandard;
 namespace BrateRix.RebarStudio.UI.ColumnRebar
 {
     public sealed class BarTypeItem
