@@ -142,7 +142,7 @@ public sealed class AutoStructureRoof : IExternalCommand
         // Builds an orthonormal in-plane frame: "down" is the steepest descent along the face
         // (negative Z component for an upward normal), "across" is horizontal along the slope
         // contours. Example: normal (0.6,0,0.8) gives horizontal length 0.6 and down (0.8,0,-0.6).
-        var down = ((horizontal * normal.Z) - (XYZ.BasisZ * horizontal.GetLength())).Normalize(); var across = normal.CrossProduct(down).Normalize(); var origin = vertices[0];
+        var down = ((horizontal.Normalize() * normal.Z) - (XYZ.BasisZ * horizontal.GetLength())).Normalize(); var across = normal.CrossProduct(down).Normalize(); var origin = vertices[0];
         var points = vertices.Select(p => new PlanePoint((p - origin).DotProduct(down), (p - origin).DotProduct(across))).ToArray();
         return new RoofPlane(face, origin, down, across, points);
     }

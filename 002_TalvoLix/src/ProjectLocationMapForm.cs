@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 

@@ -526,7 +526,7 @@ namespace TalvoLix.LevelGenerator
             var specs   = new List<LevelSpec>();
             foreach (var r in Rows.Where(r => r.HasElevation))
             {
-                PreviewKind kind = r.IsExisting ? PreviewKind.Existing : r.Create ? PreviewKind.New : PreviewKind.Skipped;
+                PreviewKind kind = r.IsExisting ? PreviewKind.Existing : r.Create ? PreviewKind.New : PreviewKind.Excluded;
                 preview.Add(new PreviewLevel { Name = r.TrimmedName, Elevation = r.ElevationValue, Kind = kind, Row = r });
                 if (kind == PreviewKind.New)
                 {
