@@ -29,7 +29,7 @@ public sealed class ProjectLocationManager : IExternalCommand {
             // Rotation is parsed with the invariant culture, so "12.5" must use a dot in every
             // locale. NaN and infinity are rejected.
             if (!double.TryParse(form.Rotation, NumberStyles.Float,
-                    CultureInfo.InvariantCulture, out var rotationDegrees) || !double.IsFinite(rotationDegrees))
+                    CultureInfo.InvariantCulture, out var rotationDegrees) || double.IsNaN(rotationDegrees) || double.IsInfinity(rotationDegrees))
                 throw new ArgumentException("True North rotation: enter a valid degree value.");
             var (latitude, longitude) = ParseGeographicLocation(form.MapsLink, form.Latitude, form.Longitude);
             // Degrees are converted to radians for ProjectPosition. For example, 90° becomes π/2.
@@ -93,7 +93,7 @@ public sealed class ProjectLocationManager : IExternalCommand {
     }
 
     static double ParseNumber(string value, string field) {
-        if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) || !double.IsFinite(number))
+        if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) || double.IsNaN(number) || double.IsInfinity(number))
             throw new ArgumentException(field + ": enter a valid decimal degree value.");
         return number;
     }
