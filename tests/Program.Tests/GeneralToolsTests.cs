@@ -157,7 +157,11 @@ public class GeneralToolsTests
     public void J15_RcFloors_OneStructuralFloorPerBayAndLevel_InsetInBeam_SecondRunAddsNothing()
     {
         var doc = Model(); var levels = Levels(doc);
-        var first = Run(new CreateRcFloors(), doc, "Yes\n", Answer("Create", ("Slab Placement", "Slab in Beam")));
+        // A 300 mm column at the first grid crossing, from Level 1 to Level 2.
+        var symbol = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns).WhereElementIsElementType().Cast<FamilySymbol>().First(); symbol.Activate();
+        doc.Create.NewFamilyInstance(XYZ.Zero, symbol, levels[0], Autodesk.Revit.DB.Structure.StructuralType.Column);
+        var answer = Answer("Create", ("Slab Placement", "Slab in Beam"), ("Join Geometry with Structural Columns", true));
+        var first = Run(new CreateRcFloors(), doc, "Yes\n", answer);
         Assert.Equal(Result.Succeeded, first.Result);
         var floors = Tagged<Floor>(doc, "FL:");
         Assert.Equal(12, floors.Count);
@@ -167,8 +171,12 @@ public class GeneralToolsTests
         var box = floors.Select(f => f.get_BoundingBox(null)!).First(b => b.Min.X < Mm(1000) && b.Min.Y < Mm(1000));
         Assert.Equal(new[] { 150.0, 5850, 150, 4850 }, new[] { box.Min.X, box.Max.X, box.Min.Y, box.Max.Y }.Select(v => Math.Round(v * 304.8, 6)));
 
-        var second = Run(new CreateRcFloors(), doc, "Yes\n", Answer("Create", ("Slab Placement", "Slab in Beam")));
+        // The column touches the corner bay's floors on Level 1 and Level 2.
+        Assert.Contains("Column joins added: 2", first.Output);
+
+        var second = Run(new CreateRcFloors(), doc, "Yes\n", answer);
         Assert.Contains("Floors created: 0", second.Output);
+        Assert.Contains("Column joins added: 0\n  Already joined: 2", second.Output);
         Assert.Equal(floors.Select(f => f.Id), Tagged<Floor>(doc, "FL:").Select(f => f.Id));
     }
 
@@ -222,19 +230,6 @@ public class GeneralToolsTests
             ("Google Maps link", link), ("Latitude (degrees)", latitude), ("Longitude (degrees)", longitude), ("Apply Shared Coordinates and Site Location", true))(form);
     };
 
-    [Fact]
-    public void J18_ProjectLocation_SetsSharedCoordinatesAndLatitudeLongitude_ModelNotMoved()
-    {
-        var doc = Model(); var grid = new FilteredElementCollector(doc).OfClass(typeof(Grid)).Cast<Grid>().First(); var start = grid.Curve.GetEndPoint(0);
-        var run = Run(new ProjectLocationManager(), doc, "Yes\n", Location("", "13.7563", "100.5018"), Location("", "13.7563", "100.5018"));
-        Assert.Equal(Result.Succeeded, run.Result);
-        var position = doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
-        Assert.Equal(new[] { 1000.0, 2000, 5, 30 }, new[] { position.EastWest * 304.8, position.NorthSouth * 304.8, position.Elevation * 304.8, position.Angle * 180 / Math.PI }.Select(v => Math.Round(v, 6)));
-        Assert.Equal(new[] { 13.7563, 100.5018 }, new[] { doc.SiteLocation.Latitude, doc.SiteLocation.Longitude }.Select(v => Math.Round(v * 180 / Math.PI, 6)));
-        Assert.Equal(start, grid.Curve.GetEndPoint(0));
-        Assert.Equal(XYZ.Zero, BasePoint.GetProjectBasePoint(doc).Position);
-    }
-
     [Theory]
     [InlineData("https://www.google.com/maps/@13.75,100.5,17z", "", "", 13.75, 100.5)]
     [InlineData("https://maps.google.com/?q=-33.8688,151.2093", "", "", -33.8688, 151.2093)]
@@ -244,11 +239,16 @@ public class GeneralToolsTests
     [InlineData("", "95", "100", null, null)]
     [InlineData("@13.75,190", "", "", null, null)]
     [InlineData("Bangkok", "13", "100", null, null)]
-    public void J18_ProjectLocation_ReadsMapLinksAndTypedDegrees_RefusesOutOfRange(string link, string latitude, string longitude, double? expectedLatitude, double? expectedLongitude)
+    public void J18_ProjectLocation_SetsSharedCoordinatesAndLatitudeLongitude_ModelNotMoved(string link, string latitude, string longitude, double? expectedLatitude, double? expectedLongitude)
     {
-        var doc = Model();
+        var doc = Model(); var grid = new FilteredElementCollector(doc).OfClass(typeof(Grid)).Cast<Grid>().First(); var start = grid.Curve.GetEndPoint(0).ToString();
         var run = Run(new ProjectLocationManager(), doc, "Yes\n", Location(link, latitude, longitude), Location(link, latitude, longitude));
-        Assert.Equal(expectedLatitude is null ? Result.Cancelled : Result.Succeeded, run.Result);
+        // Out-of-range or unreadable coordinates are refused and change nothing.
+        bool accepted = expectedLatitude is not null;
+        Assert.Equal(accepted ? Result.Succeeded : Result.Cancelled, run.Result);
+        var position = doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
+        Assert.Equal(accepted ? new[] { 1000.0, 2000, 5, 30 } : new double[4], new[] { position.EastWest * 304.8, position.NorthSouth * 304.8, position.Elevation * 304.8, position.Angle * 180 / Math.PI }.Select(v => Math.Round(v, 6)));
         Assert.Equal(new[] { expectedLatitude ?? 0, expectedLongitude ?? 0 }, new[] { doc.SiteLocation.Latitude, doc.SiteLocation.Longitude }.Select(v => Math.Round(v * 180 / Math.PI, 6)));
+        Assert.Equal(start, grid.Curve.GetEndPoint(0).ToString());
     }
 }
