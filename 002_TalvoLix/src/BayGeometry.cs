@@ -19,7 +19,7 @@ static class BayGeometry
         var a = Sorted(first); var b = Sorted(second); var bays = new List<List<XYZ>>();
         for (int i = 0; i + 1 < a.Length; i++)
             for (int j = 0; j + 1 < b.Length; j++)
-                bays.Add(new List<XYZ> { Cross(a[i], b[j]), Cross(a[i], b[j + 1]), Cross(a[i + 1], b[j + 1]), Cross(a[i + 1], b[j]) });
+                bays.Add(new List<XYZ> { Corner(a[i], b[j]), Corner(a[i], b[j + 1]), Corner(a[i + 1], b[j + 1]), Corner(a[i + 1], b[j]) });
         return bays;
     }
     /// <summary>
@@ -54,7 +54,7 @@ static class BayGeometry
         var d = lines[0].Direction; var normal = new XYZ(-d.Y, d.X, 0);
         return lines.OrderBy(line => normal.DotProduct(line.GetEndPoint(0))).ToArray();
     }
-    private static XYZ Cross(Line a, Line b) => Intersect(a.GetEndPoint(0), a.Direction, b.GetEndPoint(0), b.Direction);
+    private static XYZ Corner(Line a, Line b) => Intersect(a.GetEndPoint(0), a.Direction, b.GetEndPoint(0), b.Direction);
     /// <summary>
     /// Plan intersection of the unbounded lines p + t·u and q + s·v; parallel lines have none.
     /// </summary>
