@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
