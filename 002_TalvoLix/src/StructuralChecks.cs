@@ -164,8 +164,8 @@ var gridById = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumer
                             topLevelParameter.Set(nextLevel.Id);
                         }
 
-                        column.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM)?.Set(0);
-                        column.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.Set(0);
+                        column.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM)?.Set(0.0);
+                        column.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.Set(0.0);
                         return true;
                     }
                     break;

@@ -132,14 +132,10 @@ public sealed class AutoDropPanelCmd : IExternalCommand
     }
     private static double AlignedOffset(Document doc, Floor slab, FloorType dropType)
     {
-        var slabType = doc.GetElement(slab.GetTypeId()) as FloorType;
         double slabOffset = slab.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0;
-        double slabThickness = slabType?.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0;
-        double dropThickness = dropType.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0;
-        // Places the panel top flush with the slab top. Example: slab offset 0, slab 0.75 ft
-        // thick, drop type 1.25 ft thick gives an offset of -0.5 ft, so the panel's top sits at
-        // 0.75 ft like the slab.
-        return slabOffset + slabThickness - dropThickness;
+        // Places the panel top flush with the slab top: a floor's height offset places its top,
+        // so the panel takes the slab's offset and its extra thickness hangs below the slab.
+        return slabOffset;
     }
     /// <summary>
     /// Sizes go through SyncTags.Number so the same width always gives the same key text and

@@ -1,0 +1,174 @@
+using System.IO;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using TalvoLix;
+
+namespace Program.Tests;
+
+/// <summary>Structure, architecture and MEP tools (J19 to J28), run behind the licence gate on stand-in models.</summary>
+[Collection("Console")]
+public sealed partial class StructureMepTests
+{
+    static double Mm(double v) => v / 304.8;
+    static XYZ P(double x, double y, double z = 0) => new(Mm(x), Mm(y), Mm(z));
+
+    /// <summary>A stand-in project with Level 1 at 0 and Level 2 at 3000 mm, and builders for its members.</summary>
+    sealed class Model
+    {
+        public readonly Document Doc = new();
+        public readonly Level L1, L2;
+        public Model() { L1 = All<Level>().Single(); L2 = Level.Create(Doc, Mm(3000)); }
+        public IEnumerable<T> All<T>() => new FilteredElementCollector(Doc).OfClass(typeof(T)).Cast<T>();
+        public T Type<T>(string name) where T : ElementType => All<T>().First(t => t.Name == name);
+        FamilySymbol Symbol(string name) { var s = Type<FamilySymbol>(name); s.Activate(); return s; }
+        public FamilyInstance Column(double x, double y, Level? level = null, string type = "300 x 300mm") =>
+            Doc.Create.NewFamilyInstance(P(x, y, (level ?? L1).Elevation * 304.8), Symbol(type), level ?? L1, StructuralType.Column);
+        public FamilyInstance Beam(XYZ a, XYZ b, string type = "300 x 600mm") =>
+            Doc.Create.NewFamilyInstance(Line.CreateBound(a, b), Symbol(type), L2, StructuralType.Beam);
+        public FamilyInstance Footing(double x, double y) => Doc.Create.NewFamilyInstance(P(x, y), Symbol("1500 x 1500 x 500mm"), L1, StructuralType.Footing);
+        public Grid Grid(XYZ a, XYZ b) => Autodesk.Revit.DB.Grid.Create(Doc, Line.CreateBound(a, b));
+        public Floor Floor(double x0, double y0, double x1, double y1, Level level, bool structural = true, string type = "Generic 150mm")
+        {
+            var loop = new CurveLoop();
+            var c = new[] { P(x0, y0), P(x1, y0), P(x1, y1), P(x0, y1) };
+            for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
+            var floor = Autodesk.Revit.DB.Floor.Create(Doc, new[] { loop }, Type<FloorType>(type).Id, level.Id);
+            floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)!.Set(structural ? 1 : 0);
+            return floor;
+        }
+        public MEPCurve Route(BuiltInCategory category, XYZ a, XYZ b, double size = 100) => MEPCurve.Create(Doc, category, Line.CreateBound(a, b), Mm(size), L1.Id);
+        public IEnumerable<Element> Tagged(string prefix) => SyncTags.Find(Doc, prefix).Values.Select(Doc.GetElement);
+    }
+
+    [Fact]
+    public void J19_StructuralChecks_FindOneFaultOfEachKind_AndFixMendsThem()
+    {
+        var m = new Model();
+        var l3 = Level.Create(m.Doc, Mm(6000));
+        m.Grid(P(-1000, 0), P(7000, 0)); m.Grid(P(-1000, 6000), P(7000, 6000));
+        m.Grid(P(0, -1000), P(0, 7000)); m.Grid(P(6000, -1000), P(6000, 7000));
+        var c1 = m.Column(0, 0); m.Footing(0, 0);
+        var duplicate = m.Column(0, 0);
+        var unfounded = m.Column(6000, 0);
+        var offset = m.Column(0, 6000); m.Footing(0, 6000);
+        offset.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)!.Set(Mm(300));
+        var offGrid = m.Column(6100, 6000, m.L2);
+        var beam = m.Beam(P(0, 0, 3000), P(6000, 0, 3000));
+        var twin = m.Beam(P(6000, 0, 3000), P(0, 0, 3000));
+        var unsupported = m.Beam(P(0, 6000, 3000), P(3000, 6000, 3000));
+
+        var issues = StructuralChecks.Run(m.Doc);
+        Assert.Equal(new[]
+        {
+            ("Error", "Beam", twin.Id, CheckFix.DeleteDuplicate), ("Error", "Column", duplicate.Id, CheckFix.DeleteDuplicate),
+            ("Error", "Foundation", unfounded.Id, CheckFix.AddFoundation),
+            ("Warning", "Beam", unsupported.Id, CheckFix.None),
+            ("Warning", "Column", offset.Id, CheckFix.ResetColumnOffsets), ("Warning", "Column", offGrid.Id, CheckFix.SnapColumn),
+        }, issues.Select(i => (i.Severity, i.Category, i.ElementId, i.Fix)));
+
+        using (var t = new Transaction(m.Doc, "fix")) { t.Start(); Assert.Equal(5, issues.Count(i => StructuralChecks.Fix(m.Doc, i))); t.Commit(); }
+        Assert.Equal(new[] { unsupported.Id }, StructuralChecks.Run(m.Doc).Select(i => i.ElementId));
+        Assert.Null(m.Doc.GetElement(duplicate.Id)); Assert.Null(m.Doc.GetElement(twin.Id)); Assert.NotNull(m.Doc.GetElement(beam.Id));
+        Near(6000, ((LocationPoint)offGrid.Location!).Point.X);
+        Assert.Equal(0, offset.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)!.AsDouble());
+        Assert.Equal(3, new FilteredElementCollector(m.Doc).OfCategory(BuiltInCategory.OST_StructuralFoundation).WhereElementIsNotElementType().GetElementCount());
+    }
+
+    [Fact]
+    public void J20_ConcreteFormwork_WritesVolumesAndFormworkPerLevelAndMember()
+    {
+        var m = new Model();
+        m.Column(0, 0);
+        m.Beam(P(0, 0, 3000), P(6000, 0, 3000), "250 x 500mm");
+        m.Floor(0, 0, 6000, 6000, m.L2);
+        using var folder = new UserFolder();
+        var csv = Path.Combine(folder.Dir, "report.csv");
+        var run = Execute(new ConcreteFormworkReport(), m, "CommandLink1\n", forms: new[] { Answer("Calculate"), SaveAs(csv) });
+        Assert.Equal(Result.Succeeded, run.Result);
+        Assert.Equal(new[]
+        {
+            "Level,Member,Count,Concrete (m3),Formwork (m2)",
+            "\"Level 1\",\"Column\",1,0.270,3.600",
+            "\"Level 2\",\"Beam\",1,0.750,7.750",
+            "\"Level 2\",\"Slab\",1,5.400,39.600",
+            "\"Total\",,3,6.420,50.950",
+        }, File.ReadAllLines(csv).Skip(1));
+    }
+
+    [Fact]
+    public void J21_CostEstimate_FirstWritesTheRateTable_ThenPricesConcreteFormworkAndRebar()
+    {
+        using var folder = new UserFolder();
+        PriceWithRates(folder.Dir);
+    }
+
+    // Kept apart so that CostEstimate's per-user path is first read after the test has set the folder.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void PriceWithRates(string dir)
+    {
+        var m = new Model();
+        var column = m.Column(0, 0);
+        Rebar.CreateFromCurves(m.Doc, RebarStyle.Standard, m.Type<RebarBarType>("DB16"), column, XYZ.BasisX,
+            new Curve[] { Line.CreateBound(P(0, 0, 50), P(0, 0, 3050)) }, new BarTerminationsData(m.Doc), true, true);
+        Assert.StartsWith(dir, CostEstimate.RatesPath);
+
+        // The first run writes the template and tries to open it; no program opens .csv files here, and that is only logged.
+        Assert.Equal(Result.Cancelled, Execute(new CostEstimate(), m).Result);
+        Assert.Equal(UnitRates.Template(), File.ReadAllText(CostEstimate.RatesPath));
+        Assert.Contains("[Open unit rates]", File.ReadAllText(Path.Combine(dir, "TalvoLix", "Logs", "errors.log")));
+
+        File.WriteAllText(CostEstimate.RatesPath, "Code,Description,Unit,Material rate,Labour rate\nCONC-COLUMN,Column concrete,m3,2000,500\nFORM-COLUMN,Column forms,m2,300,100\nREBAR-ANY,Bars,kg,25,5\n");
+        var csv = Path.Combine(dir, "estimate.csv");
+        Assert.Equal(Result.Succeeded, Execute(new CostEstimate(), m, "CommandLink1\n", forms: SaveAs(csv)).Result);
+        Assert.Equal(new[]
+        {
+            "Code,Description,Unit,Quantity,Material rate,Labour rate,Material,Labour,Amount",
+            "\"CONC-COLUMN\",\"Column concrete\",m3,0.27,2000.00,500.00,540.00,135.00,675.00",
+            "\"FORM-COLUMN\",\"Column forms\",m2,3.60,300.00,100.00,1080.00,360.00,1440.00",
+            "\"REBAR-DB16\",\"Bars\",kg,4.73,25.00,5.00,118.35,23.67,142.02",
+            "\"Total\",,,,,,1738.35,518.67,2257.02",
+        }, File.ReadAllLines(csv).Skip(1));
+    }
+
+    sealed record Run(Result Result, string Message, string Output, ICollection<ElementId> Selected);
+
+    /// <summary>Runs a command's Execute with the console lines answering its task dialogs and picks, and the forms answering its WinForms dialogs.</summary>
+    static Run Execute(IExternalCommand command, Model model, string input = "", IEnumerable<Element>? selected = null, params Action<Form>[] forms)
+    {
+        var app = new UIApplication(model.Doc);
+        app.ActiveUIDocument!.Selection.SetElementIds((selected ?? Array.Empty<Element>()).Select(e => e.Id).ToList());
+        TextReader oldIn = Console.In; TextWriter oldOut = Console.Out; var output = new StringWriter();
+        Console.SetIn(new StringReader(input)); Console.SetOut(output);
+        try
+        {
+            using var driver = new FormDriver(forms);
+            string message = "";
+            var result = command.Execute(new ExternalCommandData(app), ref message, new ElementSet());
+            return new Run(result, message, output.ToString(), app.ActiveUIDocument.Selection.GetElementIds());
+        }
+        finally { Console.SetIn(oldIn); Console.SetOut(oldOut); }
+    }
+
+    static Action<Form> Answer(string button, params (string Label, object Value)[] fields) => form =>
+    {
+        foreach (var (label, value) in fields) FormDriver.Set(form, label, value);
+        FormDriver.Press(form, button);
+    };
+
+    /// <summary>Answers a save dialog: types the full path as the file name and presses Save.</summary>
+    static Action<Form> SaveAs(string path) => form => { FormDriver.Field(form, "File name:").Text = path; FormDriver.Press(form, "Save"); };
+
+    /// <summary>A temporary folder, also set as the per-user folder (Mono reads it from XDG_CONFIG_HOME), removed at the end.</summary>
+    sealed class UserFolder : IDisposable
+    {
+        readonly string? old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "s6-" + Guid.NewGuid().ToString("N"));
+        public UserFolder() { Directory.CreateDirectory(Dir); Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir); }
+        public void Dispose() { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old); Directory.Delete(Dir, true); }
+    }
+
+    static BoundingBoxXYZ Box(Element e) => e.get_BoundingBox(null)!;
+    static void Near(double expectedMm, double feet) => Assert.Equal(expectedMm, feet * 304.8, 3);
+}
