@@ -132,6 +132,82 @@ public sealed partial class StructureMepTests
         }, File.ReadAllLines(csv).Skip(1));
     }
 
+    [Fact]
+    public void J27_MepClashCheck_SelectsHardAndSoftClashes_AndOpensBeamsAndFloors()
+    {
+        var m = new Model();
+        var column = m.Column(0, 0);
+        var beam = m.Beam(P(0, 0, 3000), P(6000, 0, 3000));
+        var floor = m.Floor(500, 500, 5500, 5500, m.L2);
+        var pipe = m.Route(BuiltInCategory.OST_PipeCurves, P(3000, -1000, 2700), P(3000, 1000, 2700));
+        var conduit = m.Route(BuiltInCategory.OST_Conduit, P(4000, 4000, 2000), P(4000, 4000, 4000), 50);
+        var tray = m.Route(BuiltInCategory.OST_CableTray, P(5980, -1000, 2700), P(5980, 1000, 2700));
+        // 30 mm clear of the column's face: inside the 50 mm clearance but not touching, so only a warning.
+        var duct = m.Route(BuiltInCategory.OST_DuctCurves, P(230, -1000, 1000), P(230, 1000, 1000));
+        var run = Execute(new MepClashCheckCmd(), m, "CommandLink1\nYes\n", forms: Answer("Check"));
+        Assert.Equal(Result.Succeeded, run.Result);
+        Assert.Equal(new[] { pipe.Id, conduit.Id, tray.Id, duct.Id }.OrderBy(i => i.Value), run.Selected.OrderBy(i => i.Value));
+        Assert.Contains("3 hard clash(es), 1 clearance warning(s)", run.Output);
+        Assert.Contains($"Clearance warnings:\n  {MepClashCheckCmd.Describe(duct)} → {MepClashCheckCmd.Describe(column)}", run.Output);
+        Assert.Contains("Openings created: 2\n  Already created earlier: 0\n  Skipped: 1", run.Output);
+        Assert.Contains(MepClashCheckCmd.Describe(tray) + " → " + MepClashCheckCmd.Describe(beam) + ": the opening does not fit", run.Output);
+        Assert.Equal(new[] { $"OP:MEP:{pipe.Id}:{beam.Id}", $"OP:MEP:{conduit.Id}:{floor.Id}" }, SyncTags.Find(m.Doc, "OP:MEP:").Keys.OrderBy(k => k));
+    }
+
+    [Fact]
+    public void J28_MepEndpointCheck_SelectsAndListsRoutesWithOpenEnds()
+    {
+        var m = new Model();
+        var a = m.Route(BuiltInCategory.OST_PipeCurves, P(0, 0, 2000), P(3000, 0, 2000));
+        m.Route(BuiltInCategory.OST_PipeCurves, P(3000, 0, 2000), P(6000, 0, 2000));
+        var c = m.Route(BuiltInCategory.OST_PipeCurves, P(6000, 0, 2000), P(9000, 0, 2000));
+        var lone = m.Route(BuiltInCategory.OST_DuctCurves, P(0, 3000, 2000), P(3000, 3000, 2000));
+        var run = Execute(new MepEndpointCheckCmd(), m);
+        Assert.Equal(new[] { a.Id, c.Id, lone.Id }, run.Selected);
+        Assert.Contains("Routes with open endpoints: 3", run.Output);
+        Assert.Contains(MepClashCheckCmd.Describe(lone) + ": 2 open endpoint(s)", run.Output);
+    }
+
+    [Fact]
+    public void J25_JointElements_JoinsByRule_AndCorrectsTheCuttingOrder()
+    {
+        var m = new Model();
+        var column = m.Column(0, 0);
+        var beam = m.Beam(P(0, 0, 3000), P(6000, 0, 3000));
+        var floor = m.Floor(0, 0, 6000, 3000, m.L2);
+        var wall = Wall.Create(m.Doc, Line.CreateBound(P(0, 3000), P(6000, 3000)), m.L1.Id, Mm(3000), false);
+        JoinGeometryUtils.JoinGeometry(m.Doc, beam, column);
+        var run = Execute(new JointElementsCmd(), m, "Yes\n");
+        Assert.Equal(Result.Succeeded, run.Result);
+        Assert.Contains("Joined: 3\n  Corrected cutting order: 1\n  Skipped: 0", run.Output);
+        foreach (var (cutting, cut) in new (Element, Element)[] { (column, beam), (column, floor), (beam, floor), (floor, wall) })
+            Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(m.Doc, cutting, cut));
+    }
+
+    [Theory]
+    [InlineData("Column", 0, true)]
+    [InlineData("Wall", 0.0005, true)]
+    [InlineData("Beam", -1, true)]
+    [InlineData("Slab", -0.8, true)]
+    [InlineData("Column", -1, false)]
+    [InlineData("Foundation", -1, false)]
+    [InlineData("Wall", -1, false)]
+    [InlineData("Slab", 1, false)]
+    [InlineData("Beam", 0.5, false)]
+    public void Formwork_VerticalFacesAlways_SoffitsOfBeamsAndSlabsOnly_NeverTopsOrBearings(string member, double normalZ, bool needed) =>
+        Assert.Equal(needed, Formwork.NeedsFormwork((Formwork.Member)Enum.Parse(typeof(Formwork.Member), member), normalZ));
+
+    [Fact]
+    public void UnitRates_ReadAUsersFile()
+    {
+        var rates = UnitRates.Parse("\uFEFFCode;Description;Unit;Material rate;Labour rate\r\n# my rates\r\nconc-slab;Slab concrete;m3;2100.5;450\r\n"
+            + "FORM-BEAM,\"Beam forms, plywood\",m2,320,110\r\nREBAR-DB12,Bars,kg,abc,5\r\nREBAR-ANY,Bars\r\n", out var problems);
+        Assert.Equal(2, rates.Count);
+        Assert.Equal(new UnitRates.Rate("conc-slab", "Slab concrete", "m3", 2100.5, 450), rates["CONC-SLAB"]);
+        Assert.Equal("Beam forms, plywood", rates["form-beam"].Description);
+        Assert.Equal(new[] { "Row 5: rates must be numbers (use . as decimal point)", "Row 6: expected 5 columns" }, problems);
+    }
+
     sealed record Run(Result Result, string Message, string Output, ICollection<ElementId> Selected);
 
     /// <summary>Runs a command's Execute with the console lines answering its task dialogs and picks, and the forms answering its WinForms dialogs.</summary>
