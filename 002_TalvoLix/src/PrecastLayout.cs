@@ -55,8 +55,9 @@ public sealed class PrecastLayout:IExternalCommand
       XYZ span=dir.SelectedIndex==0?bay[1]-bay[0]:bay[3]-bay[0];
       double spanLength=dir.SelectedIndex==0?bay[3].DistanceTo(bay[0]):bay[1].DistanceTo(bay[0]);
       // Ceiling counts a partial panel as a whole one, so a 5000 mm span at a 1200 mm target gives
-      // five panels, not 4.17. The sum covers only floors that found a bay.
-      estimated+=(int)Math.Ceiling(spanLength/target);
+      // five panels, not 4.17; rounding noise in feet is ignored, so 6000 mm at 1200 mm stays five.
+      // The sum covers only floors that found a bay.
+      estimated+=(int)Math.Ceiling(spanLength/target-1e-9);
       item.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.Set(1);
       item.SpanDirectionAngle=Math.Atan2(span.Y,span.X);
      }

@@ -169,6 +169,69 @@ public sealed partial class StructureMepTests
     }
 
     [Fact]
+    public void J22_AutoDropPanel_PutsATaggedPanelUnderTheSlabAtTheColumnHead()
+    {
+        var m = new Model();
+        var column = m.Column(0, 0, type: "400 x 400mm");
+        var slab = m.Floor(-3000, -3000, 3000, 3000, m.L2);
+        var run = Execute(new AutoDropPanelCmd(), m, "Yes\n", new[] { column }, Answer("Create", ("Drop Panel Floor Type", "Generic 300mm"), ("Panel Width", "2400")));
+        Assert.Equal(Result.Succeeded, run.Result);
+        var panel = (Floor)Assert.Single(m.Tagged("DP:"));
+        Assert.Equal($"DP:{column.Id}:{slab.Id}:{m.Type<FloorType>("Generic 300mm").Id}:{SyncTags.Number(Mm(2400))}:{SyncTags.Number(Mm(2000))}", SyncTags.Read(panel));
+        Assert.Equal(1, panel.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)!.AsInteger());
+        Near(3000, Box(panel).Max.Z); Near(2700, Box(panel).Min.Z);
+        Near(2400, Box(panel).Max.X - Box(panel).Min.X); Near(2000, Box(panel).Max.Y - Box(panel).Min.Y);
+        Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(m.Doc, column, panel));
+    }
+
+
+    /// <summary>One 6000 x 4800 mm grid bay: grids along X first, then along Y.</summary>
+    static void Bay(Model m)
+    {
+        m.Grid(P(-1000, 0), P(7000, 0)); m.Grid(P(-1000, 4800), P(7000, 4800));
+        m.Grid(P(0, -1000), P(0, 5800)); m.Grid(P(6000, -1000), P(6000, 5800));
+    }
+
+    [Theory]
+    [InlineData("Floor Opening", "FLOOR")]
+    [InlineData("Vertical Shaft", "SHAFT")]
+    public void J23_OpeningManager_CutsATaggedFloorOpeningOrShaftInTheBay(string operation, string kind)
+    {
+        var m = new Model(); Bay(m);
+        var floor = m.Floor(0, 0, 6000, 4800, m.L1);
+        SyncTags.Set(floor, "FL:bay");
+        var run = Execute(new OpeningManager(), m, "Yes\n", forms: new[] { Answer("Next", ("Operation", operation)), Answer("Create") });
+        Assert.Equal(Result.Succeeded, run.Result);
+        var key = Assert.Single(SyncTags.Find(m.Doc, "OP:").Keys);
+        Assert.Equal($"OP:{kind}:{m.L1.Id}:{(kind == "FLOOR" ? floor.Id : m.L2.Id)}:" + ModelSetup.Shape(new[] { P(3600, 1800), P(2400, 1800), P(2400, 3000), P(3600, 3000) }), key);
+    }
+
+    [Fact]
+    public void J23_OpeningManager_CutsABeamOpeningWithTrimmerBarsAndTies()
+    {
+        var m = new Model();
+        var beam = m.Beam(P(0, 0, 3000), P(6000, 0, 3000));
+        var run = Execute(new OpeningManager(), m, "Yes\n", new[] { beam }, Answer("Next", ("Operation", "Beam Sleeve / Opening")), Answer("Create", ("From Beam Bottom", "300")));
+        Assert.Contains("Openings created: 1\n  Openings unchanged: 0\n  Reinforcement added: 14", run.Output);
+        Assert.StartsWith($"OP:BEAM:{beam.Id}:OPENING:C:0.5:", SyncTags.Read(Assert.Single(m.Tagged("OP:BEAM:"))));
+        Assert.All(m.Tagged("OBR:"), bar => Assert.Equal(beam.Id, ((Rebar)bar).GetHostId()));
+    }
+
+    [Fact]
+    public void J24_PrecastLayout_SetsSpanDirectionAndEstimatesPanels()
+    {
+        var m = new Model(); Bay(m);
+        var floor = m.Floor(0, 0, 6000, 4800, m.L2, structural: false);
+        SyncTags.Set(floor, "FL:bay");
+        var run = Execute(new PrecastLayout(), m, "Yes\n", forms: Answer("Prepare", ("Span Direction", "Bay edge 2")));
+        Assert.Equal(Result.Succeeded, run.Result);
+        Assert.Equal(new[] { floor.Id }, run.Selected);
+        Assert.Equal(Math.PI / 2, floor.SpanDirectionAngle, 9);
+        Assert.Equal(1, floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)!.AsInteger());
+        Assert.Contains("Estimated panels: 5", run.Output);
+    }
+
+    [Fact]
     public void J25_JointElements_JoinsByRule_AndCorrectsTheCuttingOrder()
     {
         var m = new Model();
