@@ -133,42 +133,6 @@ public sealed partial class StructureMepTests
     }
 
     [Fact]
-    public void J27_MepClashCheck_SelectsHardAndSoftClashes_AndOpensBeamsAndFloors()
-    {
-        var m = new Model();
-        var column = m.Column(0, 0);
-        var beam = m.Beam(P(0, 0, 3000), P(6000, 0, 3000));
-        var floor = m.Floor(500, 500, 5500, 5500, m.L2);
-        var pipe = m.Route(BuiltInCategory.OST_PipeCurves, P(3000, -1000, 2700), P(3000, 1000, 2700));
-        var conduit = m.Route(BuiltInCategory.OST_Conduit, P(4000, 4000, 2000), P(4000, 4000, 4000), 50);
-        var tray = m.Route(BuiltInCategory.OST_CableTray, P(5980, -1000, 2700), P(5980, 1000, 2700));
-        // 30 mm clear of the column's face: inside the 50 mm clearance but not touching, so only a warning.
-        var duct = m.Route(BuiltInCategory.OST_DuctCurves, P(230, -1000, 1000), P(230, 1000, 1000));
-        var run = Execute(new MepClashCheckCmd(), m, "CommandLink1\nYes\n", forms: Answer("Check"));
-        Assert.Equal(Result.Succeeded, run.Result);
-        Assert.Equal(new[] { pipe.Id, conduit.Id, tray.Id, duct.Id }.OrderBy(i => i.Value), run.Selected.OrderBy(i => i.Value));
-        Assert.Contains("3 hard clash(es), 1 clearance warning(s)", run.Output);
-        Assert.Contains($"Clearance warnings:\n  {MepClashCheckCmd.Describe(duct)} → {MepClashCheckCmd.Describe(column)}", run.Output);
-        Assert.Contains("Openings created: 2\n  Already created earlier: 0\n  Skipped: 1", run.Output);
-        Assert.Contains(MepClashCheckCmd.Describe(tray) + " → " + MepClashCheckCmd.Describe(beam) + ": the opening does not fit", run.Output);
-        Assert.Equal(new[] { $"OP:MEP:{pipe.Id}:{beam.Id}", $"OP:MEP:{conduit.Id}:{floor.Id}" }, SyncTags.Find(m.Doc, "OP:MEP:").Keys.OrderBy(k => k));
-    }
-
-    [Fact]
-    public void J28_MepEndpointCheck_SelectsAndListsRoutesWithOpenEnds()
-    {
-        var m = new Model();
-        var a = m.Route(BuiltInCategory.OST_PipeCurves, P(0, 0, 2000), P(3000, 0, 2000));
-        m.Route(BuiltInCategory.OST_PipeCurves, P(3000, 0, 2000), P(6000, 0, 2000));
-        var c = m.Route(BuiltInCategory.OST_PipeCurves, P(6000, 0, 2000), P(9000, 0, 2000));
-        var lone = m.Route(BuiltInCategory.OST_DuctCurves, P(0, 3000, 2000), P(3000, 3000, 2000));
-        var run = Execute(new MepEndpointCheckCmd(), m);
-        Assert.Equal(new[] { a.Id, c.Id, lone.Id }, run.Selected);
-        Assert.Contains("Routes with open endpoints: 3", run.Output);
-        Assert.Contains(MepClashCheckCmd.Describe(lone) + ": 2 open endpoint(s)", run.Output);
-    }
-
-    [Fact]
     public void J22_AutoDropPanel_PutsATaggedPanelUnderTheSlabAtTheColumnHead()
     {
         var m = new Model();
@@ -245,6 +209,42 @@ public sealed partial class StructureMepTests
         Assert.Contains("Joined: 3\n  Corrected cutting order: 1\n  Skipped: 0", run.Output);
         foreach (var (cutting, cut) in new (Element, Element)[] { (column, beam), (column, floor), (beam, floor), (floor, wall) })
             Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(m.Doc, cutting, cut));
+    }
+
+    [Fact]
+    public void J27_MepClashCheck_SelectsHardAndSoftClashes_AndOpensBeamsAndFloors()
+    {
+        var m = new Model();
+        var column = m.Column(0, 0);
+        var beam = m.Beam(P(0, 0, 3000), P(6000, 0, 3000));
+        var floor = m.Floor(500, 500, 5500, 5500, m.L2);
+        var pipe = m.Route(BuiltInCategory.OST_PipeCurves, P(3000, -1000, 2700), P(3000, 1000, 2700));
+        var conduit = m.Route(BuiltInCategory.OST_Conduit, P(4000, 4000, 2000), P(4000, 4000, 4000), 50);
+        var tray = m.Route(BuiltInCategory.OST_CableTray, P(5980, -1000, 2700), P(5980, 1000, 2700));
+        // 30 mm clear of the column's face: inside the 50 mm clearance but not touching, so only a warning.
+        var duct = m.Route(BuiltInCategory.OST_DuctCurves, P(230, -1000, 1000), P(230, 1000, 1000));
+        var run = Execute(new MepClashCheckCmd(), m, "CommandLink1\nYes\n", forms: Answer("Check"));
+        Assert.Equal(Result.Succeeded, run.Result);
+        Assert.Equal(new[] { pipe.Id, conduit.Id, tray.Id, duct.Id }.OrderBy(i => i.Value), run.Selected.OrderBy(i => i.Value));
+        Assert.Contains("3 hard clash(es), 1 clearance warning(s)", run.Output);
+        Assert.Contains($"Clearance warnings:\n  {MepClashCheckCmd.Describe(duct)} → {MepClashCheckCmd.Describe(column)}", run.Output);
+        Assert.Contains("Openings created: 2\n  Already created earlier: 0\n  Skipped: 1", run.Output);
+        Assert.Contains(MepClashCheckCmd.Describe(tray) + " → " + MepClashCheckCmd.Describe(beam) + ": the opening does not fit", run.Output);
+        Assert.Equal(new[] { $"OP:MEP:{pipe.Id}:{beam.Id}", $"OP:MEP:{conduit.Id}:{floor.Id}" }, SyncTags.Find(m.Doc, "OP:MEP:").Keys.OrderBy(k => k));
+    }
+
+    [Fact]
+    public void J28_MepEndpointCheck_SelectsAndListsRoutesWithOpenEnds()
+    {
+        var m = new Model();
+        var a = m.Route(BuiltInCategory.OST_PipeCurves, P(0, 0, 2000), P(3000, 0, 2000));
+        m.Route(BuiltInCategory.OST_PipeCurves, P(3000, 0, 2000), P(6000, 0, 2000));
+        var c = m.Route(BuiltInCategory.OST_PipeCurves, P(6000, 0, 2000), P(9000, 0, 2000));
+        var lone = m.Route(BuiltInCategory.OST_DuctCurves, P(0, 3000, 2000), P(3000, 3000, 2000));
+        var run = Execute(new MepEndpointCheckCmd(), m);
+        Assert.Equal(new[] { a.Id, c.Id, lone.Id }, run.Selected);
+        Assert.Contains("Routes with open endpoints: 3", run.Output);
+        Assert.Contains(MepClashCheckCmd.Describe(lone) + ": 2 open endpoint(s)", run.Output);
     }
 
     [Theory]
