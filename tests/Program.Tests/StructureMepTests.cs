@@ -9,7 +9,7 @@ namespace Program.Tests;
 
 /// <summary>Structure, architecture and MEP tools (J19 to J28), run behind the licence gate on stand-in models.</summary>
 [Collection("Console")]
-public sealed partial class StructureMepTests
+public sealed class StructureMepTests
 {
     static double Mm(double v) => v / 304.8;
     static XYZ P(double x, double y, double z = 0) => new(Mm(x), Mm(y), Mm(z));
@@ -209,6 +209,19 @@ public sealed partial class StructureMepTests
         Assert.Contains("Joined: 3\n  Corrected cutting order: 1\n  Skipped: 0", run.Output);
         foreach (var (cutting, cut) in new (Element, Element)[] { (column, beam), (column, floor), (beam, floor), (floor, wall) })
             Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(m.Doc, cutting, cut));
+    }
+
+    [Theory]
+    [InlineData("Yes", "BrateRix - Lintel", "0,-100,2800,3000,100,3000")]
+    [InlineData("No", "BrateRix - Jamb", "0,-100,0,200,100,3000|2800,-100,0,3000,100,3000")]
+    public void J26_WallSupport_MakesALintelOrTwoJambsOnThePickedWall(string answer, string name, string boxes)
+    {
+        var m = new Model();
+        var wall = Wall.Create(m.Doc, Line.CreateBound(P(0, 0), P(3000, 0)), m.L1.Id, Mm(3000), false);
+        Assert.Equal(Result.Succeeded, Execute(new ArchitecturalWallSupportCmd(), m, $"{wall.Id}\n{answer}\n").Result);
+        var shapes = m.All<DirectShape>().ToList();
+        Assert.All(shapes, s => Assert.Equal(name, s.ApplicationDataId));
+        Assert.Equal(boxes, string.Join("|", shapes.Select(s => string.Join(",", new[] { Box(s).Min, Box(s).Max }.SelectMany(p => new[] { p.X, p.Y, p.Z }).Select(v => Math.Round(v * 304.8))))));
     }
 
     [Fact]
