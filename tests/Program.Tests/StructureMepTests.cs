@@ -233,17 +233,21 @@ public sealed class StructureMepTests
         var floor = m.Floor(500, 500, 5500, 5500, m.L2);
         var pipe = m.Route(BuiltInCategory.OST_PipeCurves, P(3000, -1000, 2700), P(3000, 1000, 2700));
         var conduit = m.Route(BuiltInCategory.OST_Conduit, P(4000, 4000, 2000), P(4000, 4000, 4000), 50);
+        var riser = m.Route(BuiltInCategory.OST_DuctCurves, P(2000, 4000, 2000), P(2000, 4000, 4000));
         var tray = m.Route(BuiltInCategory.OST_CableTray, P(5980, -1000, 2700), P(5980, 1000, 2700));
         // 30 mm clear of the column's face: inside the 50 mm clearance but not touching, so only a warning.
         var duct = m.Route(BuiltInCategory.OST_DuctCurves, P(230, -1000, 1000), P(230, 1000, 1000));
         var run = Execute(new MepClashCheckCmd(), m, "CommandLink1\nYes\n", forms: Answer("Check"));
         Assert.Equal(Result.Succeeded, run.Result);
-        Assert.Equal(new[] { pipe.Id, conduit.Id, tray.Id, duct.Id }.OrderBy(i => i.Value), run.Selected.OrderBy(i => i.Value));
-        Assert.Contains("3 hard clash(es), 1 clearance warning(s)", run.Output);
+        Assert.Equal(new[] { pipe.Id, conduit.Id, riser.Id, tray.Id, duct.Id }.OrderBy(i => i.Value), run.Selected.OrderBy(i => i.Value));
+        Assert.Contains("4 hard clash(es), 1 clearance warning(s)", run.Output);
         Assert.Contains($"Clearance warnings:\n  {MepClashCheckCmd.Describe(duct)} → {MepClashCheckCmd.Describe(column)}", run.Output);
-        Assert.Contains("Openings created: 2\n  Already created earlier: 0\n  Skipped: 1", run.Output);
+        Assert.Contains("Openings created: 3\n  Already created earlier: 0\n  Skipped: 1", run.Output);
         Assert.Contains(MepClashCheckCmd.Describe(tray) + " → " + MepClashCheckCmd.Describe(beam) + ": the opening does not fit", run.Output);
-        Assert.Equal(new[] { $"OP:MEP:{pipe.Id}:{beam.Id}", $"OP:MEP:{conduit.Id}:{floor.Id}" }, SyncTags.Find(m.Doc, "OP:MEP:").Keys.OrderBy(k => k));
+        Assert.Equal(new[] { $"OP:MEP:{pipe.Id}:{beam.Id}", $"OP:MEP:{conduit.Id}:{floor.Id}", $"OP:MEP:{riser.Id}:{floor.Id}" }, SyncTags.Find(m.Doc, "OP:MEP:").Keys.OrderBy(k => k));
+        // The floor loses a round sleeve (50 mm conduit) and a square opening (100 mm duct), each with 50 mm around.
+        var volume = ((Solid)floor.get_Geometry(new Options())!.First()).Volume * Math.Pow(0.3048, 3);
+        Assert.Equal(25 * 0.15 - 0.15 * (Math.PI * 0.075 * 0.075 + 0.2 * 0.2), volume, 1e-4);
     }
 
     [Fact]
