@@ -8,7 +8,7 @@ namespace Program.Tests;
 public class BoqClientTests
 {
     [Fact]
-    public void OfficeClient_ReadsHealth_AndTurnsKeyRefusalIntoBoqApiException401()
+    public void J3_CheckBoqApi_OfficeClientReadsHealth_AndTurnsKeyRefusalIntoBoqApiException401()
     {
         using var server = StandInServer.Start();
         var api = new BoqApiClient(new BoqSettings { DataSource = BoqSettings.SourceLegacy, ApiBaseUrl = server.BaseUrl, LicenseKey = "K" });

@@ -68,7 +68,7 @@ public class GeneralToolsTests
     [InlineData("0", "", "Spacing must be greater than 0")]
     [InlineData("6000*150 3000*51", "", "Too many bays (max 200)")]
     [InlineData("6m", "", "“6m” isn’t valid — use 6000 or 6000*5")]
-    public void J12_SpacingParser_ReadsBayStrings(string text, string bays, string? error)
+    public void J12_J13_SpacingParser_ReadsBayAndStoreyStrings(string text, string bays, string? error)
     {
         Assert.Equal(bays, string.Join(",", SpacingParser.Parse(text, out var problem)));
         Assert.Equal(error, problem);
