@@ -26,7 +26,6 @@ namespace BoqServer
         private readonly object _gate = new object();
         private readonly Dictionary<string, Session> _byAccess = new Dictionary<string, Session>();
         private readonly Dictionary<string, Session> _byRefresh = new Dictionary<string, Session>();
-        private readonly Dictionary<string, string> _userIds = new Dictionary<string, string>();
 
         /// <summary>"http://127.0.0.1:port", no trailing '/': the office API URL and the cloud URL alike.</summary>
         public string BaseUrl { get; }
@@ -85,8 +84,6 @@ namespace BoqServer
                         ? "Missing X-BOQ-License-Key" : "Invalid license key" });
                 else if (!path.StartsWith("/auth/v1/") && !path.StartsWith("/rest/v1/"))
                     (status, body) = (404, new Dictionary<string, object> { ["detail"] = "Not Found" });
-                else if (string.IsNullOrEmpty(req.Headers["apikey"]))
-                    (status, body) = (401, new Dictionary<string, object> { ["message"] = "No API key found in request" });
                 else
                     (status, body) = path.StartsWith("/auth/v1/") ? Auth(path, req) : Rest(path, req);
             }
@@ -149,12 +146,11 @@ namespace BoqServer
         {
             var s = new Session
             {
-                Email = email, Access = NewToken(), Refresh = NewToken(),
+                Email = email, UserId = Guid.NewGuid().ToString(), Access = NewToken(), Refresh = NewToken(),
                 ExpiresAtUtc = DateTime.UtcNow.AddSeconds(TokenLifetimeSeconds)
             };
             lock (_gate)
             {
-                if (!_userIds.TryGetValue(email, out s.UserId)) _userIds[email] = s.UserId = Guid.NewGuid().ToString();
                 _byAccess[s.Access] = s;
                 _byRefresh[s.Refresh] = s;
             }

@@ -21,10 +21,10 @@ namespace RevitHost
             }
             string path = Path.GetFullPath(args[0]);
             Assembly addIn = Assembly.LoadFrom(path);
-            string appClass = FromManifest(path) ?? Scan(addIn);
+            string appClass = FromManifest(path);
             if (appClass == null)
             {
-                Console.WriteLine("No IExternalApplication in " + path);
+                Console.WriteLine("No .addin manifest beside " + path + " names its application");
                 return 1;
             }
 
@@ -89,15 +89,6 @@ namespace RevitHost
                         && string.Equals(Path.GetFileName(((string)addIn.Element("Assembly") ?? "").Replace('\\', '/')), Path.GetFileName(dll), StringComparison.OrdinalIgnoreCase))
                         return (string)addIn.Element("FullClassName");
             return null;
-        }
-
-        /// <summary>The first public class implementing <see cref="IExternalApplication"/>; types that cannot load here are skipped.</summary>
-        private static string Scan(Assembly asm)
-        {
-            Type[] types;
-            try { types = asm.GetTypes(); }
-            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
-            return types.FirstOrDefault(t => t.IsPublic && !t.IsAbstract && typeof(IExternalApplication).IsAssignableFrom(t))?.FullName;
         }
 
         private static void PrintRibbon(UIControlledApplication app)

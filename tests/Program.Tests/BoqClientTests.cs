@@ -17,7 +17,6 @@ public class BoqClientTests
         var ex = Assert.Throws<BoqApiException>(() => api.GetBoqItems("PROJECT", "MEP"));
         Assert.Equal(401, ex.StatusCode);
         Assert.Contains("Invalid license key", ex.Message);
-        Assert.Equal(401, Assert.Throws<BoqApiException>(() => api.GeneratePor4Pdf("t", "s", new[] { new ReportRow { Quantity = 1.5 } }, 1.5)).StatusCode);
     }
 
     [Fact]

@@ -130,7 +130,7 @@ public class BoqJobsTests
     }
 
     [Fact]
-    public void J8_Account_SignInRefusedOnADataCall_IsWarnedAndHandled_OtherErrorsAreNot()
+    public void HandleCloudError_SignInRefusedOnADataCall_IsWarnedAndHandled_OtherErrorsAreNot()
     {
         using var server = StandInServer.Start();
         var cloud = new CloudBoqClient(new CloudConfig { SupabaseUrl = server.BaseUrl, SupabaseKey = "anon" }, () => "signed-out");

@@ -112,7 +112,9 @@ public class DocumentationTests
             t.Commit();
         }
 
-        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BrateRix", "Structural Calculations");
+        // Mono fixes the documents folder at start-up, so the report goes to the real one: the test removes what it made.
+        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BrateRix"), dir = Path.Combine(root, "Structural Calculations");
+        bool existed = Directory.Exists(root);
         try
         {
             using (new FormDriver(f =>
@@ -136,7 +138,8 @@ public class DocumentationTests
         }
         finally
         {
-            if (Directory.Exists(dir)) foreach (string file in Directory.GetFiles(dir, $"*{doc.Title}*")) File.Delete(file);
+            if (!existed && Directory.Exists(root)) Directory.Delete(root, true);
+            else if (Directory.Exists(dir)) foreach (string file in Directory.GetFiles(dir, $"*{doc.Title}*")) File.Delete(file);
         }
     }
 

@@ -50,8 +50,6 @@ internal sealed class FormDriver : IDisposable
         timer.Start();
     }
 
-    /// <summary>Titles of the forms seen, in order (message boxes included).</summary>
-    public IEnumerable<string> Seen => answered.Select(f => f.Text);
 
     /// <summary>The check box with this text, or the control to the right of the label with this text.</summary>
     public static Control Field(Form form, string label)
@@ -82,6 +80,16 @@ internal sealed class FormDriver : IDisposable
     }
 
     public static void Press(Form form, string text) => All(form).OfType<Button>().First(b => b.Text == text).PerformClick();
+
+    /// <summary>An answer that fills the named fields, then presses the button.</summary>
+    public static Action<Form> Answer(string button, params (string Label, object Value)[] values) => form =>
+    {
+        foreach (var (label, value) in values) Set(form, label, value);
+        Press(form, button);
+    };
+
+    /// <summary>Answers a save dialog: its name box is an editable combo box, so the full path is typed, then Save.</summary>
+    public static Action<Form> SaveAs(string path) => form => { Field(form, "File name:").Text = path; Press(form, "Save"); };
 
     private static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));

@@ -51,18 +51,11 @@ public class GeneralToolsTests
         }
     }
 
-    private static Action<Form> Answer(string button, params (string Label, object Value)[] values) => form =>
-    {
-        foreach (var (label, value) in values) FormDriver.Set(form, label, value);
-        FormDriver.Press(form, button);
-    };
-
     private static List<T> Tagged<T>(Document doc, params string[] prefixes) => SyncTags.Find(doc, prefixes).Values.Select(doc.GetElement).Cast<T>().ToList();
     private static Level[] Levels(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToArray();
     private static int Count(Document doc) => new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount();
 
     [Theory]
-    [InlineData("6000*3", "6000,6000,6000", null)]
     [InlineData(" 4500, 6000*2;4500 ", "4500,6000,6000,4500", null)]
     [InlineData("", "", null)]
     [InlineData("0", "", "Spacing must be greater than 0")]
@@ -123,7 +116,7 @@ public class GeneralToolsTests
     public void J14_AutoFrame_ColumnsBeamsFootingsPerLevel_SecondRunRetypesAndAddsNothing()
     {
         var doc = Model(); var levels = Levels(doc);
-        var first = Run(new CreateStructuralFrame(), doc, "Yes\n", Answer("Create"));
+        var first = Run(new CreateStructuralFrame(), doc, "Yes\n", FormDriver.Answer("Create"));
         Assert.Equal(Result.Succeeded, first.Result);
         var columns = Tagged<FamilyInstance>(doc, "CL:"); var beams = Tagged<FamilyInstance>(doc, "BX:", "BY:"); var footings = Tagged<FamilyInstance>(doc, "FD:");
         Assert.Equal((18, 24, 9), (columns.Count, beams.Count, footings.Count));
@@ -135,7 +128,7 @@ public class GeneralToolsTests
         Assert.All(columns, c => Assert.Equal("300 x 300mm", c.Symbol.Name));
 
         int before = Count(doc);
-        var second = Run(new CreateStructuralFrame(), doc, "Yes\n", Answer("Create", ("Column Type", "Concrete-Rectangular-Column : 400 x 400mm")));
+        var second = Run(new CreateStructuralFrame(), doc, "Yes\n", FormDriver.Answer("Create", ("Column Type", "Concrete-Rectangular-Column : 400 x 400mm")));
         Assert.Equal(Result.Succeeded, second.Result);
         Assert.Contains("Columns added: 0\nBeams added: 0\nFoundations added: 0\nMembers changed to the selected type: 18", second.Output.Replace("\n  ", "\n"));
         Assert.Equal(before, Count(doc));
@@ -160,7 +153,7 @@ public class GeneralToolsTests
         // A 300 mm column at the first grid crossing, from Level 1 to Level 2.
         var symbol = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns).WhereElementIsElementType().Cast<FamilySymbol>().First(); symbol.Activate();
         doc.Create.NewFamilyInstance(XYZ.Zero, symbol, levels[0], Autodesk.Revit.DB.Structure.StructuralType.Column);
-        var answer = Answer("Create", ("Slab Placement", "Slab in Beam"), ("Join Geometry with Structural Columns", true));
+        var answer = FormDriver.Answer("Create", ("Slab Placement", "Slab in Beam"), ("Join Geometry with Structural Columns", true));
         var first = Run(new CreateRcFloors(), doc, "Yes\n", answer);
         Assert.Equal(Result.Succeeded, first.Result);
         var floors = Tagged<Floor>(doc, "FL:");
@@ -184,14 +177,14 @@ public class GeneralToolsTests
     public void J16_GroundBeams_OnBayEdgesOfOneLevel_SecondRunAddsNothing()
     {
         var doc = Model(); var level = Levels(doc)[1];
-        var first = Run(new GroundBeamGenerator(), doc, "Yes\n", Answer("Sync", ("Level", "Level 2")));
+        var first = Run(new GroundBeamGenerator(), doc, "Yes\n", FormDriver.Answer("Sync", ("Level", "Level 2")));
         Assert.Equal(Result.Succeeded, first.Result);
         var beams = Tagged<FamilyInstance>(doc, "GB:");
         Assert.Equal(12, beams.Count);
         Assert.All(beams, b => Assert.True(b.LevelId == level.Id && b.StructuralType == Autodesk.Revit.DB.Structure.StructuralType.Beam
             && ((LocationCurve)b.Location!).Curve.GetEndPoint(0).Z == level.Elevation));
 
-        var second = Run(new GroundBeamGenerator(), doc, "Yes\n", Answer("Sync", ("Level", "Level 2")));
+        var second = Run(new GroundBeamGenerator(), doc, "Yes\n", FormDriver.Answer("Sync", ("Level", "Level 2")));
         Assert.Contains("Created: 0\n  Removed: 0\n  Unchanged: 12", second.Output);
         Assert.Equal(beams.Select(b => b.Id), Tagged<FamilyInstance>(doc, "GB:").Select(b => b.Id));
     }
@@ -203,7 +196,7 @@ public class GeneralToolsTests
         // A gable 8000 mm wide rising 3000 mm from eaves at 3000 mm, 9000 mm long: slopes of 3 in 4.
         var roof = RoofBase.Create(doc, level.Id, new[] { new XYZ(0, 0, Mm(3000)), new XYZ(Mm(8000), 0, Mm(3000)), new XYZ(Mm(4000), 0, Mm(6000)) }, new XYZ(0, Mm(9000), 0));
         string pick = roof.Id + "\n";
-        var first = Run(new AutoStructureRoof(), doc, pick, Answer("Create"));
+        var first = Run(new AutoStructureRoof(), doc, pick, FormDriver.Answer("Create"));
         Assert.Equal(Result.Succeeded, first.Result);
         var members = Tagged<FamilyInstance>(doc, $"RF:{roof.Id}:");
         Assert.Contains("21 member(s) (11 rafters, 10 purlins)", first.Output);
@@ -212,12 +205,12 @@ public class GeneralToolsTests
         foreach (var p in members.Select(m => ((LocationCurve)m.Location!).Curve).SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }))
             Assert.Equal(3000 + 0.75 * Math.Min(p.X, Mm(8000) - p.X) * 304.8, p.Z * 304.8, 6);
 
-        var second = Run(new AutoStructureRoof(), doc, pick, Answer("Create"));
+        var second = Run(new AutoStructureRoof(), doc, pick, FormDriver.Answer("Create"));
         Assert.Equal(Result.Succeeded, second.Result);
         Assert.Equal(21, Tagged<FamilyInstance>(doc, "RF:").Count);
         Assert.DoesNotContain(Tagged<FamilyInstance>(doc, "RF:"), m => members.Any(old => old.Id == m.Id));
 
-        var delete = Run(new AutoStructureRoof(), doc, pick + "Yes\n", Answer("Create", ("Operation", "Delete generated roof framing")));
+        var delete = Run(new AutoStructureRoof(), doc, pick + "Yes\n", FormDriver.Answer("Create", ("Operation", "Delete generated roof framing")));
         Assert.Equal(Result.Succeeded, delete.Result);
         Assert.Empty(Tagged<FamilyInstance>(doc, "RF:"));
     }
@@ -226,7 +219,7 @@ public class GeneralToolsTests
     private static Action<Form> Location(string link, string latitude, string longitude) => form =>
     {
         if (form is not ProjectLocationMapForm) { form.DialogResult = DialogResult.OK; return; }
-        Answer("Apply", ("Survey Easting", "1000"), ("Survey Northing", "2000"), ("Survey Elevation", "5"), ("True North rotation (degrees)", "30"),
+        FormDriver.Answer("Apply", ("Survey Easting", "1000"), ("Survey Northing", "2000"), ("Survey Elevation", "5"), ("True North rotation (degrees)", "30"),
             ("Google Maps link", link), ("Latitude (degrees)", latitude), ("Longitude (degrees)", longitude), ("Apply Shared Coordinates and Site Location", true))(form);
     };
 

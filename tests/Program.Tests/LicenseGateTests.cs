@@ -7,23 +7,11 @@ using TalvoLix;
 
 namespace Program.Tests;
 
-// The licence gate in a profile of its own: LicenseGate keeps its session in the per-user
-// ApplicationData folder, which Mono takes from XDG_CONFIG_HOME. The licence server's address never
-// resolves, so every check here ends as unreachable.
+// The licence gate keeps its session in the per-user ApplicationData folder, which for the whole run is the
+// test profile (TestProfile). The licence server's address never resolves, so every check here ends as unreachable.
 [Collection("Console")]
-public sealed class LicenseGateTests : IDisposable
+public sealed class LicenseGateTests
 {
-    private static readonly string Profile = Path.Combine(Path.GetTempPath(), "talvolix-licence-" + Guid.NewGuid().ToString("N"));
-    private readonly string? saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-
-    public LicenseGateTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Profile);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
-        if (Directory.Exists(Profile)) Directory.Delete(Profile, true);
-    }
-
     public static TheoryData<Document?> Refused => new() { null, new Document { IsFamilyDocument = true }, new Document() };
 
     [Theory, MemberData(nameof(Refused))]
@@ -41,7 +29,7 @@ public sealed class LicenseGateTests : IDisposable
     [Fact]
     public void SessionVerifiedEightDaysAgoDoesNotPass()
     {
-        var folder = Directory.CreateDirectory(Path.Combine(Profile, "BrateRix")).FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrateRix")).FullName;
         var json = $"{{\"AccessToken\":\"stale\",\"RefreshToken\":null,\"LastVerifiedUtc\":\"{DateTime.UtcNow.AddDays(-8):O}\"}}";
         File.WriteAllBytes(Path.Combine(folder, "supabase-session.dat"), ProtectedData.Protect(Encoding.UTF8.GetBytes(json),
             Encoding.UTF8.GetBytes("BrateRix license session v2"), DataProtectionScope.CurrentUser));

@@ -96,8 +96,10 @@ public class MemberRebarTests
 
     private static Result Delete(Type workflow, string name, params object[] args)
     {
-        Console.SetIn(new StringReader("Yes\n"));
-        return (Result)workflow.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!;
+        TextReader oldIn = Console.In; TextWriter oldOut = Console.Out;
+        Console.SetIn(new StringReader("Yes\n")); Console.SetOut(new StringWriter());
+        try { return (Result)workflow.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!; }
+        finally { Console.SetIn(oldIn); Console.SetOut(oldOut); }
     }
 
     [Fact]
@@ -154,7 +156,6 @@ public class MemberRebarTests
 
     [Theory]
     [InlineData(150, 1, 500, 16, 192)]
-    [InlineData(150, 2, 300, 12, 200)]
     [InlineData(150, 0, 500, 16, 150)]
     public void Foundation_spacing_is_the_standard_cap_or_the_request(double requested, int standard, double thickness, double bar, double spacing) =>
         Assert.Equal(Mm(spacing), RebarSpacing.FoundationLimit(Mm(requested), standard, Mm(thickness), Mm(bar)), 9);

@@ -48,15 +48,6 @@ public sealed class SlabRebarTests : IDisposable
         Assert.True(result == Result.Succeeded, $"{result}: {message}\n{Console.Out}");
     }
 
-    private static Action<Form> Press(string button, params (string Label, object Value)[] values) => form =>
-    {
-        foreach (var (label, value) in values) FormDriver.Set(form, label, value);
-        FormDriver.Press(form, button);
-    };
-
-    // The file dialog's name box is an editable combo box: its text is typed, not chosen.
-    private static Action<Form> SaveAs(string path) => form => { FormDriver.Field(form, "File name:").Text = path; FormDriver.Press(form, "Save"); };
-
     /// <summary>A structural floor of the 150 mm type on Level 1, corners in millimetres.</summary>
     private Floor Slab(double x0, double y0, double x1, double y1) => Slab(new XYZ(x0, y0, 0), new XYZ(x1, y0, 0), new XYZ(x1, y1, 0), new XYZ(x0, y1, 0));
 
@@ -99,7 +90,7 @@ public sealed class SlabRebarTests : IDisposable
         string csv = Path.Combine(dir, "q.csv");
 
         Run(new RebarQuantityReport(), "CommandLink1\n",
-            Press("Calculate", ("Stock bar length", "12 m"), ("Lap length (× bar diameter)", "40")), SaveAs(csv));
+            FormDriver.Answer("Calculate", ("Stock bar length", "12 m"), ("Lap length (× bar diameter)", "40")), FormDriver.SaveAs(csv));
 
         var lines = File.ReadAllLines(csv, Encoding.UTF8);
         Assert.Contains("\"Floors\",12,5,20.00,0.888,17.8", lines);
@@ -128,7 +119,7 @@ public sealed class SlabRebarTests : IDisposable
         Rebar[] bars = { Straight(slab, "DB12", 4003), Straight(slab, "DB12", 3998), Straight(slab, "DB12", 5000), Straight(column, "DB20", 3000) };
         string csv = Path.Combine(dir, "bbs.csv");
 
-        Run(new BarBendingSchedule(), "CommandLink1\n", Press("Create BBS"), SaveAs(csv));
+        Run(new BarBendingSchedule(), "CommandLink1\n", FormDriver.Answer("Create BBS"), FormDriver.SaveAs(csv));
 
         // Cut lengths equal to 10 mm share a mark; the prefix follows the host kind.
         Assert.Equal(new[] { "S1", "S1", "S2", "C1" }, bars.Select(b => b.get_Parameter(BuiltInParameter.REBAR_BAR_MARK)!.AsString()));
@@ -162,7 +153,7 @@ public sealed class SlabRebarTests : IDisposable
         var twoWay = Slab(0, -8000, 4000, 0);       // L/S exactly 2, joined along y = 0
         var apart = Slab(20000, 0, 24000, 4000);
 
-        Run(new AreaSlabReinforcementGenerator(), oneWay.Id.Value + "\n", Press("Create"));
+        Run(new AreaSlabReinforcementGenerator(), oneWay.Id.Value + "\n", FormDriver.Answer("Create"));
 
         // Bottom layers only; main bars (DB12 @ 150) span the short way, the one-way slab's second
         // layer carries the temperature bar (RB9 @ 200).
@@ -186,7 +177,7 @@ public sealed class SlabRebarTests : IDisposable
         using (var t = new Transaction(doc, "tag")) { t.Start(); SyncTags.Set(floor, "FL:1:2:0:" + string.Join(";", corners.Select(p => SyncTags.Number(p.X / 304.8) + "," + SyncTags.Number(p.Y / 304.8)))); t.Commit(); }
         data.Application.ActiveUIDocument!.Selection.SetElementIds(new[] { floor.Id });
 
-        Run(new SlabReinforcementGenerator(), "Yes\n", Press("Preview", ("Top bars", true), ("Top Bar Type", "DB12"), ("Top Spacing", "150")));
+        Run(new SlabReinforcementGenerator(), "Yes\n", FormDriver.Answer("Preview", ("Top bars", true), ("Top Bar Type", "DB12"), ("Top Spacing", "150")));
 
         // Bars sit 25 mm cover + half a bar inside the bay: each direction spread over the other span.
         var tags = Tagged("RB:").Select(t => t.Substring(t.IndexOf(":SL2:", StringComparison.Ordinal))).OrderBy(t => t, StringComparer.Ordinal);
@@ -201,7 +192,7 @@ public sealed class SlabRebarTests : IDisposable
         FamilyInstance lower = Column(levels[0]), upper = Column(levels[1]);
         data.Application.ActiveUIDocument!.Selection.SetElementIds(new[] { lower.Id });
 
-        Run(new ColumnRebarGenerator(), "Yes\n", Press("Preview", ("Columns", "Continuous stacked columns (40 d laps)")));
+        Run(new ColumnRebarGenerator(), "Yes\n", FormDriver.Answer("Preview", ("Columns", "Continuous stacked columns (40 d laps)")));
 
         // 3 + 3 corner-to-corner bars and 1 + 1 side bars, lapped 40 d (400 mm) into the other
         // column, and three tie zones, in both columns of the run.
@@ -210,7 +201,7 @@ public sealed class SlabRebarTests : IDisposable
         Assert.Equal(expected, Bars(lower));
         Assert.Equal(expected, Bars(upper));
 
-        Run(new ColumnRebarGenerator(), lower.Id.Value + "\nYes\n", Press("Preview", ("Action", "Delete TalvoLix column rebar")));
+        Run(new ColumnRebarGenerator(), lower.Id.Value + "\nYes\n", FormDriver.Answer("Preview", ("Action", "Delete TalvoLix column rebar")));
         Assert.Empty(Bars(lower));
         Assert.Equal(expected, Bars(upper));
     }

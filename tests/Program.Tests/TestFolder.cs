@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.CompilerServices;
 using BrateRix.Revit.Core;
 
 namespace Program.Tests;
@@ -21,5 +22,24 @@ public sealed class TestFolder : IDisposable
     {
         AppPaths.Root = _oldRoot;
         try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>The whole test run keeps its per-user files (ApplicationData and local data, which Mono takes from
+/// these variables) in a temporary profile of its own, never in the real user's.</summary>
+internal static class TestProfile
+{
+    public static readonly string Dir = Path.Combine(Path.GetTempPath(), "brx-profile-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Use()
+    {
+        // A second AppDomain of the run (as the BOQ proxy test makes) shares the process's variables.
+        if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")?.StartsWith(Path.GetTempPath()) == true) return;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "data"));
+        EventHandler remove = (_, _) => { try { Directory.Delete(Dir, true); } catch (IOException) { } };
+        AppDomain.CurrentDomain.DomainUnload += remove;
+        AppDomain.CurrentDomain.ProcessExit += remove;
     }
 }
