@@ -4,7 +4,7 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.Creation;
 
-public enum eRefFace { CenterY, CenterX, Top, Bottom }
+public enum eRefFace { Top }
 
 public class Document
 {
@@ -47,7 +47,6 @@ public class Document
     {
         var o = MakeOpening(ElementId.InvalidElementId, profile, false, -3911, "Shaft Openings");
         o.LevelId = bottomLevel.Id;
-        o.TopLevelId = topLevel.Id;
         return o;
     }
 
@@ -64,6 +63,6 @@ public class Document
     public Dimension NewDimension(View view, Line line, ReferenceArray references)
     {
         if (references.Size < 2) throw new Exceptions.ArgumentException("A dimension needs two references.");
-        return doc.Add(new Dimension { References = references, Curve = line, Category = Category.Get(-3905, "Dimensions"), TypeId = doc.DefaultType<DimensionType>(), OwnerViewId = view.Id });
+        return doc.Add(new Dimension { References = references, Category = Category.Get(-3905, "Dimensions"), TypeId = doc.DefaultType<DimensionType>(), OwnerViewId = view.Id });
     }
 }

@@ -3,7 +3,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
+    public enum AccessLevel { Public }
 
     public class Schema
     {

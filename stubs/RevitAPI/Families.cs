@@ -74,6 +74,6 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
-    public enum StructuralMaterialType { Undefined, Steel, Concrete, Wood, Other, PrecastConcrete, Generic, Aluminum }
+    public enum StructuralType { NonStructural, Beam, Column, Footing }
+    public enum StructuralMaterialType { Undefined, Concrete, PrecastConcrete }
 }

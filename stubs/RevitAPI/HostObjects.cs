@@ -53,7 +53,7 @@ public class CompoundStructureLayer
     public ElementId MaterialId { get; }
 }
 
-public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
+public enum MaterialFunctionAssignment { Structure }
 
 public class Material : Element { }
 
@@ -97,7 +97,6 @@ public partial class Opening : Element
     internal List<Curve> Curves = new();
     /// <summary>Floor openings and shafts are drawn in plan; beam openings in the beam's vertical plane.</summary>
     internal bool IsRecordedInPlan;
-    internal ElementId TopLevelId = ElementId.InvalidElementId;
     internal List<XYZ> PlanLoop => Curves.SelectMany(c => c.Tessellate().Take(c.Tessellate().Count - 1)).ToList();
 }
 

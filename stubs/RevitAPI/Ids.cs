@@ -19,7 +19,6 @@ public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
 /// <summary>Category ids equal these values.</summary>
 public enum BuiltInCategory
 {
-    INVALID = -1,
     OST_Walls = -3001,
     OST_Floors = -3002,
     OST_Ceilings = -3003,
@@ -37,7 +36,6 @@ public enum BuiltInCategory
 
 public enum BuiltInParameter
 {
-    INVALID = -1,
     STRUCTURAL_SECTION_COMMON_WIDTH = -4000,
     ALL_MODEL_MARK = -4001,
     FAMILY_BASE_LEVEL_PARAM = -4002,
@@ -71,6 +69,6 @@ public enum BuiltInParameter
     WALL_STRUCTURAL_SIGNIFICANT = -4029,
 }
 
-public enum StorageType { None, Integer, Double, String, ElementId }
+public enum StorageType { Integer, Double, String, ElementId }
 
-public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Error }
+public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }

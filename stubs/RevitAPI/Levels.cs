@@ -20,7 +20,7 @@ public partial class Level : Element
 
 public class LevelType : ElementType { }
 
-public enum DatumExtentType { Model, ViewSpecific }
+public enum DatumExtentType { Model }
 
 public partial class Grid : Element
 {

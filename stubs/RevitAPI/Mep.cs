@@ -3,7 +3,7 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB;
 
-public enum ConnectorType { End, Curve }
+public enum ConnectorType { End }
 
 public class Connector
 {

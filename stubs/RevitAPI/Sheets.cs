@@ -15,9 +15,9 @@ public partial class ViewSection : View
     }
 }
 
-public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
+public enum TagMode { TM_ADDBY_CATEGORY }
 
-public enum TagOrientation { Horizontal, Vertical }
+public enum TagOrientation { Horizontal }
 
 /// <summary>An annotation in one view that labels one element; it goes when the view or the element goes.</summary>
 public partial class IndependentTag : Element

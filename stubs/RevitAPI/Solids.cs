@@ -20,7 +20,7 @@ public class GeometryInstance : GeometryObject
     public GeometryElement GetInstanceGeometry() => geometry;
 }
 
-public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+public enum ViewDetailLevel { Fine }
 
 public class Options
 {
@@ -160,7 +160,6 @@ public class Edge : GeometryObject
     private readonly Curve curve;
     internal Edge(Curve curve) { this.curve = curve; }
     public Curve AsCurve() => curve;
-    internal XYZ Direction => (curve.GetEndPoint(1) - curve.GetEndPoint(0)).Normalize();
 }
 
 public class UV

@@ -2,7 +2,7 @@
 namespace Autodesk.Revit.DB.Structure
 {
     public enum RebarStyle { Standard, StirrupTie, StirrupTieWithInternalTies }
-    public enum RebarTerminationOrientation { Automatic, Left, Right, BottomOrLeft, TopOrRight }
+    public enum RebarTerminationOrientation { Automatic, Left, Right, BottomOrLeft }
 
     public partial class RebarBarType : ElementType
     {
@@ -49,8 +49,6 @@ namespace Autodesk.Revit.DB.Structure
     public partial class Rebar : Element
     {
         internal List<Curve> Curves = new();
-        internal XYZ Normal = XYZ.BasisZ;
-        internal BarTerminationsData Ends = null!;
         internal double Spacing, ArrayLength;
         internal bool IncludeFirst = true, IncludeLast = true;
         public RebarStyle Style { get; private set; }
@@ -66,12 +64,7 @@ namespace Autodesk.Revit.DB.Structure
             if (shape == null && createNewShape)
                 shape = doc.Add(new RebarShape { Segments = curves.Count, Name = Naming.Next(doc, "Shape ", e => e is RebarShape ? e.Name : null), Category = Rebars });
             if (shape == null) return null;
-            var bar = doc.Add(new Rebar { Style = style, Curves = curves.ToList(), Normal = norm, Category = Rebars, TypeId = barType.Id, HostId = host.Id });
-            bar.Ends = new BarTerminationsData(doc)
-            {
-                HookTypeIdAtStart = terminationsData.HookTypeIdAtStart, HookTypeIdAtEnd = terminationsData.HookTypeIdAtEnd,
-                TerminationOrientationAtStart = terminationsData.TerminationOrientationAtStart, TerminationOrientationAtEnd = terminationsData.TerminationOrientationAtEnd,
-            };
+            var bar = doc.Add(new Rebar { Style = style, Curves = curves.ToList(), Category = Rebars, TypeId = barType.Id, HostId = host.Id });
             bar.Define(BuiltInParameter.REBAR_ELEM_BAR_SHAPE, StorageType.ElementId, shape.Id, readOnly: true);
             bar.Define(BuiltInParameter.REBAR_BAR_MARK, StorageType.String, null);
             return bar;
@@ -118,7 +111,7 @@ namespace Autodesk.Revit.DB.Structure
                 Category = Category.Get(-3904, "Structural Area Reinforcement"),
             });
             var spacing = 200 / 304.8;
-            foreach (var (active, type, space, top, dir) in Layers)
+            foreach (var (active, type, space, dir) in Layers)
             {
                 area.Define(active, StorageType.Integer, 1);
                 area.Define(type, StorageType.ElementId, rebarBarTypeId);
@@ -127,12 +120,12 @@ namespace Autodesk.Revit.DB.Structure
             }
             return area;
         }
-        internal static readonly (BuiltInParameter Active, BuiltInParameter Type, BuiltInParameter Spacing, bool Top, int Dir)[] Layers =
+        internal static readonly (BuiltInParameter Active, BuiltInParameter Type, BuiltInParameter Spacing, int Dir)[] Layers =
         {
-            (BuiltInParameter.REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_SPACING_BOTTOM_DIR_1, false, 1),
-            (BuiltInParameter.REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_2, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_2, BuiltInParameter.REBAR_SYSTEM_SPACING_BOTTOM_DIR_2, false, 2),
-            (BuiltInParameter.REBAR_SYSTEM_ACTIVE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_SPACING_TOP_DIR_1, true, 1),
-            (BuiltInParameter.REBAR_SYSTEM_ACTIVE_TOP_DIR_2, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2, BuiltInParameter.REBAR_SYSTEM_SPACING_TOP_DIR_2, true, 2),
+            (BuiltInParameter.REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_SPACING_BOTTOM_DIR_1, 1),
+            (BuiltInParameter.REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_2, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_2, BuiltInParameter.REBAR_SYSTEM_SPACING_BOTTOM_DIR_2, 2),
+            (BuiltInParameter.REBAR_SYSTEM_ACTIVE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_SPACING_TOP_DIR_1, 1),
+            (BuiltInParameter.REBAR_SYSTEM_ACTIVE_TOP_DIR_2, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2, BuiltInParameter.REBAR_SYSTEM_SPACING_TOP_DIR_2, 2),
         };
     }
 

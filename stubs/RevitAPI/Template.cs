@@ -88,8 +88,8 @@ public partial class Document
 
     public Creation.Document Create { get; }
     public ApplicationServices.Application Application { get; } = new();
-    /// <summary>The view the user works in; tests and the host may set it.</summary>
-    public View? ActiveView { get; set; }
+    /// <summary>The view the user works in.</summary>
+    public View? ActiveView { get; }
     internal ElementId DefaultType<T>() where T : ElementType => All.OfType<T>().FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
     internal ElementId DefaultType(BuiltInCategory category) =>
         All.OfType<ElementType>().FirstOrDefault(t => t.Category?.BuiltInCategory == category)?.Id ?? ElementId.InvalidElementId;

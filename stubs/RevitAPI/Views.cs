@@ -37,9 +37,8 @@ public partial class ViewPlan : View
 
 public partial class View3D : View
 {
-    private BoundingBoxXYZ? sectionBox;
     public bool IsSectionBoxActive { get; set; }
-    public void SetSectionBox(BoundingBoxXYZ box) => sectionBox = box;
+    public void SetSectionBox(BoundingBoxXYZ box) { }
     public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) => Make<View3D>(document, viewFamilyTypeId, "{3D}");
 }
 
@@ -60,8 +59,7 @@ public partial class ViewSheet : View
 
 public partial class Viewport : Element
 {
-    internal ElementId SheetId = ElementId.InvalidElementId, ViewId = ElementId.InvalidElementId;
-    internal XYZ Center = XYZ.Zero;
+    internal ElementId ViewId = ElementId.InvalidElementId;
     /// <summary>A view may sit on one sheet only, and a sheet may not be placed on a sheet.</summary>
     public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId) =>
         document.GetElement(viewSheetId) is ViewSheet && document.GetElement(viewId) is View and not ViewSheet
@@ -69,7 +67,7 @@ public partial class Viewport : Element
     public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
     {
         if (!CanAddViewToSheet(document, viewSheetId, viewId)) throw new Exceptions.ArgumentException("The view cannot be added to the sheet.");
-        var vp = document.Add(new Viewport { SheetId = viewSheetId, ViewId = viewId, Center = point, Category = Category.Get(-3902, "Viewports") });
+        var vp = document.Add(new Viewport { ViewId = viewId, Category = Category.Get(-3902, "Viewports") });
         vp.HostId = viewSheetId;
         return vp;
     }
@@ -81,7 +79,6 @@ public class DimensionType : ElementType { }
 public partial class Dimension : Element
 {
     internal ReferenceArray References = new();
-    internal Curve? Curve;
     internal override bool DependsOn(HashSet<ElementId> ids) => References.Any(r => ids.Contains(r.ElementId));
 }
 

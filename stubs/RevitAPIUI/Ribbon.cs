@@ -73,7 +73,6 @@ public abstract class RibbonItem
     public string Name { get; }
     public string ItemText { get; set; }
     public string ToolTip { get; set; } = "";
-    public bool Enabled { get; set; } = true;
 }
 
 public class PushButton : RibbonItem

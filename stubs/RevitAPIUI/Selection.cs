@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection;
 
-public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face }
+public enum ObjectType { Element, PointOnElement }
 
 public interface ISelectionFilter
 {

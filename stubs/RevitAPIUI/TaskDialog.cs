@@ -2,17 +2,17 @@
 namespace Autodesk.Revit.UI;
 
 [Flags]
-public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Close = 32 }
 
-public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+public enum TaskDialogResult { Ok = 1, Cancel = 2, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002 }
 
-public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002 }
 
-public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation, TaskDialogIconShield }
+public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError }
 
 /// <summary>
 /// Prints its title, texts and choices to standard output. With more than one choice it reads the
-/// chosen one's name (Yes, No, Ok, Cancel, Close, Retry, CommandLink1 ...; any case) from standard
+/// chosen one's name (Yes, No, Ok, Cancel, Close, CommandLink1 ...; any case) from standard
 /// input; an empty line or the end of input answers Cancel, or Close where Cancel is not offered.
 /// </summary>
 public class TaskDialog
@@ -35,7 +35,7 @@ public class TaskDialog
     public TaskDialogResult Show()
     {
         var choices = links.Select(l => (TaskDialogResult)(int)l.Id).ToList();
-        foreach (var b in new[] { TaskDialogCommonButtons.Ok, TaskDialogCommonButtons.Yes, TaskDialogCommonButtons.No, TaskDialogCommonButtons.Retry, TaskDialogCommonButtons.Cancel, TaskDialogCommonButtons.Close })
+        foreach (var b in new[] { TaskDialogCommonButtons.Ok, TaskDialogCommonButtons.Yes, TaskDialogCommonButtons.No, TaskDialogCommonButtons.Cancel, TaskDialogCommonButtons.Close })
             if (CommonButtons.HasFlag(b)) choices.Add((TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), b.ToString()));
         // A dialog with neither buttons nor links shows a Close button.
         if (choices.Count == 0) choices.Add(TaskDialogResult.Close);
