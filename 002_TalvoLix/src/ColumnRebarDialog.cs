@@ -41,7 +41,7 @@ internal sealed class ColumnRebarDialog : IDisposable
 
         form.Section("Ties");
         tieType = form.Choice("Tie Bar Type", types.Cast<object>());
-        tieMode = form.Choice("Tie Layout", new object[] { "One hoop", "Two overlapping hoops + middle bars", "Two overlapping hoops" });
+        tieMode = form.Choice("Tie Layout", new object[] { "One hoop", "Two overlapping loops + middle bars", "Two loops meeting at the middle" });
         tieStart = form.Choice("Tie Start Hook", hookOptions);
         tieEnd = form.Choice("Tie End Hook", hookOptions);
         // Standards 1 and 2 cap the zone spacings by RebarSpacing.ColumnTieLimits.

@@ -114,7 +114,7 @@ internal static class ColumnRebarWorkflow
         // A single bar (set length 0) keeps its default layout; only tie sets with a real height
         // get a maximum-spacing layout.
         if (plan.SetLength > doc.Application.ShortCurveTolerance)
-          rebar.GetShapeDrivenAccessor().SetLayoutAsMaximumSpacing(plan.Spacing, plan.SetLength, true, true, true);
+          rebar.GetShapeDrivenAccessor().SetLayoutAsMaximumSpacing(plan.Spacing, plan.SetLength, true, plan.IncludeFirst, true);
         SyncTags.Set(rebar, plan.Key);
         created.Add(rebar.Id);
       }
@@ -182,7 +182,7 @@ internal static class ColumnRebarWorkflow
           plan.Curves, terminations, true, true) ?? throw new InvalidOperationException(
           $"Revit could not create the selected rebar shape in column {plan.Host.Id.Value}.");
       if (plan.SetLength > doc.Application.ShortCurveTolerance)
-        rebar.GetShapeDrivenAccessor().SetLayoutAsMaximumSpacing(plan.Spacing, plan.SetLength, true, true, true);
+        rebar.GetShapeDrivenAccessor().SetLayoutAsMaximumSpacing(plan.Spacing, plan.SetLength, true, plan.IncludeFirst, true);
       SyncTags.Set(rebar, plan.Key);
     }
   }
@@ -442,13 +442,14 @@ internal static class ColumnRebarWorkflow
         double r1 = legs == 1 ? stirrupMarginXMax : leg == 0
             ? (stirrupMarginX + stirrupMarginXMax + overlap) / 2 : stirrupMarginXMax;
         // Zone offset, height and spacing are in the key, so editing any zone replaces its tie
-        // sets.
+        // sets. Zones after the first leave out their first tie, which the zone below already
+        // has at that height.
         plans.Add(new ColumnBarPlan(c, Tag(s.StirrupType, $"ST:{zoneIndex}:{leg}:{s.StirrupMode}:{s.OverlapFactor}:{SyncTags.Number(z)}:{SyncTags.Number(height)}:{SyncTags.Number(spacing)}",
           s.StirrupStart, s.StirrupEnd),
             RebarWorkflow.Loop(new XYZ(r0, stirrupMarginYMin, loopZ), new XYZ(r1, stirrupMarginYMin, loopZ),
                 new XYZ(r1, stirrupMarginYMax, loopZ), new XYZ(r0, stirrupMarginYMax, loopZ)), XYZ.BasisZ,
             RebarStyle.StirrupTie, s.StirrupType, s.StirrupStart, s.StirrupEnd, height, spacing,
-            RebarTerminationOrientation.Left));
+            RebarTerminationOrientation.Left, zoneIndex == 0));
       }
       z += height;
     }

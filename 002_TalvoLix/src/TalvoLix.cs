@@ -85,11 +85,11 @@ namespace TalvoLix
     /// <summary>
     /// A collection of data for collecting base information for generating rebar in 
     /// a column, including: host, key, curves, normal, style, type, hooks, set length,
-    /// spacing and start orientation
+    /// spacing, start orientation and whether a set keeps its first bar
     /// </summary>
     internal sealed record ColumnBarPlan(
         FamilyInstance Host, string Key, IList<Curve> Curves, XYZ Normal,
         RebarStyle Style, RebarBarType Type, RebarHookType StartHook, RebarHookType EndHook,
         double SetLength, double Spacing,
-        RebarTerminationOrientation StartOrientation = RebarTerminationOrientation.Automatic);
+        RebarTerminationOrientation StartOrientation = RebarTerminationOrientation.Automatic, bool IncludeFirst = true);
 }

@@ -77,10 +77,14 @@ public class MemberRebarTests
 
         // Per column: 4 x 2 + 2 x 2 main bars, two middle bars, two half-loop tie sets in each of three zones, a dowel per main bar.
         Assert.Equal(new[] { 24, 4, 12, 24 }, new[] { ":MAIN:", ":MID:", ":ST:", ":DOWEL:" }.Select(r => m.Count("CR:", r)));
-        // Zones of 600 / 1800 / 600 mm scaled to the 2911 mm tie height, at 100 / 200 / 100 mm.
-        var ties = m.Tags("CR:").Where(t => t.Key.Contains(":ST:")).GroupBy(t => Regex.Match(t.Key, @":ST:(\d)").Groups[1].Value)
-            .OrderBy(g => g.Key).Select(g => g.Select(m.Made).Select(r => r.Quantity).Distinct().Single());
-        Assert.Equal(new[] { 6, 9, 6 }, ties);
+        // Zones of 600 / 1800 / 600 mm scaled to the 2911 mm tie height, at 100 / 200 / 100 mm, end to end (each zone
+        // starts at the top of the one below). Zones above the first leave out their first tie, so no height has two ties.
+        var ties = m.Tags("CR:").Select(t => (Key: Regex.Match(t.Key, @":ST:(\d):\d:\d+:\d+:([\d.]+):([\d.]+):"), m.Made(t).Quantity)).Where(t => t.Key.Success)
+            .Select(t => (Zone: t.Key.Groups[1].Value, Z: Feet(t.Key.Groups[2].Value), Height: Feet(t.Key.Groups[3].Value), t.Quantity)).ToList();
+        static double Feet(string text) => double.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+        Assert.Equal(new[] { 6, 8, 5 }, ties.GroupBy(t => t.Zone).OrderBy(g => g.Key).Select(g => g.Select(t => t.Quantity).Distinct().Single()));
+        Assert.Equal(ties.Where(t => t.Zone != "0").Select(t => Math.Round(t.Z, 4)).Distinct().OrderBy(z => z),
+            ties.Where(t => t.Zone != "2").Select(t => Math.Round(t.Z + t.Height, 4)).Distinct().OrderBy(z => z));
 
         var made = m.Tags("CR:").Values.OrderBy(i => i.Value).ToList();
         m.InTransaction(() => ColumnRebarWorkflow.Apply(m.Doc, columns, settings));
