@@ -32,16 +32,6 @@ public partial class Element
 
 public class ElementType : Element
 {
-    /// <summary>A copy of this type under a new name, with the same parameters.</summary>
-    public ElementType Duplicate(string name)
-    {
-        if (Document.All.Any(e => e is ElementType && e.GetType() == GetType() && e.Category == Category && e.Name == name))
-            throw new Exceptions.ArgumentException($"The name \"{name}\" is already in use.");
-        var copy = (ElementType)State.Copy(this);
-        copy.Entities = new();
-        copy.Name = name;
-        return Document.Add(copy);
-    }
 }
 
 public class Category

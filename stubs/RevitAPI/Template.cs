@@ -53,10 +53,14 @@ public partial class Document
         Section(beams, BuiltInCategory.OST_StructuralFraming, 250, 500);
         Section(beams, BuiltInCategory.OST_StructuralFraming, 300, 600);
         var footings = NewFamily("Footing-Rectangular", BuiltInCategory.OST_StructuralFoundation);
-        var footing = Symbol(footings, "1500 x 1500 x 500mm", BuiltInCategory.OST_StructuralFoundation);
-        footing.DefineNamed("Width", StorageType.Double, Mm(1500));
-        footing.DefineNamed("Length", StorageType.Double, Mm(1500));
-        footing.DefineNamed("Thickness", StorageType.Double, Mm(500));
+        // A pad footing, then a pile (deeper than it is wide).
+        foreach (var (side, thickness) in new[] { (1500, 500), (300, 12000) })
+        {
+            var footing = Symbol(footings, $"{side} x {side} x {thickness}mm", BuiltInCategory.OST_StructuralFoundation);
+            footing.DefineNamed("Width", StorageType.Double, Mm(side));
+            footing.DefineNamed("Length", StorageType.Double, Mm(side));
+            footing.DefineNamed("Thickness", StorageType.Double, Mm(thickness));
+        }
         var titleBlocks = NewFamily("A1 metric", BuiltInCategory.OST_TitleBlocks);
         Symbol(titleBlocks, "A1", BuiltInCategory.OST_TitleBlocks);
 

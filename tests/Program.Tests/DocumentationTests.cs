@@ -102,8 +102,7 @@ public class DocumentationTests
             t.Start();
             beams[0].get_Parameter(BuiltInParameter.ALL_MODEL_MARK)!.Set("B-DEEP");
             beams[1].get_Parameter(BuiltInParameter.ALL_MODEL_MARK)!.Set("B-SHALLOW");
-            FamilySymbol cap = Symbol(doc, "1500 x 1500 x 500mm"), pile = (FamilySymbol)cap.Duplicate("Pile 300");
-            pile.LookupParameter("Width")!.Set(Mm(300)); pile.LookupParameter("Length")!.Set(Mm(300)); pile.LookupParameter("Thickness")!.Set(Mm(12000));
+            FamilySymbol cap = Symbol(doc, "1500 x 1500 x 500mm"), pile = Symbol(doc, "300 x 300 x 12000mm");
             cap.Activate(); pile.Activate();
             Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First();
             doc.Create.NewFamilyInstance(XYZ.Zero, cap, level, StructuralType.Footing);

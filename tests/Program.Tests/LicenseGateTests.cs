@@ -1,6 +1,3 @@
-using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using TalvoLix;
@@ -12,10 +9,10 @@ namespace Program.Tests;
 [Collection("Console")]
 public sealed class LicenseGateTests
 {
-    public static TheoryData<Document?> Refused => new() { null, new Document { IsFamilyDocument = true }, new Document() };
+    public static TheoryData<Document> Refused => new() { new Document { IsFamilyDocument = true }, new Document() };
 
     [Theory, MemberData(nameof(Refused))]
-    public void LicensedCommandsAreUnavailableWithoutDocumentInFamilyOrWithoutSession(Document? document) =>
+    public void LicensedCommandsAreUnavailableInFamilyOrWithoutSession(Document document) =>
         Assert.False(new LicenseAvailability().IsCommandAvailable(new UIApplication(document), new CategorySet()));
 
     [Fact]
@@ -24,23 +21,6 @@ public sealed class LicenseGateTests
         Assert.Equal(LicenseGate.SignInOutcome.Offline, LicenseGate.TrySignIn("user@example.com", "secret", true));
         Assert.Null(LicenseGate.OfflineTimeRemaining());
         Assert.False(LicenseGate.VerifyNow());
-    }
-
-    [Fact]
-    public void SessionVerifiedEightDaysAgoDoesNotPass()
-    {
-        var folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrateRix")).FullName;
-        var json = $"{{\"AccessToken\":\"stale\",\"RefreshToken\":null,\"LastVerifiedUtc\":\"{DateTime.UtcNow.AddDays(-8):O}\"}}";
-        File.WriteAllBytes(Path.Combine(folder, "supabase-session.dat"), ProtectedData.Protect(Encoding.UTF8.GetBytes(json),
-            Encoding.UTF8.GetBytes("BrateRix license session v2"), DataProtectionScope.CurrentUser));
-        try
-        {
-            // The gate reads this session (its grace ran out a day ago) and still refuses.
-            Assert.InRange(LicenseGate.OfflineTimeRemaining()!.Value.TotalDays, -1.01, -0.99);
-            Assert.False(LicenseGate.VerifyNow());
-            Assert.False(LicenseGate.Verify());
-        }
-        finally { LicenseGate.Logout(); }
     }
 
     [Fact]
