@@ -72,8 +72,8 @@ namespace Autodesk.Revit.DB.Structure
         internal static Category Rebars => Category.Get(-3903, "Structural Rebar");
         public ElementId GetHostId() => HostId;
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => new(this);
-        /// <summary>Bars in the set: one for a single bar, else one per spacing step over the set length, less the ends left out.</summary>
-        public int Quantity => Spacing <= 0 ? 1 : Math.Max(1, (int)Math.Floor(ArrayLength / Spacing + 1e-9) + 1 - (IncludeFirst ? 0 : 1) - (IncludeLast ? 0 : 1));
+        /// <summary>Bars in the set: one for a single bar, else as few as spread evenly over the set length stand no further apart than the spacing, less the ends left out.</summary>
+        public int Quantity => Spacing <= 0 ? 1 : Math.Max(1, (int)Math.Ceiling(ArrayLength / Spacing - 1e-9) + 1 - (IncludeFirst ? 0 : 1) - (IncludeLast ? 0 : 1));
         public double TotalLength => Curves.Sum(c => c.Length) * Quantity;
         public void SetUnobscuredInView(View view, bool unobscured) { }
     }

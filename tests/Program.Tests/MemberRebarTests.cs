@@ -82,7 +82,7 @@ public class MemberRebarTests
         var ties = m.Tags("CR:").Select(t => (Key: Regex.Match(t.Key, @":ST:(\d):\d:\d+:\d+:([\d.]+):([\d.]+):"), m.Made(t).Quantity)).Where(t => t.Key.Success)
             .Select(t => (Zone: t.Key.Groups[1].Value, Z: Feet(t.Key.Groups[2].Value), Height: Feet(t.Key.Groups[3].Value), t.Quantity)).ToList();
         static double Feet(string text) => double.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
-        Assert.Equal(new[] { 6, 8, 5 }, ties.GroupBy(t => t.Zone).OrderBy(g => g.Key).Select(g => g.Select(t => t.Quantity).Distinct().Single()));
+        Assert.Equal(new[] { 7, 9, 6 }, ties.GroupBy(t => t.Zone).OrderBy(g => g.Key).Select(g => g.Select(t => t.Quantity).Distinct().Single()));
         Assert.Equal(ties.Where(t => t.Zone != "0").Select(t => Math.Round(t.Z, 4)).Distinct().OrderBy(z => z),
             ties.Where(t => t.Zone != "2").Select(t => Math.Round(t.Z + t.Height, 4)).Distinct().OrderBy(z => z));
 
@@ -117,7 +117,7 @@ public class MemberRebarTests
         Assert.Equal(new[] { 4, 4, 4, 2, 1 }, new[] { ":TOP:", ":BOTTOM:", ":SUPPORT:", ":MIDSPAN:", ":ST:" }.Select(r => m.Count("BR:", r)));
         // The clear span between the column faces (20 mm off each) is 4560 mm: midspan bars cover half of it, stirrups at 100 mm fill it.
         Assert.All(m.Tags("BR:").Where(t => t.Key.Contains(":MIDSPAN:")), t => Assert.Equal(Mm(2280), m.Made(t).TotalLength, 6));
-        Assert.Equal(46, m.Made(m.Tags("BR:").Single(t => t.Key.Contains(":ST:"))).Quantity);
+        Assert.Equal(47, m.Made(m.Tags("BR:").Single(t => t.Key.Contains(":ST:"))).Quantity);
 
         Assert.Equal(Result.Succeeded, Delete(typeof(BeamRebarWorkflow), "DeleteManaged", m.Doc, new[] { beam }, ""));
         Assert.Empty(m.Tags("BR:"));
@@ -142,9 +142,9 @@ public class MemberRebarTests
         });
 
         Assert.Equal(new[] { 2, 2, 4, 1 }, new[] { ":FD2:0:", ":FD2:1:", ":FD2:CG:V:", ":FD2:CG:T" }.Select(r => m.Count("RB:", r)));
-        // 1302 mm between the outer bars inside the cage at 200 mm: seven bars a layer; two ties over 334 mm.
-        Assert.All(m.Tags("RB:").Where(t => Regex.IsMatch(t.Key, ":FD2:[01]:")), t => Assert.Equal(7, m.Made(t).Quantity));
-        Assert.Equal(2, m.Made(m.Tags("RB:").Single(t => t.Key.Contains(":CG:T"))).Quantity);
+        // 1302 mm between the outer bars inside the cage at 200 mm at most: eight bars a layer; three ties over 334 mm.
+        Assert.All(m.Tags("RB:").Where(t => Regex.IsMatch(t.Key, ":FD2:[01]:")), t => Assert.Equal(8, m.Made(t).Quantity));
+        Assert.Equal(3, m.Made(m.Tags("RB:").Single(t => t.Key.Contains(":CG:T"))).Quantity);
 
         Assert.Equal(Result.Succeeded, Delete(typeof(FoundationRebarWorkflow), "Delete", m.Doc, new[] { footing }));
         Assert.Empty(m.Tags("RB:"));

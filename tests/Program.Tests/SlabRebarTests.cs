@@ -181,7 +181,7 @@ public sealed class SlabRebarTests : IDisposable
 
         // Bars sit 25 mm cover + half a bar inside the bay: each direction spread over the other span.
         var tags = Tagged("RB:").Select(t => t.Substring(t.IndexOf(":SL2:", StringComparison.Ordinal))).OrderBy(t => t, StringComparer.Ordinal);
-        Assert.Equal(new[] { ":SL2:0:0:HK:-1:-1 x21 5938", ":SL2:0:1:HK:-1:-1 x30 4061", ":SL2:1:0:HK:-1:-1 x28 5936", ":SL2:1:1:HK:-1:-1 x40 4059" }, tags);
+        Assert.Equal(new[] { ":SL2:0:0:HK:-1:-1 x22 5938", ":SL2:0:1:HK:-1:-1 x31 4061", ":SL2:1:0:HK:-1:-1 x29 5936", ":SL2:1:1:HK:-1:-1 x41 4059" }, tags);
         Assert.All(SyncTags.Find(doc, "RB:").Keys, k => Assert.StartsWith($"RB:{floor.Id.Value}:", k));
     }
 
