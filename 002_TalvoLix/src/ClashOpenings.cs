@@ -59,8 +59,8 @@ static class ClashOpenings
                     var along = beam.Direction; var side = XYZ.BasisZ.CrossProduct(along).Normalize();
                     // The route must pass through the beam's web, crossing its vertical centre plane.
                     var t = OpeningFit.LinePlane(P(path.Origin), P(path.Direction), P(beam.Origin), P(side));
-                    var at = t is null ? null : path.Origin + path.Direction * t.Value;
-                    if (at is null) { skipped.Add(name + "the route does not cross the beam's web"); continue; }
+                    if (t is null) { skipped.Add(name + "the route does not cross the beam's web"); continue; }
+                    var at = path.Origin + path.Direction * t.Value;
                     double distance = (at - beam.Origin).DotProduct(along);
                     if (!OpeningFit.Fits(distance, size.WidthFt, 0, beam.Length, edge) || !OpeningFit.Fits(at.Z, size.HeightFt, box.Min.Z, box.Max.Z, edge))
                     { skipped.Add(name + "the opening does not fit with 50 mm from the beam edges"); continue; }

@@ -91,7 +91,7 @@ internal sealed class ColumnRebarDialog : IDisposable
         catch (ArgumentException exception) { return exception.Message; }
     }
 
-    private static RebarHookType Hook(ChoiceField field) => ((SlabHookOption)field.SelectedItem!).Type!;
+    private static RebarHookType? Hook(ChoiceField field) => ((SlabHookOption)field.SelectedItem!).Type;
 
     private static int Count(TextField field, string name, int minimum) =>
         int.TryParse(field.Text.Trim(), NumberStyles.Integer, CultureInfo.CurrentCulture, out var value) && value >= minimum

@@ -24,8 +24,8 @@ public sealed partial class StructuralDrawingSetup
     Level[] levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.ProjectElevation).ToArray();
     List<Element> members = new FilteredElementCollector(doc).WhereElementIsNotElementType()
       .WherePasses(new ElementMulticategoryFilter(MemberCategories)).ToList();
-    ViewFamilyType? planType = ViewType(doc, ViewFamily.StructuralPlan);
-    ViewFamilyType? sectionType = ViewType(doc, ViewFamily.Section);
+    ViewFamilyType? planType = LevelGenerator.LevelGeneratorCommand.FindVft(doc, ViewFamily.StructuralPlan);
+    ViewFamilyType? sectionType = LevelGenerator.LevelGeneratorCommand.FindVft(doc, ViewFamily.Section);
     FamilySymbol[] titleBlocks = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_TitleBlocks)
       .WhereElementIsElementType().OfType<FamilySymbol>().ToArray();
     if (levels.Length == 0 || members.Count == 0 || planType == null || sectionType == null || titleBlocks.Length == 0)
@@ -129,9 +129,6 @@ public sealed partial class StructuralDrawingSetup
       return Result.Failed;
     }
   }
-
-  private static ViewFamilyType? ViewType(Document doc, ViewFamily family) =>
-    new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().FirstOrDefault(x => x.ViewFamily == family);
 
   /// <summary>
   /// The box of all members, 1500 mm larger on every side, seen from the front: the section plane

@@ -3,22 +3,18 @@ namespace Autodesk.Revit.Exceptions;
 
 public class ApplicationException : System.ApplicationException
 {
-    public ApplicationException() { }
     public ApplicationException(string message) : base(message) { }
 }
 public class ArgumentException : System.ArgumentException
 {
-    public ArgumentException() { }
     public ArgumentException(string message) : base(message) { }
 }
 public class InvalidOperationException : ApplicationException
 {
-    public InvalidOperationException() { }
     public InvalidOperationException(string message) : base(message) { }
 }
 /// <summary>Thrown when the user cancels a pick or another interactive operation.</summary>
 public class OperationCanceledException : ApplicationException
 {
     public OperationCanceledException() : base("The user aborted the pick operation.") { }
-    public OperationCanceledException(string message) : base(message) { }
 }

@@ -24,7 +24,6 @@ namespace Autodesk.Revit.DB
             get => (FamilySymbol)Document.GetElement(TypeId)!;
             set => TypeId = value.Id;
         }
-        public Element? Host => Document.GetElement(HostId);
         public StructuralType StructuralType { get; internal set; }
         public StructuralMaterialType StructuralMaterialType => Symbol.Material;
 

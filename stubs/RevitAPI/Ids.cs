@@ -1,7 +1,7 @@
 // Stand-in for Revit's API: element ids, built-in categories and parameters, common enums.
 namespace Autodesk.Revit.DB;
 
-public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+public class ElementId : IEquatable<ElementId>
 {
     public static readonly ElementId InvalidElementId = new(-1L);
     public ElementId(long id) { Value = id; }
@@ -10,7 +10,6 @@ public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     public bool Equals(ElementId? other) => other is not null && other.Value == Value;
     public override bool Equals(object? obj) => Equals(obj as ElementId);
     public override int GetHashCode() => Value.GetHashCode();
-    public int CompareTo(ElementId? other) => Value.CompareTo(other?.Value ?? long.MinValue);
     public static bool operator ==(ElementId? a, ElementId? b) => a is null ? b is null : a.Equals(b);
     public static bool operator !=(ElementId? a, ElementId? b) => !(a == b);
     public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -48,9 +48,8 @@ internal static class Naming
         return name;
     }
     /// <summary>The first free name of the prefix followed by a number.</summary>
-    public static string Next(Document doc, string prefix, Func<Element, string?>? name = null)
+    public static string Next(Document doc, string prefix, Func<Element, string?> name)
     {
-        name ??= e => e.Name;
         for (int i = 1; ; i++)
             if (!doc.All.Any(o => name(o) == prefix + i)) return prefix + i;
     }

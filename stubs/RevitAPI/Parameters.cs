@@ -2,7 +2,7 @@
 namespace Autodesk.Revit.DB;
 
 /// <summary>One parameter's definition and value; replaced whole when set, so snapshots stay cheap.</summary>
-internal sealed record ParamSlot(string Name, StorageType Type, object? Value, bool ReadOnly);
+internal sealed record ParamSlot(StorageType Type, object? Value, bool ReadOnly);
 
 public partial class Parameter
 {
@@ -48,16 +48,11 @@ public partial class Element
     }
 
     public Parameter? get_Parameter(BuiltInParameter p) => Params.ContainsKey(Key(p)) ? new Parameter(this, Key(p)) : null;
-    public Parameter? LookupParameter(string name)
-    {
-        if (Params.ContainsKey(name)) return new Parameter(this, name);
-        var key = Params.FirstOrDefault(x => x.Value.Name == name).Key;
-        return key == null ? null : new Parameter(this, key);
-    }
+    public Parameter? LookupParameter(string name) => Params.ContainsKey(name) ? new Parameter(this, name) : null;
     /// <summary>Adds (or replaces) a named parameter, as a shared or project parameter bound to this element would give.</summary>
     public Parameter AddParameter(string name, StorageType type, object? value = null, bool readOnly = false)
     {
-        Params[name] = new ParamSlot(name, type, value == null ? null : type switch
+        Params[name] = new ParamSlot(type, value == null ? null : type switch
         {
             StorageType.Double => Convert.ToDouble(value),
             StorageType.Integer => Convert.ToInt32(value),
@@ -66,8 +61,8 @@ public partial class Element
         return new Parameter(this, name);
     }
     internal void Define(BuiltInParameter p, StorageType type, object? value, bool readOnly = false) =>
-        Params[Key(p)] = new ParamSlot(p.ToString(), type, value, readOnly);
-    internal void DefineNamed(string name, StorageType type, object? value) => Params[name] = new ParamSlot(name, type, value, false);
+        Params[Key(p)] = new ParamSlot(type, value, readOnly);
+    internal void DefineNamed(string name, StorageType type, object? value) => Params[name] = new ParamSlot(type, value, false);
     internal object? Get(BuiltInParameter p) => Params.TryGetValue(Key(p), out var s) ? s.Value : null;
     internal double Double(BuiltInParameter p) => Get(p) is double d ? d : 0;
     internal double Double(string name) => Params.TryGetValue(name, out var s) && s.Value is double d ? d : 0;

@@ -51,7 +51,6 @@ namespace Autodesk.Revit.DB.Structure
         internal List<Curve> Curves = new();
         internal double Spacing, ArrayLength;
         internal bool IncludeFirst = true, IncludeLast = true;
-        public RebarStyle Style { get; private set; }
 
         /// <summary>Makes one bar from its centre-line curves in a host that takes rebar; a set comes from its layout afterwards.</summary>
         public static Rebar? CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, Element host, XYZ norm, IList<Curve> curves,
@@ -64,7 +63,7 @@ namespace Autodesk.Revit.DB.Structure
             if (shape == null && createNewShape)
                 shape = doc.Add(new RebarShape { Segments = curves.Count, Name = Naming.Next(doc, "Shape ", e => e is RebarShape ? e.Name : null), Category = Rebars });
             if (shape == null) return null;
-            var bar = doc.Add(new Rebar { Style = style, Curves = curves.ToList(), Category = Rebars, TypeId = barType.Id, HostId = host.Id });
+            var bar = doc.Add(new Rebar { Curves = curves.ToList(), Category = Rebars, TypeId = barType.Id, HostId = host.Id });
             bar.Define(BuiltInParameter.REBAR_ELEM_BAR_SHAPE, StorageType.ElementId, shape.Id, readOnly: true);
             bar.Define(BuiltInParameter.REBAR_BAR_MARK, StorageType.String, null);
             return bar;

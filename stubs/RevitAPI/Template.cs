@@ -36,7 +36,7 @@ public partial class Document
             return s;
         }
         // A family has no category of its own; its types and instances carry the family's category.
-        Family NewFamily(string name, BuiltInCategory category) => Add(new Family { Name = name });
+        Family NewFamily(string name) => Add(new Family { Name = name });
         void Section(Family family, BuiltInCategory category, double b, double h)
         {
             var s = Symbol(family, $"{b} x {h}mm", category);
@@ -46,13 +46,13 @@ public partial class Document
             s.DefineNamed("b", StorageType.Double, Mm(b));
             s.DefineNamed("h", StorageType.Double, Mm(h));
         }
-        var columns = NewFamily("Concrete-Rectangular-Column", BuiltInCategory.OST_StructuralColumns);
+        var columns = NewFamily("Concrete-Rectangular-Column");
         Section(columns, BuiltInCategory.OST_StructuralColumns, 300, 300);
         Section(columns, BuiltInCategory.OST_StructuralColumns, 400, 400);
-        var beams = NewFamily("Concrete-Rectangular Beam", BuiltInCategory.OST_StructuralFraming);
+        var beams = NewFamily("Concrete-Rectangular Beam");
         Section(beams, BuiltInCategory.OST_StructuralFraming, 250, 500);
         Section(beams, BuiltInCategory.OST_StructuralFraming, 300, 600);
-        var footings = NewFamily("Footing-Rectangular", BuiltInCategory.OST_StructuralFoundation);
+        var footings = NewFamily("Footing-Rectangular");
         // A pad footing, then a pile (deeper than it is wide).
         foreach (var (side, thickness) in new[] { (1500, 500), (300, 12000) })
         {
@@ -61,7 +61,7 @@ public partial class Document
             footing.DefineNamed("Length", StorageType.Double, Mm(side));
             footing.DefineNamed("Thickness", StorageType.Double, Mm(thickness));
         }
-        var titleBlocks = NewFamily("A1 metric", BuiltInCategory.OST_TitleBlocks);
+        var titleBlocks = NewFamily("A1 metric");
         Symbol(titleBlocks, "A1", BuiltInCategory.OST_TitleBlocks);
 
         var rebar = Category.Get(-3907, "Structural Rebar Types");

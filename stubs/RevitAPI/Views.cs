@@ -85,7 +85,6 @@ public partial class Dimension : Element
 public class Reference
 {
     public Reference(Element element) { ElementId = element.Id; }
-    internal Reference(ElementId id) { ElementId = id; }
     public ElementId ElementId { get; }
 }
 

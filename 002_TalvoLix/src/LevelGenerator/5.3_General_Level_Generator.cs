@@ -86,7 +86,7 @@ public class LevelGeneratorCommand:IExternalCommand
         if(notes.Count>0)TaskDialog.Show("Level Generator","Levels created. Some views were skipped:\n• "+string.Join("\n• ",notes.Distinct()));
         return Result.Succeeded;
     }
-    private static ViewFamilyType? FindVft(Document doc,ViewFamily family)=>new FilteredElementCollector(doc)
+    internal static ViewFamilyType? FindVft(Document doc,ViewFamily family)=>new FilteredElementCollector(doc)
         .OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().FirstOrDefault(v=>v.ViewFamily==family);
     private static void CreatePlan(Document doc,ViewFamilyType? vft,Level lv,string what,List<string> notes)
     {if(vft==null){notes.Add("No "+what+" view type in this template");return;}ViewPlan.Create(doc,vft.Id,lv.Id);}
