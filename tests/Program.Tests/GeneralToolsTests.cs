@@ -28,14 +28,11 @@ public class GeneralToolsTests
     }
 
     /// <summary>Runs a command: WinForms dialogs answered in turn, TaskDialogs and picks read from the console text,
-    /// per-user files (error log, map browser data) in a test folder.</summary>
+    /// per-user files (error log, map browser data) in the test profile.</summary>
     private static (Result Result, string Output) Run(IExternalCommand command, Document doc, string console, params Action<Form>[] forms)
     {
         TextReader oldIn = Console.In; TextWriter oldOut = Console.Out; var output = new StringWriter();
-        var home = Path.Combine(Path.GetTempPath(), "gen-" + Guid.NewGuid().ToString("N"));
-        string? config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Console.SetIn(new StringReader(console)); Console.SetOut(output);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home); Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         try
         {
             using var driver = new FormDriver(forms);
@@ -46,8 +43,6 @@ public class GeneralToolsTests
         finally
         {
             Console.SetIn(oldIn); Console.SetOut(oldOut);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-            if (Directory.Exists(home)) Directory.Delete(home, true);
         }
     }
 

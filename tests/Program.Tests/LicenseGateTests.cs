@@ -16,7 +16,7 @@ public sealed class LicenseGateTests
         Assert.False(new LicenseAvailability().IsCommandAvailable(new UIApplication(document), new CategorySet()));
 
     [Fact]
-    public void SignInWithoutTheLicenceServerEndsOfflineAndStoresNoSession()
+    public void J10_SignInWithoutTheLicenceServerEndsOfflineAndStoresNoSession()
     {
         Assert.Equal(LicenseGate.SignInOutcome.Offline, LicenseGate.TrySignIn("user@example.com", "secret", true));
         Assert.Null(LicenseGate.OfflineTimeRemaining());
@@ -24,7 +24,7 @@ public sealed class LicenseGateTests
     }
 
     [Fact]
-    public void LicenceInfoSignedOutSaysNotLoggedIn()
+    public void J11_LicenceInfoSignedOutSaysNotLoggedIn()
     {
         var info = LicenseGate.GetLicenseInfo();
         Assert.Equal(("Not logged in", "Offline", false), (info.User, info.Status, info.IsOnline));

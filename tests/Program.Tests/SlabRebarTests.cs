@@ -16,15 +16,12 @@ public sealed class SlabRebarTests : IDisposable
     private readonly ExternalCommandData data;
     private readonly TextWriter oldOut = Console.Out;
     private readonly TextReader oldIn = Console.In;
-    private readonly string? oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly string dir = Path.Combine(Path.GetTempPath(), "slab8-" + Guid.NewGuid().ToString("N"));
 
     public SlabRebarTests()
     {
         data = new ExternalCommandData(new UIApplication(doc));
         Directory.CreateDirectory(dir);
-        // ErrorLog writes the SetupForm's WPF fallback note under ApplicationData.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
         Console.SetOut(new StringWriter());
     }
 
@@ -32,7 +29,6 @@ public sealed class SlabRebarTests : IDisposable
     {
         Console.SetOut(oldOut);
         Console.SetIn(oldIn);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig);
         try { Directory.Delete(dir, true); } catch (IOException) { }
     }
 
@@ -215,7 +211,7 @@ public sealed class SlabRebarTests : IDisposable
         foreach (var name in new[] { "TalvoLix.SlabReinforcementGenerator", "TalvoLix.ColumnRebarGenerator" })
         {
             Assert.True(typeof(IExternalCommand).IsAssignableFrom(assembly.GetType(name, true)));
-            Assert.True(typeof(IExternalCommandAvailability).IsAssignableFrom(assembly.GetType(commands[name], true)));
+            Assert.Equal("TalvoLix.LicenseAvailability", commands[name]);
         }
     }
 }

@@ -286,7 +286,7 @@ public sealed class StructureMepTests
         Assert.Equal(new[] { "Row 5: rates must be numbers (use . as decimal point)", "Row 6: expected 5 columns" }, problems);
     }
 
-    sealed record Run(Result Result, string Message, string Output, ICollection<ElementId> Selected);
+    sealed record Run(Result Result, string Output, ICollection<ElementId> Selected);
 
     /// <summary>Runs a command's Execute with the console lines answering its task dialogs and picks, and the forms answering its WinForms dialogs.</summary>
     static Run Execute(IExternalCommand command, Model model, string input = "", IEnumerable<Element>? selected = null, params Action<Form>[] forms)
@@ -300,7 +300,7 @@ public sealed class StructureMepTests
             using var driver = new FormDriver(forms);
             string message = "";
             var result = command.Execute(new ExternalCommandData(app), ref message, new ElementSet());
-            return new Run(result, message, output.ToString(), app.ActiveUIDocument.Selection.GetElementIds());
+            return new Run(result, output.ToString(), app.ActiveUIDocument.Selection.GetElementIds());
         }
         finally { Console.SetIn(oldIn); Console.SetOut(oldOut); }
     }
