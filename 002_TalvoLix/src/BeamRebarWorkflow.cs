@@ -640,7 +640,7 @@ internal static class BeamRebarWorkflow
     {
         var candidates = plans
             .Select((plan, index) => (plan, index))
-            .Where(x => IsMainBar(x.plan) && x.plan.Curves.Count == 1 && x.plan.Curves[0] is Line)
+            .Where(x => Layer(x.plan) != null && x.plan.Curves.Count == 1 && x.plan.Curves[0] is Line)
             .Select(x => (x.index, plan: x.plan, line: (Line)x.plan.Curves[0]))
             .ToArray();
         double tolerance = doc.Application.ShortCurveTolerance;
@@ -658,11 +658,9 @@ internal static class BeamRebarWorkflow
             {
                 var other = candidates[j];
                 if (other.plan.Host.Id == current.plan.Host.Id) continue;
-                bool bothTop = other.plan.Key.Contains(":TOP:", StringComparison.Ordinal)
-                    && current.plan.Key.Contains(":TOP:", StringComparison.Ordinal);
-                bool bothBottom = other.plan.Key.Contains(":BOTTOM:", StringComparison.Ordinal)
-                    && current.plan.Key.Contains(":BOTTOM:", StringComparison.Ordinal);
-                if (!bothTop && !bothBottom) continue;
+                var layer = Layer(current.plan);
+                if (Layer(other.plan) != layer) continue;
+                bool bothTop = layer is "TOP" or "SUPPORT";
                 var b0 = other.line.GetEndPoint(0);
                 var b1 = other.line.GetEndPoint(1);
                 var otherAxis = (b1 - b0).Normalize();
@@ -682,11 +680,15 @@ internal static class BeamRebarWorkflow
                 if (overlapEnd - overlapStart <= tolerance) continue;
                 double shift = required - lateral;
                 // Top bars are pushed further down by one top bar and 10 mm when support top bars
-                // are on, so the dogleg clears that extra layer. The negative sign turns the shift
-                // downward for top bars; bottom bars shift up.
+                // are on, so the dogleg clears that extra layer. A support top bar is pushed down
+                // by one more when top bars are on, so it passes below this beam's bent top bars.
+                // The negative sign turns the shift downward for top, support top and side bars,
+                // away from the top layers; bottom bars shift up.
                 if (bothTop && settings.SupportTopBars)
                     shift += settings.TopType.BarModelDiameter + Creation.Millimeters(10);
-                if (bothTop) shift = -shift;
+                if (layer == "SUPPORT" && settings.Top)
+                    shift += settings.TopType.BarModelDiameter + Creation.Millimeters(10);
+                if (layer != "BOTTOM") shift = -shift;
                 var curves = Dogleg(a0, axis, length, overlapStart, overlapEnd, shift,
                     current.plan.Type.BarModelDiameter, tolerance);
                 var key = current.plan.Key + ":DOGLEG:" + SyncTags.Number(overlapStart) + ":" + SyncTags.Number(overlapEnd)
@@ -1080,6 +1082,14 @@ internal static class BeamRebarWorkflow
         double rounded = Math.Floor(maximum / step) * step;
         return Math.Max(Creation.Millimeters(50), rounded);
     }
+    /// <summary>
+    /// The layer a bar laps in at a shared support: top, bottom, side or support top bars, each
+    /// with its own kind. Other bars (midspan bars, stirrups) give null and are never bent.
+    /// </summary>
+    private static string? Layer(BeamBarPlan plan) =>
+        plan.Key.Contains(":ADDITIONAL:SUPPORT", StringComparison.Ordinal) ? "SUPPORT"
+        : plan.Key.Contains(":SIDE:", StringComparison.Ordinal) ? "SIDE"
+        : IsMainBar(plan) ? (plan.Key.Contains(":TOP:", StringComparison.Ordinal) ? "TOP" : "BOTTOM") : null;
     /// <summary>
     /// A main bar is detected by the role text in its key, so any key containing ":TOP:" or
     /// ":BOTTOM:" is treated as main.

@@ -186,16 +186,16 @@ public class MemberRebarTests
         var m = new Model();
         m.Column(0, m.L1); m.Column(5000, m.L1); m.Column(10000, m.L1);
         var beams = new[] { m.Beam(0, 5000), m.Beam(5000, 10000) };
-        var settings = BeamDefaults(m) with { SupportTopBars = false, AutoBendOverlaps = autoBend };
+        var settings = BeamDefaults(m) with { Side = true, AutoBendOverlaps = autoBend };
         if (!autoBend)
         {
             Assert.Contains("clearance conflict", Assert.Throws<InvalidOperationException>(() => BeamRebarWorkflow.Apply(m.Doc, beams, settings)).Message);
             return;
         }
         m.InTransaction(() => BeamRebarWorkflow.Apply(m.Doc, beams, settings));
-        // The second beam's top and bottom bars step aside over the lap; the first beam's stay straight.
+        // The second beam's top, bottom, side and support top bars step aside over the lap; the first beam's stay straight.
         var bent = m.Tags("BR:").Keys.Where(k => k.Contains(":DOGLEG:")).ToList();
-        Assert.Equal(8, bent.Count);
+        Assert.Equal(14, bent.Count);
         Assert.All(bent, k => Assert.StartsWith($"BR:{beams[1].Id.Value}:", k));
     }
 
