@@ -363,9 +363,9 @@ internal static class ColumnRebarWorkflow
       bool topSide = i >= 2 * s.BarsX;
       var orientation = (i % 2 == 0) != topSide
           ? RebarTerminationOrientation.Left : RebarTerminationOrientation.Right;
-      // The point index and bar counts are in the key, so changing the layout replaces every main
-      // bar.
-      plans.Add(new ColumnBarPlan(c, Tag(s.MainType, $"MAIN:{i}:{s.BarsX}:{s.BarsY}:BASE{baseHooks}", hook, null),
+      // The point index, bar counts and laps are in the key, so changing the layout or a lap
+      // replaces every main bar.
+      plans.Add(new ColumnBarPlan(c, Tag(s.MainType, $"MAIN:{i}:{s.BarsX}:{s.BarsY}:BASE{baseHooks}:{SyncTags.Number(lowerLap)}:{SyncTags.Number(upperLap)}", hook, null),
           RebarWorkflow.Segment(new XYZ(p.X, p.Y, zBottom),
               new XYZ(p.X, p.Y, zTop)), XYZ.BasisX, RebarStyle.Standard, s.MainType, hook, null, 0, 0, orientation));
     }

@@ -172,6 +172,8 @@ public class MemberRebarTests
         var mode = member ? RebarMemberMode.Continuous : RebarMemberMode.Simple;
         var m = new Model();
         var columns = new[] { m.Column(0, m.L1), m.Column(0, m.L2) };
+        // A member run is synced over the bars of a first run in single mode.
+        if (member) m.InTransaction(() => ColumnRebarWorkflow.Apply(m.Doc, columns, ColumnDefaults(m)));
         m.InTransaction(() => ColumnRebarWorkflow.Apply(m.Doc, columns, ColumnDefaults(m) with { MemberMode = mode }));
         // 3000 mm less 50 mm at each end, and 800 mm (40 x 20 mm) into the column above or below.
         Assert.All(m.Tags("CR:").Where(t => t.Key.Contains(":MAIN:")), t => Assert.Equal(Mm(mainBarMm), m.Made(t).TotalLength, 6));
