@@ -123,9 +123,10 @@ namespace TalvoLix
                 {
                     case LicenseGate.SignInOutcome.Success:
                         // Must be set before DialogResult, because assigning DialogResult closes
-                        // the dialog.
+                        // the dialog. Cancel may already have closed it while the request ran;
+                        // DialogResult would then throw, and Show has already returned false.
                         success = true;
-                        w.DialogResult = true;
+                        if (w.IsVisible) w.DialogResult = true;
                         break;
                     case LicenseGate.SignInOutcome.WrongPassword:
                         Say("Email or password is incorrect.", true);
