@@ -678,7 +678,7 @@ internal static class BeamRebarSettingsWindow
             }
             // Read-modify-write of the whole file; saving under an existing name overwrites that
             // preset.
-            Dictionary<string, Preset> all = LoadPresets();
+            Dictionary<string, Preset> all = LoadPresets(forSave: true);
             all[name] = new Preset(
                 s.Cover, s.Stirrups, s.DoubleStirrups, s.StirrupType.Name, s.StirrupStartHook?.Name, s.StirrupEndHook?.Name,
                 s.ZoneCount, s.ZoneLengths, s.Zones, s.Spacings,
@@ -804,16 +804,17 @@ internal static class BeamRebarSettingsWindow
     }
 
     // --- presets on disk --------------------------------------------------------
-    private static System.Collections.Generic.Dictionary<string, Preset> LoadPresets()
+    private static System.Collections.Generic.Dictionary<string, Preset> LoadPresets(bool forSave = false)
     {
-        // A missing, empty or unreadable file yields an empty set, so the dialog still opens.
+        // A missing, empty or unreadable file yields an empty set, so the dialog still opens. For a
+        // save the read error is passed on instead, so the stored presets are not overwritten.
         try
         {
             return System.IO.File.Exists(PresetFile)
                 ? System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, Preset>>(System.IO.File.ReadAllText(PresetFile)) ?? []
                 : [];
         }
-        catch { return []; }
+        catch when (!forSave) { return []; }
     }
 
     /// <summary>
