@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using TaskDialog = Autodesk.Revit.UI.TaskDialog;
 
 namespace TalvoLix;
 

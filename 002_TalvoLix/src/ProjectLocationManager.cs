@@ -4,6 +4,7 @@ using Autodesk.Revit.UI;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using TaskDialog = Autodesk.Revit.UI.TaskDialog;
 
 namespace TalvoLix;
 
