@@ -39,7 +39,7 @@ public sealed class PrecastLayout:IExternalCommand
     if(target<=doc.Application.ShortCurveTolerance)throw new ArgumentException("Target Panel Width must be positive.");
     var matching=floors.Where(x=>x.LevelId==selectedLevel.Id).ToArray();
     var bayLayouts=ModelSetup.Bays(doc);if(bayLayouts.Count==0)throw new InvalidOperationException("No Grid bays found.");
-    int estimated=0;
+    int estimated=0,prepared=0;
     if(!ChangePreview.Confirm("PC / Hollow Core Layout",$"Level: {selectedLevel.Name}\nManaged floors to update: {matching.Length}\nPanel intent: {type.SelectedItem}\nEstimated bay layouts will use target width {units.Format(target)}.\n\nAutodesk Precast Split creates the actual panels after this preparation."))return Result.Cancelled;
     using(var t=new Transaction(doc,"TalvoLix - Prepare Precast Layout"))
     {
@@ -60,6 +60,7 @@ public sealed class PrecastLayout:IExternalCommand
       estimated+=(int)Math.Ceiling(spanLength/target-1e-9);
       item.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.Set(1);
       item.SpanDirectionAngle=Math.Atan2(span.Y,span.X);
+      prepared++;
      }
      t.Commit();
     }
@@ -67,7 +68,7 @@ public sealed class PrecastLayout:IExternalCommand
     var selectedIds=matching.Select(f=>f.Id).ToList();
     data.Application.ActiveUIDocument.Selection.SetElementIds(selectedIds);if(selectedIds.Count>0)data.Application.ActiveUIDocument.ShowElements(selectedIds);
     TaskDialog.Show("PC / Hollow Core Layout",
-     $"{type.SelectedItem}: {matching.Length} bay floors prepared.\nEstimated panels: {estimated}\n\nSelected floors are ready for Concrete > Precast Detailing > Split. Verify that the Floor Type has a structural material layer and the required precast profile.");
+     $"{type.SelectedItem}: {prepared} of {matching.Length} floors prepared in grid bays.\nEstimated panels: {estimated}\n\nSelected floors are ready for Concrete > Precast Detailing > Split. Verify that the Floor Type has a structural material layer and the required precast profile.");
     return Result.Succeeded;
    }catch(Exception ex){message=ErrorLog.Write(ex,"NewTools");return Result.Failed;}
   }

@@ -73,7 +73,7 @@ public sealed class StructuralCalculationReport : IExternalCommand
                 }
 
                 transaction.Commit();
-                TaskDialog.Show("Structural Calculation", $"Applied {changes.Count} preliminary beam type change(s). A calculation report was saved for review.");
+                TaskDialog.Show("Structural Calculation", $"Applied {changes.Count} preliminary beam type change(s).{(dialog.ExportReport ? " A calculation report was saved for review." : "")}");
               }
             }
           }

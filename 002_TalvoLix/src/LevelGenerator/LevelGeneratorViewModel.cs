@@ -340,7 +340,9 @@ namespace TalvoLix.LevelGenerator
         {
             var names = new List<string>();
             var m = b != null ? Numbered.Match(b.TrimmedName) : System.Text.RegularExpressions.Match.Empty;
-            if (m.Success)
+            // Basement numbers grow downward, so storeys added above one take "Level N" names, as
+            // Insert does when it has no basement name left.
+            if (m.Success && !m.Groups[1].Value.Trim().Equals("B", System.StringComparison.OrdinalIgnoreCase))
             {
                 string pre = m.Groups[1].Value; int n = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), w = m.Groups[2].Value.Length;
                 if (apply) Renumber(pre, n + 1, count);

@@ -87,8 +87,11 @@ public partial class ColumnRebarWindow : Window
         // column and a 600 mm footing it sits at z = 1.2.
         _target = new Vector3D(0, 0, (_vm.ColumnHeightMm - _vm.FootingDepthMm) / 2000.0);
         // This distance makes the full height m fill the vertical field of view, plus a 25%
-        // margin. For FOV 45 and m = 4, it gives 4 / (2·0.414) · 1.25 ≈ 6.04.
-        _dist = m / (2 * Math.Tan(Camera.FieldOfView * Math.PI / 360)) * 1.25;
+        // margin. For FOV 45 and m = 4, it gives 4 / (2·0.414) · 1.25 ≈ 6.04 in a square view.
+        // WPF's FieldOfView is horizontal, so a wider than high view narrows the vertical one by
+        // height/width and the distance grows by width/height.
+        double aspect = View3D.ActualHeight > 0 ? Math.Max(1, View3D.ActualWidth / View3D.ActualHeight) : 1;
+        _dist = m / (2 * Math.Tan(Camera.FieldOfView * Math.PI / 360)) * 1.25 * aspect;
         UpdateCamera();
     }
 
