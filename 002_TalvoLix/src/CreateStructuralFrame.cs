@@ -41,6 +41,8 @@ public sealed class CreateStructuralFrame : IExternalCommand
         {
             TaskDialog.Show("Auto Frame Generator", "Use two orthogonal straight Grid directions. GRID GENERATOR creates a compatible grid system."); return Result.Cancelled;
         }
+        // The family running nearer to Y is the X family, whichever grid was collected first.
+        if (System.Math.Abs(firstDirection.X) > System.Math.Abs(firstDirection.Y)) (currentX, currentY) = (currentY, currentX);
         // The normals are flipped toward +X and +Y, so sorting by offset stays stable whichever
         // way the grids were drawn.
         var xNormal = currentX[0].Direction.CrossProduct(XYZ.BasisZ).Normalize();

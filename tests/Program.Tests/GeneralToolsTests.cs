@@ -129,6 +129,13 @@ public class GeneralToolsTests
         Assert.Equal(before, Count(doc));
         Assert.Equal(columns.Select(c => c.Id).OrderBy(i => i.Value), Tagged<FamilyInstance>(doc, "CL:").Select(c => c.Id).OrderBy(i => i.Value));
         Assert.All(columns, c => Assert.Equal("400 x 400mm", c.Symbol.Name));
+
+        // The grids at x = 0, 6000, 12000 redrawn the other way: the first grid collected now runs horizontally; the beams stay.
+        foreach (var grid in new FilteredElementCollector(doc).OfClass(typeof(Grid)).Cast<Grid>().Take(3).ToList())
+        { var curve = (Line)grid.Curve; doc.Delete(grid.Id); Grid.Create(doc, Line.CreateBound(curve.GetEndPoint(1), curve.GetEndPoint(0))); }
+        var third = Run(new CreateStructuralFrame(), doc, "Yes\nYes\n", FormDriver.Answer("Create", ("Column Type", "Concrete-Rectangular-Column : 400 x 400mm")));
+        Assert.Contains("Beams added: 0", third.Output);
+        Assert.Equal(beams.Select(b => b.Id).OrderBy(i => i.Value), Tagged<FamilyInstance>(doc, "BX:", "BY:").Select(b => b.Id).OrderBy(i => i.Value));
     }
 
     [Fact]
