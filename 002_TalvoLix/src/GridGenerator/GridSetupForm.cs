@@ -44,9 +44,10 @@ namespace TalvoLix.GridGenerator
 
             var icon = new PictureBox { Left = 20, Top = 16, Width = 38, Height = 38, SizeMode = PictureBoxSizeMode.Zoom };
             // If the embedded resource is missing the stream is null and the icon is left blank
-            // instead of throwing.
+            // instead of throwing. The icon is a copy, since an image read from a stream needs that
+            // stream for as long as it lives.
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("TalvoLix.Images.02_grid_generator.png"))
-                if (stream != null) icon.Image = Image.FromStream(stream);
+                if (stream != null) using (var image = Image.FromStream(stream)) icon.Image = new Bitmap(image);
             Controls.Add(icon);
             Controls.Add(new Label
             {
