@@ -216,9 +216,10 @@ public sealed class GridGeneratorViewModel : INotifyPropertyChanged
         {
             PendingAction = DialogAction.Create;
             // The clone is taken from the live instance, so the next dialog's constructor copies
-            // these inputs through CopyInputsFrom; names, ids and events are cloned too but only
-            // the fields listed there are read back.
+            // these inputs through CopyInputsFrom; names and ids are cloned too but only the fields
+            // listed there are read back. Its events are cleared, so it holds no dialog's handlers.
             _last = (GridGeneratorViewModel)MemberwiseClone();
+            _last.RequestClose = null; _last.PropertyChanged = null; _last.GeometryChanged = null;
             RequestClose?.Invoke(true);
         }, _ => CanCreate);
 
