@@ -64,8 +64,9 @@ static class ClashOpenings
                     double distance = (at - beam.Origin).DotProduct(along);
                     if (!OpeningFit.Fits(distance, size.WidthFt, 0, beam.Length, edge) || !OpeningFit.Fits(at.Z, size.HeightFt, box.Min.Z, box.Max.Z, edge))
                     { skipped.Add(name + "the opening does not fit with 50 mm from the beam edges"); continue; }
-                    // Drawn in the vertical plane of the beam axis and Z, as beam openings are.
-                    opening = doc.Create.NewOpening(host, Profile(at, along, XYZ.BasisZ, size), Autodesk.Revit.Creation.eRefFace.Top);
+                    // Drawn in the vertical plane of the beam axis and Z, as beam openings are, and
+                    // cut through the beam's width from that plane (CenterY).
+                    opening = doc.Create.NewOpening(host, Profile(at, along, XYZ.BasisZ, size), Autodesk.Revit.Creation.eRefFace.CenterY);
                 }
                 SyncTags.Set(opening, key);
                 created++;
@@ -74,14 +75,18 @@ static class ClashOpenings
         return new Outcome(created, found, skipped);
     }
 
-    /// <summary>A circle (two half arcs) or a rectangle centred on the point, in the plane of u and v.</summary>
+    /// <summary>
+    /// A circle (two half arcs) or a rectangle centred on the point, in the plane of u and v; the
+    /// circle's second axis is v squared to u (Z to a sloped beam's axis), as arcs need.
+    /// </summary>
     static CurveArray Profile(XYZ center, XYZ u, XYZ v, (bool IsRound, double WidthFt, double HeightFt) size)
     {
         var curves = new CurveArray();
         if (size.IsRound)
         {
-            curves.Append(Arc.Create(center, size.WidthFt / 2, 0, Math.PI, u, v));
-            curves.Append(Arc.Create(center, size.WidthFt / 2, Math.PI, Math.PI * 2, u, v));
+            var w = (v - u * u.DotProduct(v)).Normalize();
+            curves.Append(Arc.Create(center, size.WidthFt / 2, 0, Math.PI, u, w));
+            curves.Append(Arc.Create(center, size.WidthFt / 2, Math.PI, Math.PI * 2, u, w));
             return curves;
         }
         var a = u * (size.WidthFt / 2); var b = v * (size.HeightFt / 2);

@@ -189,12 +189,15 @@ public sealed class OpeningManager : IExternalCommand
                 var line = (Line)((LocationCurve)beam.Location).Curve;
                 var along = (line.GetEndPoint(1) - line.GetEndPoint(0)).Normalize();
                 var box = beam.get_BoundingBox(null) ?? throw new InvalidOperationException($"Beam {beam.Id.Value} has no bounding box.");
-                double bottom = box.Min.Z, top = box.Max.Z, z = bottom + sillValue;
                 double distance = line.Length * percent;
+                // On a sloped beam the box spans both ends, so its bottom and top are moved to the
+                // beam's at the opening: as far from the lower and upper end as the axis is there.
+                double startZ = line.GetEndPoint(0).Z, endZ = line.GetEndPoint(1).Z, axisZ = startZ + along.Z * distance;
+                double bottom = box.Min.Z + axisZ - Math.Min(startZ, endZ), top = box.Max.Z - Math.Max(startZ, endZ) + axisZ, z = bottom + sillValue;
                 double clear = Creation.Millimeters(50);
-                // The opening must keep 50 mm of concrete to the beam's bounding-box top and
-                // bottom. For example, a 600 mm beam with a 150 mm sill and a 150 mm hole gives 75
-                // to 225 mm, which passes.
+                // The opening must keep 50 mm of concrete to the beam's top and bottom there. For
+                // example, a 600 mm beam with a 150 mm sill and a 150 mm hole gives 75 to 225 mm,
+                // which passes.
                 if (z - openingHeight / 2 < bottom + clear || z + openingHeight / 2 > top - clear)
                     throw new InvalidOperationException($"Beam {beam.Id.Value}: opening does not fit vertically with 50 mm edge clearance.");
                 // The same 50 mm clearance applies along the beam, measured from each end of the
@@ -202,7 +205,7 @@ public sealed class OpeningManager : IExternalCommand
                 if (distance - openingWidth / 2 < clear || distance + openingWidth / 2 > line.Length - clear)
                     throw new InvalidOperationException($"Beam {beam.Id.Value}: opening does not fit along the beam with 50 mm edge clearance.");
                 // The point is first found on the beam axis at the given distance. Its Z is then
-                // replaced by the sill height above the bounding-box bottom, which also works for
+                // replaced by the sill height above the beam's bottom there, which also works for
                 // sloped beams.
                 var midpoint = line.GetEndPoint(0) + along * distance + XYZ.BasisZ * (z - (line.GetEndPoint(0).Z + along.Z * distance));
                 string category = choice.SelectedIndex == 1 ? "SLEEVE" : "OPENING";
@@ -219,9 +222,10 @@ public sealed class OpeningManager : IExternalCommand
                 {
                     double radius = openingWidth / 2.0;
                     // Two half arcs form the full circle in the vertical plane spanned by the beam
-                    // axis and Z.
-                    curves.Append(Arc.Create(midpoint, radius, 0, Math.PI, along, XYZ.BasisZ));
-                    curves.Append(Arc.Create(midpoint, radius, Math.PI, Math.PI * 2, along, XYZ.BasisZ));
+                    // axis and Z; on a sloped beam Z is first squared to the axis, as arcs need.
+                    var up = (XYZ.BasisZ - along * along.Z).Normalize();
+                    curves.Append(Arc.Create(midpoint, radius, 0, Math.PI, along, up));
+                    curves.Append(Arc.Create(midpoint, radius, Math.PI, Math.PI * 2, along, up));
                 }
                 else
                 {
@@ -236,9 +240,9 @@ public sealed class OpeningManager : IExternalCommand
                 }
                 if (!existed)
                 {
-                    // The opening is cut through the beam from its top reference face using the
-                    // vertical profile built above.
-                    SyncTags.Set(doc.Create.NewOpening(beam, curves, Autodesk.Revit.Creation.eRefFace.Top), key);
+                    // The opening is cut through the beam's width from its vertical centre plane
+                    // (CenterY), which holds the vertical profile built above.
+                    SyncTags.Set(doc.Create.NewOpening(beam, curves, Autodesk.Revit.Creation.eRefFace.CenterY), key);
                     created++;
                 }
 
@@ -268,6 +272,10 @@ public sealed class OpeningManager : IExternalCommand
         // Looking along the beam, XYZ.BasisZ.CrossProduct(axis) is the horizontal section width axis.
         var side = XYZ.BasisZ.CrossProduct(axis).Normalize();
         var section = BeamRebarWorkflow.ReadSection(beam, origin, side);
+        // On a sloped beam the section's heights span both ends, so they are moved to the beam's
+        // bottom and top at the opening, as the opening's own are.
+        double axisZ = origin.Z + axis.Z * centerDistance, endZ = line.GetEndPoint(1).Z;
+        section = section with { MinZ = section.MinZ + axisZ - Math.Min(origin.Z, endZ), MaxZ = section.MaxZ - Math.Max(origin.Z, endZ) + axisZ };
         double barDiameter = type.BarModelDiameter, barRadius = barDiameter / 2;
         // These bounds are the range for bar centrelines: the section face, less the cover, less
         // half a bar.
@@ -315,9 +323,9 @@ public sealed class OpeningManager : IExternalCommand
                 // Bars are spread evenly across the usable width. One bar sits in the middle. With
                 // three bars they sit at the minimum, the midpoint and the maximum.
                 double offset = count == 1 ? (sideMin + sideMax) / 2 : sideMin + (sideMax - sideMin) * i / (count - 1);
-                // Z is measured from the axis at this distance, so heights stay absolute on a
-                // sloped beam.
-                XYZ At(double distance, double height) => origin + axis * distance + side * offset + XYZ.BasisZ * (height - origin.Z - axis.Z * distance);
+                // Heights are those at the opening; away from it they follow a sloped beam's axis,
+                // so the bars run parallel to it.
+                XYZ At(double distance, double height) => origin + axis * distance + side * offset + XYZ.BasisZ * (height - origin.Z - axis.Z * centerDistance);
                 Add("LOWER:" + i, RebarWorkflow.Segment(At(start, lower), At(end, lower)), side, RebarStyle.Standard);
                 Add("UPPER:" + i, RebarWorkflow.Segment(At(start, upper), At(end, upper)), side, RebarStyle.Standard);
                 double sideDistanceA = centerDistance - openingWidth / 2 - cover - barRadius;
@@ -340,7 +348,7 @@ public sealed class OpeningManager : IExternalCommand
                     // Side 0 steps back toward the beam start and side 1 steps forward, starting
                     // one cover from the opening edge.
                     double station = side2 == 0 ? centerDistance - openingWidth / 2 - cover - i * step : centerDistance + openingWidth / 2 + cover + i * step;
-                    XYZ P(double offset, double height) => origin + axis * station + side * offset + XYZ.BasisZ * (height - origin.Z - axis.Z * station);
+                    XYZ P(double offset, double height) => origin + axis * station + side * offset + XYZ.BasisZ * (height - origin.Z - axis.Z * centerDistance);
                     // Ties that would fall within cover of a beam end are skipped, so their role
                     // keys are never created.
                     if (station > cover && station < line.Length - cover)

@@ -38,8 +38,11 @@ public class Arc : Curve
         Center = center; this.radius = radius; this.startAngle = startAngle; this.endAngle = endAngle;
         this.xAxis = xAxis.Normalize(); this.yAxis = yAxis.Normalize();
     }
-    public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
-        new(center, radius, startAngle, endAngle, xAxis, yAxis);
+    public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)
+    {
+        if (Math.Abs(xAxis.Normalize().DotProduct(yAxis.Normalize())) > 1e-9) throw new Exceptions.ArgumentException("xAxis and yAxis are not perpendicular.");
+        return new(center, radius, startAngle, endAngle, xAxis, yAxis);
+    }
     internal XYZ Center { get; }
     private XYZ At(double angle) => Center + xAxis * (radius * Math.Cos(angle)) + yAxis * (radius * Math.Sin(angle));
     public override XYZ GetEndPoint(int index) => At(index == 0 ? startAngle : endAngle);

@@ -175,10 +175,16 @@ public sealed class StructureMepTests
     {
         var m = new Model();
         var beam = m.Beam(P(0, 0, 3000), P(6000, 0, 3000));
-        var run = Execute(new OpeningManager(), m, "Yes\n", new[] { beam }, FormDriver.Answer("Next", ("Operation", "Beam Sleeve / Opening")), FormDriver.Answer("Create", ("From Beam Bottom", "300")));
-        Assert.Contains("Openings created: 1\n  Openings unchanged: 0\n  Reinforcement added: 14", run.Output);
-        Assert.StartsWith($"OP:BEAM:{beam.Id}:OPENING:C:0.5:", SyncTags.Read(Assert.Single(m.Tagged("OP:BEAM:"))));
-        Assert.All(m.Tagged("OBR:"), bar => Assert.Equal(beam.Id, ((Rebar)bar).GetHostId()));
+        // A beam rising 600 mm over its length: its hole sits 300 mm above the beam's bottom where
+        // it is cut, and its bars keep to the beam there, so they are as long as the level beam's.
+        var sloped = m.Beam(P(0, 2000, 3000), P(6000, 2000, 3600));
+        var run = Execute(new OpeningManager(), m, "Yes\n", new[] { beam, sloped }, FormDriver.Answer("Next", ("Operation", "Beam Sleeve / Opening")), FormDriver.Answer("Create", ("From Beam Bottom", "300")));
+        Assert.Contains("Openings created: 2\n  Openings unchanged: 0\n  Reinforcement added: 28", run.Output);
+        string Bars(FamilyInstance b) => string.Join(" ", m.Tagged($"OBR:{b.Id}:").Select(bar => Assert.IsType<Rebar>(bar)).Where(bar => bar.GetHostId() == b.Id).Select(bar => Math.Round(bar.TotalLength * 304.8)).OrderBy(x => x));
+        foreach (var b in new[] { beam, sloped })
+            Assert.StartsWith($"OP:BEAM:{b.Id}:OPENING:C:0.5:", SyncTags.Read(Assert.Single(m.Tagged($"OP:BEAM:{b.Id}:"))));
+        Assert.Equal(14, Bars(beam).Split(' ').Length);
+        Assert.Equal(Bars(beam), Bars(sloped));
     }
 
     [Fact]
