@@ -313,8 +313,10 @@ internal static class RebarWorkflow
             var plans = new List<RebarPlan>();
             foreach (var floor in floors)
             {
-                int directions = 2;
-                int offset = 0;
+                // 1-way X keeps direction 0 (corner 0 to 1) and 1-way Y direction 1 (corner 0 to
+                // 3); 2-way and wire mesh run both.
+                int directions = system < 2 ? 1 : 2;
+                int offset = system == 1 ? 1 : 0;
                 // Bottom and top are added separately, each with its own type and spacing adjusted
                 // by the chosen standard.
                 if (settings.Bottom) AddSlab(plans, floor, settings.BottomType, settings.Cover, SlabSpacing(settings.BottomSpacing, settings.Standard, floor, settings.BottomType), directions, true, false, offset);

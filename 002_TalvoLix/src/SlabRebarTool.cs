@@ -64,7 +64,7 @@ internal sealed class SlabRebarDialog : IDisposable
         form.Section("Hooks");
         startHook = form.Choice("Start Hook", hookOptions);
         endHook = form.Choice("End Hook", hookOptions);
-        form.Note($"{floorCount} Structural Floor(s). Bars run in both directions of each floor's bay boundary. " +
+        form.Note($"{floorCount} Structural Floor(s). Bars run in both directions of each floor's bay boundary, or one way for a 1-way system. " +
                   "A spacing standard caps the spacing at 3 × slab thickness and 450 mm (ACI: 18 in).");
         form.Finish("Preview");
         form.Validate = Validate;
