@@ -138,9 +138,9 @@ internal static class RebarWorkflow
         var side = XYZ.BasisZ.CrossProduct(direction).Normalize();
         var bounds = beam.get_BoundingBox(null) ?? throw new InvalidOperationException("Beam bounds unavailable.");
         double lineCover = cover + type.BarModelDiameter / 2;
-        // The width comes from the type's STRUCTURAL_SECTION_SHAPE value. When that parameter is
-        // absent, the width is 0 and the size check below throws.
-        double width = beam.Symbol.get_Parameter(BuiltInParameter.STRUCTURAL_SECTION_SHAPE)?.AsDouble() ?? 0;
+        // The width comes from the type's STRUCTURAL_SECTION_COMMON_WIDTH value. When that
+        // parameter is absent, the width is 0 and the size check below throws.
+        double width = beam.Symbol.get_Parameter(BuiltInParameter.STRUCTURAL_SECTION_COMMON_WIDTH)?.AsDouble() ?? 0;
         if (width <= 2 * lineCover || bounds.Max.Z - bounds.Min.Z <= 2 * lineCover || start.DistanceTo(end) <= 2 * lineCover) throw new InvalidOperationException($"Beam {beam.Id.Value} is too small for the selected cover and bar.");
         // The ends are pulled in by the axis depth, so the longitudinal bars keep cover at the
         // beam ends.
