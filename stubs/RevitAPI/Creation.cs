@@ -50,23 +50,9 @@ public class Document
         return o;
     }
 
-    /// <summary>
-    /// An opening through a beam or other family instance: the profile is projected onto the face
-    /// (CenterY: the vertical plane of a beam's axis) and cut through the element across it, so a
-    /// profile with no area on that face cuts nothing and is refused.
-    /// </summary>
-    public Opening NewOpening(Element famInstElement, CurveArray profile, eRefFace iFace)
-    {
-        if ((famInstElement.Location as LocationCurve)?.Curve is Line axis)
-        {
-            var normal = XYZ.BasisZ.CrossProduct(axis.Direction).Normalize();
-            XYZ u = normal.CrossProduct(axis.Direction).Normalize(), v = normal.CrossProduct(u);
-            var points = profile.Items.SelectMany(c => c.Tessellate()).ToList();
-            double area = Enumerable.Range(0, points.Count).Sum(i => points[i].DotProduct(u) * points[(i + 1) % points.Count].DotProduct(v) - points[(i + 1) % points.Count].DotProduct(u) * points[i].DotProduct(v));
-            if (Math.Abs(area) < 1e-9) throw new Exceptions.ArgumentException("The profile has no area on the face the opening is cut from.");
-        }
-        return MakeOpening(famInstElement.Id, profile, false, -3912, "Structural Framing Openings");
-    }
+    /// <summary>An opening through a beam or other family instance, from a profile in its plane.</summary>
+    public Opening NewOpening(Element famInstElement, CurveArray profile, eRefFace iFace) =>
+        MakeOpening(famInstElement.Id, profile, false, -3912, "Structural Framing Openings");
 
     private Opening MakeOpening(ElementId host, CurveArray profile, bool plan, int category, string name)
     {

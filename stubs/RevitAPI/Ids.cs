@@ -62,8 +62,6 @@ public enum BuiltInParameter
     REBAR_SYSTEM_SPACING_TOP_DIR_2 = -4024,
     STRUCTURAL_SECTION_COMMON_HEIGHT = -4025,
     STRUCTURAL_SECTION_COMPOUND_WIDTH = -4026,
-    /// <summary>The section shape parameter, which the code reads as the section width and by its number, -1005502.</summary>
-    STRUCTURAL_SECTION_SHAPE = -1005502,
     WALL_BASE_CONSTRAINT = -4028,
     WALL_STRUCTURAL_SIGNIFICANT = -4029,
 }

@@ -40,7 +40,7 @@ public partial class Document
         void Section(Family family, BuiltInCategory category, double b, double h)
         {
             var s = Symbol(family, $"{b} x {h}mm", category);
-            foreach (var p in new[] { BuiltInParameter.STRUCTURAL_SECTION_COMMON_WIDTH, BuiltInParameter.STRUCTURAL_SECTION_COMPOUND_WIDTH, BuiltInParameter.STRUCTURAL_SECTION_SHAPE })
+            foreach (var p in new[] { BuiltInParameter.STRUCTURAL_SECTION_COMMON_WIDTH, BuiltInParameter.STRUCTURAL_SECTION_COMPOUND_WIDTH })
                 s.Define(p, StorageType.Double, Mm(b));
             s.Define(BuiltInParameter.STRUCTURAL_SECTION_COMMON_HEIGHT, StorageType.Double, Mm(h));
             s.DefineNamed("b", StorageType.Double, Mm(b));
