@@ -47,11 +47,14 @@ static class BayGeometry
         }).ToList();
     }
     /// <summary>
-    /// Lines ordered by their offset across the first line's direction.
+    /// Lines ordered by their offset across the first line's direction, taken toward +Y (or +X
+    /// for lines along X), so the order stays the same whichever way the lines were drawn.
     /// </summary>
     private static Line[] Sorted(Line[] lines)
     {
-        var d = lines[0].Direction; var normal = new XYZ(-d.Y, d.X, 0);
+        var d = lines[0].Direction;
+        if (d.Y < -1e-9 || (Math.Abs(d.Y) <= 1e-9 && d.X < 0)) d = -d;
+        var normal = new XYZ(-d.Y, d.X, 0);
         return lines.OrderBy(line => normal.DotProduct(line.GetEndPoint(0))).ToArray();
     }
     private static XYZ Corner(Line a, Line b) => Intersect(a.GetEndPoint(0), a.Direction, b.GetEndPoint(0), b.Direction);

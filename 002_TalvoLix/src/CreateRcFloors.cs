@@ -135,8 +135,9 @@ public sealed class CreateRcFloors : IExternalCommand
             // Four straight grids are the minimum for two lines in each of two directions.
             if (headlessOnly.Length < 4) return new List<List<XYZ>>();
             // A dot product under 0.1 counts as orthogonal, roughly within 6 degrees of a right
-            // angle.
-            var firstDirection = headlessOnly[0].Direction; var secondDirection = headlessOnly.Select(line => line.Direction).FirstOrDefault(direction => Math.Abs(firstDirection.DotProduct(direction)) < .1);
+            // angle. The first family is the one running nearest to Y, whichever grid was
+            // collected first, so the bays keep their corner order.
+            var firstDirection = headlessOnly.OrderBy(line => Math.Abs(line.Direction.X)).First().Direction; var secondDirection = headlessOnly.Select(line => line.Direction).FirstOrDefault(direction => Math.Abs(firstDirection.DotProduct(direction)) < .1);
             if (secondDirection is null) return new List<List<XYZ>>();
             // A dot product over 0.999 counts as parallel in either direction, so grids drawn
             // opposite ways are grouped together; skewed grids outside both bands are ignored.

@@ -173,6 +173,12 @@ public class GeneralToolsTests
         Assert.Contains("Floors created: 0", second.Output);
         Assert.Contains("Column joins added: 0\n  Already joined: 2", second.Output);
         Assert.Equal(floors.Select(f => f.Id), Tagged<Floor>(doc, "FL:").Select(f => f.Id));
+
+        // The grids at x = 0, 6000, 12000 redrawn the other way, so the first grid collected runs horizontally: the floors stay.
+        foreach (var grid in new FilteredElementCollector(doc).OfClass(typeof(Grid)).Cast<Grid>().Take(3).ToList())
+        { var curve = (Line)grid.Curve; doc.Delete(grid.Id); Grid.Create(doc, Line.CreateBound(curve.GetEndPoint(1), curve.GetEndPoint(0))); }
+        Assert.Contains("Floors created: 0", Run(new CreateRcFloors(), doc, "Yes\n", answer).Output);
+        Assert.Equal(floors.Select(f => f.Id), Tagged<Floor>(doc, "FL:").Select(f => f.Id));
     }
 
     [Fact]
