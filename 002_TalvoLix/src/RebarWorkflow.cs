@@ -313,10 +313,13 @@ internal static class RebarWorkflow
             var plans = new List<RebarPlan>();
             foreach (var floor in floors)
             {
-                // 1-way X keeps direction 0 (corner 0 to 1) and 1-way Y direction 1 (corner 0 to
-                // 3); 2-way and wire mesh run both.
+                // Direction 0 runs from corner 0 to 1 and direction 1 from corner 0 to 3. 1-way X
+                // keeps the one running nearer to X, 1-way Y the other; 2-way and wire mesh run
+                // both.
+                var corners = FloorPolygon(floor);
+                bool zeroAlongX = Math.Abs(corners[1].X - corners[0].X) >= Math.Abs(corners[1].Y - corners[0].Y);
                 int directions = system < 2 ? 1 : 2;
-                int offset = system == 1 ? 1 : 0;
+                int offset = system < 2 && (system == 0) != zeroAlongX ? 1 : 0;
                 // Bottom and top are added separately, each with its own type and spacing adjusted
                 // by the chosen standard.
                 if (settings.Bottom) AddSlab(plans, floor, settings.BottomType, settings.Cover, SlabSpacing(settings.BottomSpacing, settings.Standard, floor, settings.BottomType), directions, true, false, offset);

@@ -49,6 +49,12 @@ public class GeneralToolsTests
     private static List<T> Tagged<T>(Document doc, params string[] prefixes) => SyncTags.Find(doc, prefixes).Values.Select(doc.GetElement).Cast<T>().ToList();
     private static Level[] Levels(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToArray();
     private static int Count(Document doc) => new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount();
+    /// <summary>The grids at x = 0, 6000, 12000 drawn again the other way, so the first grid collected runs horizontally.</summary>
+    private static void RedrawXGridsReversed(Document doc)
+    {
+        foreach (var grid in new FilteredElementCollector(doc).OfClass(typeof(Grid)).Cast<Grid>().Take(3).ToList())
+        { var curve = (Line)grid.Curve; doc.Delete(grid.Id); Grid.Create(doc, Line.CreateBound(curve.GetEndPoint(1), curve.GetEndPoint(0))); }
+    }
 
     [Theory]
     [InlineData(" 4500, 6000*2;4500 ", "4500,6000,6000,4500", null)]
@@ -130,9 +136,8 @@ public class GeneralToolsTests
         Assert.Equal(columns.Select(c => c.Id).OrderBy(i => i.Value), Tagged<FamilyInstance>(doc, "CL:").Select(c => c.Id).OrderBy(i => i.Value));
         Assert.All(columns, c => Assert.Equal("400 x 400mm", c.Symbol.Name));
 
-        // The grids at x = 0, 6000, 12000 redrawn the other way: the first grid collected now runs horizontally; the beams stay.
-        foreach (var grid in new FilteredElementCollector(doc).OfClass(typeof(Grid)).Cast<Grid>().Take(3).ToList())
-        { var curve = (Line)grid.Curve; doc.Delete(grid.Id); Grid.Create(doc, Line.CreateBound(curve.GetEndPoint(1), curve.GetEndPoint(0))); }
+        // The x grids redrawn the other way: the beams stay.
+        RedrawXGridsReversed(doc);
         var third = Run(new CreateStructuralFrame(), doc, "Yes\nYes\n", FormDriver.Answer("Create", ("Column Type", "Concrete-Rectangular-Column : 400 x 400mm")));
         Assert.Contains("Beams added: 0", third.Output);
         Assert.Equal(beams.Select(b => b.Id).OrderBy(i => i.Value), Tagged<FamilyInstance>(doc, "BX:", "BY:").Select(b => b.Id).OrderBy(i => i.Value));
@@ -174,9 +179,8 @@ public class GeneralToolsTests
         Assert.Contains("Column joins added: 0\n  Already joined: 2", second.Output);
         Assert.Equal(floors.Select(f => f.Id), Tagged<Floor>(doc, "FL:").Select(f => f.Id));
 
-        // The grids at x = 0, 6000, 12000 redrawn the other way, so the first grid collected runs horizontally: the floors stay.
-        foreach (var grid in new FilteredElementCollector(doc).OfClass(typeof(Grid)).Cast<Grid>().Take(3).ToList())
-        { var curve = (Line)grid.Curve; doc.Delete(grid.Id); Grid.Create(doc, Line.CreateBound(curve.GetEndPoint(1), curve.GetEndPoint(0))); }
+        // The x grids redrawn the other way: the floors stay.
+        RedrawXGridsReversed(doc);
         Assert.Contains("Floors created: 0", Run(new CreateRcFloors(), doc, "Yes\n", answer).Output);
         Assert.Equal(floors.Select(f => f.Id), Tagged<Floor>(doc, "FL:").Select(f => f.Id));
     }

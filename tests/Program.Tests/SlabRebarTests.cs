@@ -180,9 +180,13 @@ public sealed class SlabRebarTests : IDisposable
         Assert.Equal(new[] { ":SL2:0:0:HK:-1:-1 x22 5938", ":SL2:0:1:HK:-1:-1 x31 4061", ":SL2:1:0:HK:-1:-1 x29 5936", ":SL2:1:1:HK:-1:-1 x41 4059" }, tags);
         Assert.All(SyncTags.Find(doc, "RB:").Keys, k => Assert.StartsWith($"RB:{floor.Id.Value}:", k));
 
-        // A 1-way Y slab keeps only the bars that run from corner 0 to corner 3; the others go.
+        // A 1-way Y slab keeps only the bars that run nearer to Y: on a second bay whose tag lists the corners from the
+        // other side, those run from corner 0 to corner 1.
+        var second = Slab(corners);
+        using (var t = new Transaction(doc, "tag")) { t.Start(); SyncTags.Set(second, "FL:1:2:0:" + string.Join(";", new[] { 0, 3, 2, 1 }.Select(i => SyncTags.Number(corners[i].X / 304.8) + "," + SyncTags.Number(corners[i].Y / 304.8)))); t.Commit(); }
+        data.Application.ActiveUIDocument!.Selection.SetElementIds(new[] { second.Id });
         Run(new SlabReinforcementGenerator(), "Yes\n", FormDriver.Answer("Preview", ("Slab System", "1-way Y"), ("Top bars", true), ("Top Bar Type", "DB12"), ("Top Spacing", "150")));
-        Assert.Equal(new[] { ":SL2:0:1:HK:-1:-1 x31 4061", ":SL2:1:1:HK:-1:-1 x41 4059" }, Tagged("RB:").Select(t => t.Substring(t.IndexOf(":SL2:", StringComparison.Ordinal))).OrderBy(t => t, StringComparer.Ordinal));
+        Assert.Equal(new[] { ":SL2:0:0:HK:-1:-1 x31 4061", ":SL2:1:0:HK:-1:-1 x41 4059" }, Tagged($"RB:{second.Id.Value}:").Select(t => t.Substring(t.IndexOf(":SL2:", StringComparison.Ordinal))).OrderBy(t => t, StringComparer.Ordinal));
     }
 
     [Fact]
