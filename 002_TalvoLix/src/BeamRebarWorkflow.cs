@@ -659,7 +659,12 @@ internal static class BeamRebarWorkflow
                 var other = candidates[j];
                 if (other.plan.Host.Id == current.plan.Host.Id) continue;
                 var layer = Layer(current.plan);
-                if (Layer(other.plan) != layer) continue;
+                // A support top bar laps with the other beam's top bars when they are on, taken
+                // one top bar and 10 mm higher, in their layer. It is then bent over the same span
+                // as this beam's top bars and stays that far below them.
+                double raise = layer == "SUPPORT" && settings.Top
+                    ? settings.TopType.BarModelDiameter + Creation.Millimeters(10) : 0;
+                if (Layer(other.plan) != (raise > 0 ? "TOP" : layer)) continue;
                 bool bothTop = layer is "TOP" or "SUPPORT";
                 var b0 = other.line.GetEndPoint(0);
                 var b1 = other.line.GetEndPoint(1);
@@ -667,7 +672,7 @@ internal static class BeamRebarWorkflow
                 if (Math.Abs(axis.DotProduct(otherAxis)) < 0.9999) continue;
                 // The lateral distance here is the full 3D offset from the other bar's line, so
                 // both vertical and horizontal spacing count.
-                double lateral = (b0 - a0).CrossProduct(axis).GetLength();
+                double lateral = (b0 - a0 - XYZ.BasisZ * raise).CrossProduct(axis).GetLength();
                 double required = (current.plan.Type.BarModelDiameter
                     + other.plan.Type.BarModelDiameter) / 2 + Creation.Millimeters(10);
                 if (lateral >= required) continue;
@@ -679,14 +684,11 @@ internal static class BeamRebarWorkflow
                 double overlapEnd = Math.Min(length, Math.Max(aStart, aEnd));
                 if (overlapEnd - overlapStart <= tolerance) continue;
                 double shift = required - lateral;
-                // Top bars are pushed further down by one top bar and 10 mm when support top bars
-                // are on, so the dogleg clears that extra layer. A support top bar is pushed down
-                // by one more when top bars are on, so it passes below this beam's bent top bars.
-                // The negative sign turns the shift downward for top, support top and side bars,
-                // away from the top layers; bottom bars shift up.
+                // Top and support top bars are pushed further down by one top bar and 10 mm when
+                // support top bars are on, so the dogleg clears that extra layer. The negative
+                // sign turns the shift downward for them and for side bars, away from the top
+                // layers; bottom bars shift up.
                 if (bothTop && settings.SupportTopBars)
-                    shift += settings.TopType.BarModelDiameter + Creation.Millimeters(10);
-                if (layer == "SUPPORT" && settings.Top)
                     shift += settings.TopType.BarModelDiameter + Creation.Millimeters(10);
                 if (layer != "BOTTOM") shift = -shift;
                 var curves = Dogleg(a0, axis, length, overlapStart, overlapEnd, shift,
