@@ -180,7 +180,7 @@ public sealed class StructureMepTests
         var sloped = m.Beam(P(0, 2000, 3000), P(6000, 2000, 3600));
         var run = Execute(new OpeningManager(), m, "Yes\n", new[] { beam, sloped }, FormDriver.Answer("Next", ("Operation", "Beam Sleeve / Opening")), FormDriver.Answer("Create", ("From Beam Bottom", "300")));
         Assert.Contains("Openings created: 2\n  Openings unchanged: 0\n  Reinforcement added: 28", run.Output);
-        string Bars(FamilyInstance b) => string.Join(" ", m.Tagged($"OBR:{b.Id}:").Select(bar => Assert.IsType<Rebar>(bar)).Select(bar => bar.GetHostId() == b.Id ? Math.Round(bar.TotalLength * 304.8) : -1).OrderBy(x => x));
+        string Bars(FamilyInstance b) => string.Join(" ", m.Tagged($"OBR:{b.Id}:").Select(bar => Assert.IsType<Rebar>(bar)).Select(bar => { Assert.Equal(b.Id, bar.GetHostId()); return Math.Round(bar.TotalLength * 304.8); }).OrderBy(x => x));
         foreach (var b in new[] { beam, sloped })
             Assert.StartsWith($"OP:BEAM:{b.Id}:OPENING:C:0.5:", SyncTags.Read(Assert.Single(m.Tagged($"OP:BEAM:{b.Id}:"))));
         Assert.Equal(14, Bars(beam).Split(' ').Length);
