@@ -67,14 +67,13 @@ public sealed class App : IExternalApplication
     {
         // The command type's full name must match a class in this assembly, or Revit fails when
         // the button is pressed.
-        var item = new PushButtonData(name, text, asm, command.FullName!)
+        return new PushButtonData(name, text, asm, command.FullName!)
         {
             ToolTip = tooltip,
             Image = Icon(icon.Replace(".png", "_16.png"), 16) ?? Icon(icon, 16),
             LargeImage = Icon(icon, 32),
             AvailabilityClassName = availability,
         };
-        return item;
     }
 
     private static void AddLarge(

@@ -69,8 +69,7 @@ namespace BrateRix.Revit.Core
         {
             // A non-object payload, such as an array, yields an empty dictionary instead of
             // throwing.
-            object json = GetJson("/health", DefaultTimeout);
-            return json as IDictionary<string, object> ?? new Dictionary<string, object>();
+            return GetJson("/health", DefaultTimeout) as IDictionary<string, object> ?? new Dictionary<string, object>();
         }
 
         /// <summary>GET /boq-template?catalog=PROJECT - the library's columns.</summary>
@@ -191,8 +190,7 @@ namespace BrateRix.Revit.Core
 
             // Asks for application/pdf, and the raw bytes are returned as received without
             // parsing.
-            Response resp = Send(HttpMethod.Post, "/reports/por4", MiniJson.Serialize(body), PdfTimeout, "application/pdf");
-            return resp.Bytes;
+            return Send(HttpMethod.Post, "/reports/por4", MiniJson.Serialize(body), PdfTimeout, "application/pdf").Bytes;
         }
 
         /// <summary>Invariant-culture number for JSON (avoids "1,5" on Thai locales).</summary>
