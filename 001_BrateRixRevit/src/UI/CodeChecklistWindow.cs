@@ -45,7 +45,7 @@ namespace BrateRix.Revit.UI
                 tb.Click += delegate
                 {
                     foreach (CheckBox cb in _boxes)
-                        cb.IsChecked = mode == 0 ? true : mode == 1 ? (bool?)false : !(cb.IsChecked ?? false);
+                        cb.IsChecked = mode == 0 ? true : mode == 1 ? false : !(cb.IsChecked ?? false);
                 };
                 topBar.Children.Add(tb);
             }
