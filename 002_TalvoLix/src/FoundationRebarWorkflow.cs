@@ -148,11 +148,11 @@ internal static class FoundationRebarWorkflow
         double faceFromSide = s.SideCover + dy / 2;
         // Vertical bars sit just inside the tie loop, which is one tie diameter plus half a
         // vertical-bar diameter from the cover.
-        double ligFromSide = s.SideCover + dy + dx / 2;
+        double verticalFromSide = s.SideCover + dy + dx / 2;
         double pMinX = b.Min.X + faceFromSide, pMaxX = b.Max.X - faceFromSide;
         double pMinY = b.Min.Y + faceFromSide, pMaxY = b.Max.Y - faceFromSide;
-        double hMinX = b.Min.X + ligFromSide, hMaxX = b.Max.X - ligFromSide;
-        double hMinY = b.Min.Y + ligFromSide, hMaxY = b.Max.Y - ligFromSide;
+        double hMinX = b.Min.X + verticalFromSide, hMaxX = b.Max.X - verticalFromSide;
+        double hMinY = b.Min.Y + verticalFromSide, hMaxY = b.Max.Y - verticalFromSide;
         if (hMaxX <= hMinX || hMaxY <= hMinY || zt <= zb)
             throw new InvalidOperationException($"Foundation {h.Id.Value} is too small for the selected cage cover and bars.");
         int corner = 0;
