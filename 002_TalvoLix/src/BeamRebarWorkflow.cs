@@ -1247,7 +1247,7 @@ internal static class BeamRebarWorkflow
             if (s.DistributionStandard is 1 or 2)
             {
                 zoneCount = 3;
-                double innerWidth = section.MaxZ - section.MinZ;
+                double sectionDepth = section.MaxZ - section.MinZ;
                 double diameter = Math.Max(
                     s.Top ? s.TopType.BarModelDiameter : 0,
                     s.Bottom ? s.BottomType.BarModelDiameter : 0);
@@ -1255,11 +1255,11 @@ internal static class BeamRebarWorkflow
                 // The effective depth is estimated as the section depth less the cover and half
                 // the main bar diameter, and is never taken below half the depth. For a 600 mm
                 // deep beam with 40 mm cover and a 20 mm bar, d = 600 - 40 - 10 = 550 mm.
-                double d = Math.Max(innerWidth - s.Cover - diameter / 2, innerWidth * 0.5);
+                double d = Math.Max(sectionDepth - s.Cover - diameter / 2, sectionDepth * 0.5);
                 // Each critical zone is twice the section depth, but no more than a quarter of the
                 // clear span. That keeps the middle zone at least half the span long. For a 600 mm
                 // deep beam on a 4000 mm span, critical = min(1200, 1000) = 1000 mm.
-                double critical = Math.Min(2 * innerWidth, length * 0.25);
+                double critical = Math.Min(2 * sectionDepth, length * 0.25);
                 zones[0] = critical; zones[1] = length - 2 * critical; zones[2] = critical;
                 // Standard 2 caps critical spacing at 6 bar diameters; otherwise the cap is 8.
                 // Both are also capped by d/4 and 150 mm.
