@@ -991,13 +991,13 @@ internal static class BeamRebarWorkflow
             var first = run[0].line;
             var axis2 = (first.GetEndPoint(1) - first.GetEndPoint(0)).Normalize();
             var origin2 = first.GetEndPoint(0);
-            double total = run.Min(x => Math.Min(
+            double totalStart = run.Min(x => Math.Min(
                 axis2.DotProduct(x.line.GetEndPoint(0) - origin2),
                 axis2.DotProduct(x.line.GetEndPoint(1) - origin2)));
             double totalEnd = run.Max(x => Math.Max(
                 axis2.DotProduct(x.line.GetEndPoint(0) - origin2),
                 axis2.DotProduct(x.line.GetEndPoint(1) - origin2)));
-            var mergedStart = origin2 + axis2 * total;
+            var mergedStart = origin2 + axis2 * totalStart;
             var mergedEnd = origin2 + axis2 * totalEnd;
             // The merged key lists the sorted distinct host ids and its end points, so the merged
             // bar is matched only by the same chain and extent.
