@@ -370,13 +370,13 @@ internal static class ColumnRebarWorkflow
               new XYZ(p.X, p.Y, zTop)), XYZ.BasisX, RebarStyle.Standard, s.MainType, hook, null, 0, 0, orientation));
     }
 
-    double stirrupMarginX = box.Min.X + tieMargin;
+    double stirrupMarginXMin = box.Min.X + tieMargin;
     double stirrupMarginXMax = box.Max.X - tieMargin;
     double stirrupMarginYMin = box.Min.Y + tieMargin;
     double stirrupMarginYMax = box.Max.Y - tieMargin;
     double stirrupZMin = box.Min.Z + tieMargin;
     double stirrupZMax = box.Max.Z - tieMargin;
-    if (stirrupMarginXMax <= stirrupMarginX || stirrupMarginYMax <= stirrupMarginYMin
+    if (stirrupMarginXMax <= stirrupMarginXMin || stirrupMarginYMax <= stirrupMarginYMin
         || stirrupZMax <= stirrupZMin)
       throw new InvalidOperationException(
           $"Column {c.Id.Value} is too small for stirrups.");
@@ -402,7 +402,7 @@ internal static class ColumnRebarWorkflow
     {
       for (int i = 0; i < s.MiddleBars; i++)
       {
-        double x = stirrupMarginX + (stirrupMarginXMax - stirrupMarginX) * (i + 1) / (s.MiddleBars + 1);
+        double x = stirrupMarginXMin + (stirrupMarginXMax - stirrupMarginXMin) * (i + 1) / (s.MiddleBars + 1);
         plans.Add(new ColumnBarPlan(c, Tag(s.StirrupType, $"MID:{i}:{s.MiddleBars}"), RebarWorkflow.Segment(
             new XYZ(x, (stirrupMarginYMin + stirrupMarginYMax) / 2, stirrupZMin),
             new XYZ(x, (stirrupMarginYMin + stirrupMarginYMax) / 2, stirrupZMax)), XYZ.BasisX,
@@ -429,7 +429,7 @@ internal static class ColumnRebarWorkflow
       // diameters plus 100 mm and must be narrower than the section.
       double overlap = s.StirrupMode == 1
           ? s.OverlapFactor * s.StirrupType.BarModelDiameter + Creation.Millimeters(100) : 0;
-      if (overlap >= stirrupMarginXMax - stirrupMarginX)
+      if (overlap >= stirrupMarginXMax - stirrupMarginXMin)
         throw new InvalidOperationException(
             $"Column {c.Id.Value}: stirrup overlap exceeds section width.");
       for (int leg = 0; leg < legs; leg++)
@@ -437,10 +437,10 @@ internal static class ColumnRebarWorkflow
         // Two legs are centred on the section: the first runs from the left edge to the middle
         // plus half the overlap, the second from the middle minus half the overlap to the right
         // edge.
-        double r0 = legs == 1 ? stirrupMarginX : leg == 0 ? stirrupMarginX
-            : (stirrupMarginX + stirrupMarginXMax - overlap) / 2;
+        double r0 = legs == 1 ? stirrupMarginXMin : leg == 0 ? stirrupMarginXMin
+            : (stirrupMarginXMin + stirrupMarginXMax - overlap) / 2;
         double r1 = legs == 1 ? stirrupMarginXMax : leg == 0
-            ? (stirrupMarginX + stirrupMarginXMax + overlap) / 2 : stirrupMarginXMax;
+            ? (stirrupMarginXMin + stirrupMarginXMax + overlap) / 2 : stirrupMarginXMax;
         // Zone offset, height and spacing are in the key, so editing any zone replaces its tie
         // sets. Zones after the first leave out their first tie, which the zone below already
         // has at that height.
