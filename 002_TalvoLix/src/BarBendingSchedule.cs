@@ -80,7 +80,7 @@ public sealed class BarBendingSchedule : IExternalCommand
                 }
 
             // ---- summary: the first lines of the BBS + export -------------------------------- //
-            double tonnes = lines.Sum(l => l.WeightKg);
+            double totalKg = lines.Sum(l => l.WeightKg);
             var text = new StringBuilder();
             // The dialog shows only the first 14 marks; the rest appear only in the CSV.
             foreach (var l in lines.Take(14))
@@ -92,7 +92,7 @@ public sealed class BarBendingSchedule : IExternalCommand
 
             var choice = new TaskDialog("Bar Bending Schedule")
             {
-                MainInstruction = $"{lines.Count} bar mark(s) · {lines.Sum(l => l.Quantity):N0} bars · {tonnes:N0} kg",
+                MainInstruction = $"{lines.Count} bar mark(s) · {lines.Sum(l => l.Quantity):N0} bars · {totalKg:N0} kg",
                 MainContent = text.ToString(),
                 CommonButtons = TaskDialogCommonButtons.Close
             };
