@@ -94,10 +94,10 @@ namespace TalvoLix {
                         MainContent = text.ToString(),
                         CommonButtons = TaskDialogCommonButtons.Close
                     };
-                    report.AddCommandLink((TaskDialogCommandLinkId)1001, "Save as CSV (opens in Excel)", "By host category and diameter, plus the stock-bar order.");
+                    report.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Save as CSV (opens in Excel)", "By host category and diameter, plus the stock-bar order.");
                     // Only the save link writes a file. Closing the dialog still counts as
                     // success, because the report has already been shown.
-                    if (report.Show() != (TaskDialogResult)1001) {
+                    if (report.Show() != TaskDialogResult.CommandLink1) {
                         return Result.Succeeded;
                     }
                     using (System.Windows.Forms.SaveFileDialog save = new System.Windows.Forms.SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = System.IO.Path.GetFileNameWithoutExtension(doc.Title) + "-rebar-quantities.csv" }) {
