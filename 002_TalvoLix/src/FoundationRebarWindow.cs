@@ -125,13 +125,13 @@ internal static class FoundationRebarWindow
 			ClipToBounds = true,
 			MinHeight = 320
 		};
-		var fileInfo = DalnevexUi.Label(w,
+		var foundationInfo = DalnevexUi.Label(w,
 			sample == null
 				? $"{hostCount} foundation(s)"
 				: $"{hostCount} foundation(s) · first: {units.Format(sample.Width)} × {units.Format(sample.Length)} × {units.Format(sample.Thickness)}");
 		var preview = new DockPanel();
-		DockPanel.SetDock(fileInfo, Dock.Bottom);
-		preview.Children.Add(fileInfo);
+		DockPanel.SetDock(foundationInfo, Dock.Bottom);
+		preview.Children.Add(foundationInfo);
 		preview.Children.Add(canvas);
 
 		var body = new Grid { Margin = new Thickness(20, 16, 20, 8) };
