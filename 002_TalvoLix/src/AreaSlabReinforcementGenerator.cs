@@ -177,16 +177,16 @@ public sealed class AreaSlabReinforcementGenerator : IExternalCommand
         // In one-way slabs the second direction carries the temperature bar and spacing, while the
         // first direction keeps the main bar; two-way slabs use the main bar and the two-way
         // spacing in both directions.
-        double main = oneWay ? settings.OneWayMainSpacing : settings.TwoWaySpacing; double temperature = oneWay ? settings.OneWayTemperatureSpacing : settings.TwoWaySpacing; RebarBarType majorType = oneWay ? settings.TemperatureBar : settings.MainBar;
+        double main = oneWay ? settings.OneWayMainSpacing : settings.TwoWaySpacing; double temperature = oneWay ? settings.OneWayTemperatureSpacing : settings.TwoWaySpacing; RebarBarType minorType = oneWay ? settings.TemperatureBar : settings.MainBar;
         if (topping)
         {
             SetElementId(area, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1, settings.MainBar.Id); SetDouble(area, BuiltInParameter.REBAR_SYSTEM_SPACING_TOP_DIR_1, main);
-            SetElementId(area, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2, majorType.Id); SetDouble(area, BuiltInParameter.REBAR_SYSTEM_SPACING_TOP_DIR_2, temperature);
+            SetElementId(area, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2, minorType.Id); SetDouble(area, BuiltInParameter.REBAR_SYSTEM_SPACING_TOP_DIR_2, temperature);
         }
         else
         {
             SetElementId(area, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_1, settings.MainBar.Id); SetDouble(area, BuiltInParameter.REBAR_SYSTEM_SPACING_BOTTOM_DIR_1, main);
-            SetElementId(area, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_2, majorType.Id); SetDouble(area, BuiltInParameter.REBAR_SYSTEM_SPACING_BOTTOM_DIR_2, temperature);
+            SetElementId(area, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_2, minorType.Id); SetDouble(area, BuiltInParameter.REBAR_SYSTEM_SPACING_BOTTOM_DIR_2, temperature);
         }
     }
 
