@@ -43,18 +43,17 @@ internal static class FoundationRebarWorkflow
         }
         // Only the first host's bounds are passed to the dialog as a size sample, and it may be
         // null.
-        global::TalvoLix.FoundationRebarWindow.Sample sample = hosts[0].get_BoundingBox(null) is { } sb
+        FoundationRebarWindow.Sample sample = hosts[0].get_BoundingBox(null) is { } sb
             ? new(sb.Max.X - sb.Min.X, sb.Max.Y - sb.Min.Y, sb.Max.Z - sb.Min.Z) : null;
         var unit = new ProjectLength(doc.GetUnits());
         var (action, settings) = FoundationRebarWindow.Show(data.Application.MainWindowHandle, unit, baseTypes, hosts.Length, sample);
-        FoundationSettings value = settings;
         try
         {
             if (action == FoundationRebarWindow.Action.Delete) return Delete(doc, hosts);
-            if (action != FoundationRebarWindow.Action.Apply || value == null) return Result.Cancelled;
+            if (action != FoundationRebarWindow.Action.Apply || settings == null) return Result.Cancelled;
 
             List<RebarPlan> plans = new();
-            foreach (FamilyInstance x in hosts) Build(plans, x, value);
+            foreach (FamilyInstance x in hosts) Build(plans, x, settings);
             HashSet<string> keys = plans.Select(x => x.Key).ToHashSet();
             // Two plans with one key would share a single tag, and a later sync could not tell
             // them apart.
