@@ -132,10 +132,9 @@ public sealed class AutoDropPanelCmd : IExternalCommand
     }
     private static double AlignedOffset(Document doc, Floor slab, FloorType dropType)
     {
-        double slabOffset = slab.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0;
         // Places the panel top flush with the slab top: a floor's height offset places its top,
         // so the panel takes the slab's offset and its extra thickness hangs below the slab.
-        return slabOffset;
+        return slab.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0;
     }
     /// <summary>
     /// Sizes go through SyncTags.Number so the same width always gives the same key text and
