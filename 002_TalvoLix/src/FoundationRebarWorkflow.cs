@@ -43,18 +43,17 @@ internal static class FoundationRebarWorkflow
         }
         // Only the first host's bounds are passed to the dialog as a size sample, and it may be
         // null.
-        global::TalvoLix.FoundationRebarWindow.Sample sample = hosts[0].get_BoundingBox(null) is { } sb
+        FoundationRebarWindow.Sample sample = hosts[0].get_BoundingBox(null) is { } sb
             ? new(sb.Max.X - sb.Min.X, sb.Max.Y - sb.Min.Y, sb.Max.Z - sb.Min.Z) : null;
         var unit = new ProjectLength(doc.GetUnits());
         var (action, settings) = FoundationRebarWindow.Show(data.Application.MainWindowHandle, unit, baseTypes, hosts.Length, sample);
-        FoundationSettings value = settings;
         try
         {
             if (action == FoundationRebarWindow.Action.Delete) return Delete(doc, hosts);
-            if (action != FoundationRebarWindow.Action.Apply || value == null) return Result.Cancelled;
+            if (action != FoundationRebarWindow.Action.Apply || settings == null) return Result.Cancelled;
 
             List<RebarPlan> plans = new();
-            foreach (FamilyInstance x in hosts) Build(plans, x, value);
+            foreach (FamilyInstance x in hosts) Build(plans, x, settings);
             HashSet<string> keys = plans.Select(x => x.Key).ToHashSet();
             // Two plans with one key would share a single tag, and a later sync could not tell
             // them apart.
@@ -148,11 +147,11 @@ internal static class FoundationRebarWorkflow
         double faceFromSide = s.SideCover + dy / 2;
         // Vertical bars sit just inside the tie loop, which is one tie diameter plus half a
         // vertical-bar diameter from the cover.
-        double ligFromSide = s.SideCover + dy + dx / 2;
+        double verticalFromSide = s.SideCover + dy + dx / 2;
         double pMinX = b.Min.X + faceFromSide, pMaxX = b.Max.X - faceFromSide;
         double pMinY = b.Min.Y + faceFromSide, pMaxY = b.Max.Y - faceFromSide;
-        double hMinX = b.Min.X + ligFromSide, hMaxX = b.Max.X - ligFromSide;
-        double hMinY = b.Min.Y + ligFromSide, hMaxY = b.Max.Y - ligFromSide;
+        double hMinX = b.Min.X + verticalFromSide, hMaxX = b.Max.X - verticalFromSide;
+        double hMinY = b.Min.Y + verticalFromSide, hMaxY = b.Max.Y - verticalFromSide;
         if (hMaxX <= hMinX || hMaxY <= hMinY || zt <= zb)
             throw new InvalidOperationException($"Foundation {h.Id.Value} is too small for the selected cage cover and bars.");
         int corner = 0;
