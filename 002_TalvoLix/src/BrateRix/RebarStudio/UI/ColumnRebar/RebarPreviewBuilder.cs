@@ -42,9 +42,9 @@ public static class RebarPreviewBuilder
         // Bar centres sit in from the face by cover, the full hoop diameter and half the main bar.
         // For example, cover 40, hoop 10 and main 20 give 60, so a 400 mm wide column has halfX =
         // 140.
-        double halfCover = vm.CoverMm + hoop.DiameterMm + main.DiameterMm / 2.0;
-        double halfX = cw / 2.0 - halfCover;
-        double halfY = cd / 2.0 - halfCover;
+        double barInset = vm.CoverMm + hoop.DiameterMm + main.DiameterMm / 2.0;
+        double halfX = cw / 2.0 - barInset;
+        double halfY = cd / 2.0 - barInset;
 
         // Bar positions around the section (matching the geometry the generator creates).
         var pos = new List<(double X, double Y)>();
