@@ -178,7 +178,7 @@ public static class RebarPreviewBuilder
         double half = 1500.0; // 3000 square ref grid, plenty for a 600 column
         // The grid sits 1 mm below the footing underside to avoid z-fighting with that face.
         double z = -footingDepthMm - 1.0;
-        for (double v = -1500; v <= 1500; v += 500)
+        for (double v = -half; v <= half; v += 500)
         {
             AddPolyline(mesh, new List<Point3D> { P(v, -half, z), P(v, half, z) }, 0.0025);
             AddPolyline(mesh, new List<Point3D> { P(-half, v, z), P(half, v, z) }, 0.0025);
