@@ -42,9 +42,9 @@ public static class RebarPreviewBuilder
         // Bar centres sit in from the face by cover, the full hoop diameter and half the main bar.
         // For example, cover 40, hoop 10 and main 20 give 60, so a 400 mm wide column has halfX =
         // 140.
-        double halfCover = vm.CoverMm + hoop.DiameterMm + main.DiameterMm / 2.0;
-        double halfX = cw / 2.0 - halfCover;
-        double halfY = cd / 2.0 - halfCover;
+        double barInset = vm.CoverMm + hoop.DiameterMm + main.DiameterMm / 2.0;
+        double halfX = cw / 2.0 - barInset;
+        double halfY = cd / 2.0 - barInset;
 
         // Bar positions around the section (matching the geometry the generator creates).
         var pos = new List<(double X, double Y)>();
@@ -178,7 +178,7 @@ public static class RebarPreviewBuilder
         double half = 1500.0; // 3000 square ref grid, plenty for a 600 column
         // The grid sits 1 mm below the footing underside to avoid z-fighting with that face.
         double z = -footingDepthMm - 1.0;
-        for (double v = -1500; v <= 1500; v += 500)
+        for (double v = -half; v <= half; v += 500)
         {
             AddPolyline(mesh, new List<Point3D> { P(v, -half, z), P(v, half, z) }, 0.0025);
             AddPolyline(mesh, new List<Point3D> { P(-half, v, z), P(half, v, z) }, 0.0025);
