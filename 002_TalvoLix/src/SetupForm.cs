@@ -17,7 +17,7 @@ using CheckBox = System.Windows.Controls.CheckBox;
 using Orientation = System.Windows.Controls.Orientation;
 using WinForms = System.Windows.Forms;
 using VertAlign = System.Windows.VerticalAlignment;
-using HertAlign = System.Windows.HorizontalAlignment;
+using HorzAlign = System.Windows.HorizontalAlignment;
 
 namespace TalvoLix
 {
@@ -175,7 +175,7 @@ namespace TalvoLix
                 Child = new TextBlock
                 {
                     Text = "\u25C6", Foreground = new SolidColorBrush(Color.FromRgb(0x4D, 0xAB, 0xF7)),
-                    FontSize = 14, HorizontalAlignment = HertAlign.Center, VerticalAlignment = VertAlign.Center
+                    FontSize = 14, HorizontalAlignment = HorzAlign.Center, VerticalAlignment = VertAlign.Center
                 }
             });
             var titles = new StackPanel { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VertAlign.Center };
@@ -198,7 +198,7 @@ namespace TalvoLix
                 BorderThickness = new Thickness(0, 1, 0, 0),
                 Padding = new Thickness(20, 12, 20, 12)
             };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HertAlign.Right };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorzAlign.Right };
             var cancel = new Button
             {
                 Content = "Cancel", IsCancel = true, MinWidth = 88, Height = 34,
