@@ -265,8 +265,8 @@ namespace TalvoLix
                 // The manifest resource name is the default namespace, then the folder, then the
                 // file name, so images must be embedded under an Images folder.
                 string resource = $"TalvoLix.Images.{name}.png";
-                button.LargeImage = (ImageSource)EmbeddedImage(resource, 32);
-                button.Image = (ImageSource)EmbeddedImage(resource, 16);
+                button.LargeImage = EmbeddedImage(resource, 32);
+                button.Image = EmbeddedImage(resource, 16);
             }
         }
 
