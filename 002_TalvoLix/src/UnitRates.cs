@@ -29,12 +29,12 @@ internal static class UnitRates
         var lineNo = 0;
         // Rows are numbered from 1, counting blank and comment lines, so problem messages match
         // the line a user sees in an editor.
-        foreach (var raw0 in csv.Split('\n'))   // split on LF; the trim strips any CR left behind
+        foreach (var raw in csv.Split('\n'))   // split on LF; the trim strips any CR left behind
         {
             lineNo++;
             // The BOM is stripped on every line, not just the first. Trim runs first, so a CR left
             // by a CRLF ending is already gone.
-            var line = raw0.Trim().TrimStart('\uFEFF');
+            var line = raw.Trim().TrimStart('\uFEFF');
             if (line.Length == 0 || line.StartsWith('#')) continue;
             // The separator is chosen per row, so one file can mix ';' rows and ',' rows.
             var parts = Split(line, line.Contains(';') && !line.Contains(',') ? ';' : ',');
