@@ -363,12 +363,12 @@ namespace TalvoLix
             // Both the lintel and the jambs are measured from the top of the bounding box, not
             // from any wall height parameter.
             double wallTop = wallBoundingBox.Max.Z;
-            XYZ storedPoint1 = wallCurve.GetEndPoint(0);
-            XYZ storedPoint2 = wallCurve.GetEndPoint(1);
+            XYZ endPoint1 = wallCurve.GetEndPoint(0);
+            XYZ endPoint2 = wallCurve.GetEndPoint(1);
             // The direction from the first end point to the second. Jamb 1 is inset forward from
             // point 1 and jamb 2 is inset backward from point 2, so both stay inside the wall's
             // length.
-            XYZ wallAxis = (storedPoint2 - storedPoint1).Normalize();
+            XYZ wallAxis = (endPoint2 - endPoint1).Normalize();
             // A horizontal unit vector across the wall thickness. For a wall along +X this is +Y.
             XYZ wallSide = XYZ.BasisZ.CrossProduct(wallAxis).Normalize();
 
@@ -381,8 +381,8 @@ namespace TalvoLix
             {
                 // Lintel: one box along the full wall length at the top of the wall,
                 // as wide as the wall and reinforcementDepth high.
-                XYZ lintelCenter = new XYZ((storedPoint1.X + storedPoint2.X) / 2,
-                    (storedPoint1.Y + storedPoint2.Y) / 2, wallTop - reinforcementDepth / 2);
+                XYZ lintelCenter = new XYZ((endPoint1.X + endPoint2.X) / 2,
+                    (endPoint1.Y + endPoint2.Y) / 2, wallTop - reinforcementDepth / 2);
                 CreateBox(uidoc.Document, lintelCenter, wallAxis, wallSide,
                     wallCurve.Length, wallWidth, reinforcementDepth, "BrateRix - Lintel");
             }
@@ -397,8 +397,8 @@ namespace TalvoLix
                 // outer face lines up with the wall end. A 3000 mm wall then has its jamb centres
                 // 2850 mm apart.
                 double inset = wallWidth / 2;
-                XYZ jamb1 = storedPoint1 + wallAxis * inset;
-                XYZ jamb2 = storedPoint2 - wallAxis * inset;
+                XYZ jamb1 = endPoint1 + wallAxis * inset;
+                XYZ jamb2 = endPoint2 - wallAxis * inset;
                 XYZ jamb1Center = new XYZ(jamb1.X, jamb1.Y, jambBottom + height / 2);
                 XYZ jamb2Center = new XYZ(jamb2.X, jamb2.Y, jambBottom + height / 2);
                 // Here the axis is vertical, so axisLength becomes the full height. The post is
