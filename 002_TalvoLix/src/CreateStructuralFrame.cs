@@ -59,11 +59,11 @@ public sealed class CreateStructuralFrame : IExternalCommand
         var s = dialog.Settings;
         // These counts are the numbers of grid lines in each family and bound every intersection
         // loop below.
-        int existingGridCount = currentX.Length;
-        int existingLevelCount = currentY.Length;
+        int xGridCount = currentX.Length;
+        int yGridCount = currentY.Length;
         var managedBeforeRun = SyncTags.Find(doc, "GX:", "GY:", "CL:", "BX:", "BY:", "FD:");
-        int requestedGridLines = existingGridCount + existingLevelCount;
-        int intersections = existingGridCount * existingLevelCount;
+        int requestedGridLines = xGridCount + yGridCount;
+        int intersections = xGridCount * yGridCount;
         // This confirmation runs before any transaction starts. Its counts are indicative only.
         if (!ChangePreview.Confirm("Structural Frame Generator", $"Grid lines requested: {requestedGridLines}\nGrid intersections: {intersections}\nProject Levels available: {existingLevels.Length}\nCurrently managed frame and foundation elements: {managedBeforeRun.Count}\n\nThe exact add/remove count depends on the selected base Level, families and existing matching members. Only tagged elements are synchronized.")) return Result.Cancelled;
         try
@@ -207,7 +207,7 @@ public sealed class CreateStructuralFrame : IExternalCommand
             for (int li = 0; li < levels.Count - 1; li++)
             {
                 var baseLevel = levels[li]; var topLevel = levels[li + 1];
-                for (int x = 0; x < existingGridCount; x++) for (int y = 0; y < existingLevelCount; y++)
+                for (int x = 0; x < xGridCount; x++) for (int y = 0; y < yGridCount; y++)
                 {
                     var point = PlacementPoint(x, y, baseLevel.ProjectElevation);
                     // An existing column blocks placement only if it lies within 1 mm horizontally
@@ -239,7 +239,7 @@ public sealed class CreateStructuralFrame : IExternalCommand
             for (int li = 1; li < levels.Count; li++)
             {
                 var level = levels[li]; double z = level.ProjectElevation;
-                if (s.BeamsX) for (int j = 0; j < existingLevelCount; j++) for (int i = 0; i < existingGridCount - 1; i++)
+                if (s.BeamsX) for (int j = 0; j < yGridCount; j++) for (int i = 0; i < xGridCount - 1; i++)
                 {
                     var line = Line.CreateBound(PlacementPoint(i, j, z), PlacementPoint(i + 1, j, z));
                     var key = Key($"BX:{beamType.Id.Value}:{level.Id.Value}", line.GetEndPoint(0), line.GetEndPoint(1)); desired.Add(key);
@@ -248,7 +248,7 @@ public sealed class CreateStructuralFrame : IExternalCommand
                     if (HasBeam(existingBeams, line)) { skipped++; continue; }
                     var b = doc.Create.NewFamilyInstance(line, beamType, level, StructuralType.Beam); SyncTags.Set(b, key); existingBeams.Add(line); createdBeams++;
                 }
-                if (s.BeamsY) for (int i = 0; i < existingGridCount; i++) for (int j = 0; j < existingLevelCount - 1; j++)
+                if (s.BeamsY) for (int i = 0; i < xGridCount; i++) for (int j = 0; j < yGridCount - 1; j++)
                 {
                     var line = Line.CreateBound(PlacementPoint(i, j, z), PlacementPoint(i, j + 1, z));
                     var key = Key($"BY:{beamType.Id.Value}:{level.Id.Value}", line.GetEndPoint(0), line.GetEndPoint(1)); desired.Add(key);
@@ -265,7 +265,7 @@ public sealed class CreateStructuralFrame : IExternalCommand
                 // matched only by key above.
                 var existingFoundations = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralFoundation)
                     .WhereElementIsNotElementType().Cast<FamilyInstance>().Where(f => SyncTags.Read(f) is null || !SyncTags.Read(f)!.StartsWith("FD:")).ToList();
-                for (int x = 0; x < existingGridCount; x++) for (int y = 0; y < existingLevelCount; y++)
+                for (int x = 0; x < xGridCount; x++) for (int y = 0; y < yGridCount; y++)
                 {
                     var point = PlacementPoint(x, y, baseLevel.ProjectElevation);
                     var key = $"FD:{foundationType.Id.Value}:{Number(point.X)}:{Number(point.Y)}:{baseLevel.Id.Value}"; desired.Add(key);
