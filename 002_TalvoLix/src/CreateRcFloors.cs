@@ -131,18 +131,18 @@ public sealed class CreateRcFloors : IExternalCommand
         var orthogonal = tagged.Where(pair => pair.Key.StartsWith("GY:")).Select(pair => doc.GetElement(pair.Value) as Grid).Select(grid => grid?.Curve as Line).Where(line => line is not null).Cast<Line>().ToArray();
         if (lines.Length < 2 || orthogonal.Length < 2)
         {
-            var headlessOnly = new FilteredElementCollector(doc).OfClass(typeof(Grid)).Cast<Grid>().Select(grid => grid.Curve as Line).Where(line => line is not null).Cast<Line>().ToArray();
+            var gridLines = new FilteredElementCollector(doc).OfClass(typeof(Grid)).Cast<Grid>().Select(grid => grid.Curve as Line).Where(line => line is not null).Cast<Line>().ToArray();
             // Four straight grids are the minimum for two lines in each of two directions.
-            if (headlessOnly.Length < 4) return new List<List<XYZ>>();
+            if (gridLines.Length < 4) return new List<List<XYZ>>();
             // A dot product under 0.1 counts as orthogonal, roughly within 6 degrees of a right
             // angle. The first family is the one running nearest to Y, whichever grid was
             // collected first, so the bays keep their corner order.
-            var firstDirection = headlessOnly.OrderBy(line => Math.Abs(line.Direction.X)).First().Direction; var secondDirection = headlessOnly.Select(line => line.Direction).FirstOrDefault(direction => Math.Abs(firstDirection.DotProduct(direction)) < .1);
+            var firstDirection = gridLines.OrderBy(line => Math.Abs(line.Direction.X)).First().Direction; var secondDirection = gridLines.Select(line => line.Direction).FirstOrDefault(direction => Math.Abs(firstDirection.DotProduct(direction)) < .1);
             if (secondDirection is null) return new List<List<XYZ>>();
             // A dot product over 0.999 counts as parallel in either direction, so grids drawn
             // opposite ways are grouped together; skewed grids outside both bands are ignored.
-            lines = headlessOnly.Where(line => Math.Abs(line.Direction.DotProduct(firstDirection)) > .999).ToArray();
-            orthogonal = headlessOnly.Where(line => Math.Abs(line.Direction.DotProduct(secondDirection)) > .999).ToArray();
+            lines = gridLines.Where(line => Math.Abs(line.Direction.DotProduct(firstDirection)) > .999).ToArray();
+            orthogonal = gridLines.Where(line => Math.Abs(line.Direction.DotProduct(secondDirection)) > .999).ToArray();
         }
         if (lines.Length < 2 || orthogonal.Length < 2) return new List<List<XYZ>>();
         return BayGeometry.BuildBayPolygons(lines, orthogonal);
