@@ -61,13 +61,13 @@ public sealed class MepClashCheckCmd : IExternalCommand
                 // One filter per route is reused for all its candidates; a true geometric
                 // intersection counts as a hard clash, while a box-only near miss becomes a
                 // clearance warning.
-                var contains = new ElementIntersectsElementFilter(route);
+                var intersectsRoute = new ElementIntersectsElementFilter(route);
                 foreach (var (host, _) in candidates)
                 {
                     bool hardClash;
                     // If Revit cannot evaluate the intersection for a pair, the pair falls back to
                     // a clearance warning instead of aborting the whole check.
-                    try { hardClash = contains.PassesFilter(host); }
+                    try { hardClash = intersectsRoute.PassesFilter(host); }
                     catch (Autodesk.Revit.Exceptions.ApplicationException) { hardClash = false; }
                     var map = hardClash ? hard : soft;
                     // A route that touches several structural elements keeps one entry with all of
@@ -98,7 +98,7 @@ public sealed class MepClashCheckCmd : IExternalCommand
 
             // The opening clearance is never below 25 mm, so a 0 mm check clearance still yields
             // openings with a 25 mm gap.
-            var returnGap = System.Math.Max(clearance, Creation.Millimeters(25));
+            var openingClearance = System.Math.Max(clearance, Creation.Millimeters(25));
             // Only structural floors and framing count as cuttable crossings; columns and
             // foundations are never counted, and each route-host pair counts once.
             var crossings = hard.Sum(x => x.Value.Count(h => h is Floor f && ClashOpenings.IsStructural(f) || h.Category?.Id.Value == (long)BuiltInCategory.OST_StructuralFraming));
@@ -110,7 +110,7 @@ public sealed class MepClashCheckCmd : IExternalCommand
             };
             if (crossings > 0) dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1,
                 $"Create sleeves / openings for {crossings} beam and floor clash(es)",
-                "Round routes get a round sleeve, ducts and trays a rectangular opening, each with the " + length.Format(returnGap)
+                "Round routes get a round sleeve, ducts and trays a rectangular opening, each with the " + length.Format(openingClearance)
                 + " clearance. You confirm before anything is created.");
             var choice = dialog.Show();
             if (choice is TaskDialogResult.CommandLink1)
@@ -118,11 +118,11 @@ public sealed class MepClashCheckCmd : IExternalCommand
                 // Declining the preview still ends the command as succeeded, since the check
                 // itself completed.
                 if (!ChangePreview.Confirm("Clash → Openings",
-                    $"Beam / floor clashes to open: {crossings}\nClearance around each route: {length.Format(returnGap)}\n\nSleeves keep 50 mm from beam edges; clashes that do not fit are listed afterwards. Columns are never cut."))
+                    $"Beam / floor clashes to open: {crossings}\nClearance around each route: {length.Format(openingClearance)}\n\nSleeves keep 50 mm from beam edges; clashes that do not fit are listed afterwards. Columns are never cut."))
                     return Result.Succeeded;
                 using var transaction = new Transaction(doc, "TalvoLix - Openings for MEP clashes");
                 transaction.Start();
-                var outcome = ClashOpenings.Create(doc, hard, returnGap);
+                var outcome = ClashOpenings.Create(doc, hard, openingClearance);
                 // A commit that does not end as Committed is turned into an error, so the result
                 // dialog is shown only for committed changes.
                 if (transaction.Commit() != TransactionStatus.Committed)
@@ -183,11 +183,11 @@ public sealed class MepEndpointCheckCmd : IExternalCommand
             }
             data.Application.ActiveUIDocument.Selection.SetElementIds(open.Keys.ToList());
             // The list stops at 10 routes; an empty string means no route had an open end.
-            var open2 = string.Join("\n", open.Take(10).Select(x => MepClashCheckCmd.Describe(doc.GetElement(x.Key))
+            var listing = string.Join("\n", open.Take(10).Select(x => MepClashCheckCmd.Describe(doc.GetElement(x.Key))
                 + $": {x.Value} open endpoint(s)"));
             TaskDialog.Show("MEP Endpoint Check",
                 $"MEP routes checked: {routes.Length}\nRoutes with open endpoints: {open.Count}"
-                + (open2 == "" ? "\n\nNo open endpoints were found." : "\n\nSelected routes:\n" + open2));
+                + (listing == "" ? "\n\nNo open endpoints were found." : "\n\nSelected routes:\n" + listing));
             return Result.Succeeded;
         }
         catch (Exception ex)
