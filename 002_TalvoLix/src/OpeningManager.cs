@@ -89,10 +89,9 @@ public sealed class OpeningManager : IExternalCommand
                 TaskDialog.Show("Opening & Shaft Manager", "This opening already exists. No duplicate was created.");
                 return Result.Succeeded;
             }
-            string caption = "Opening & Shaft Manager";
             // Confirmation happens before the transaction starts, so cancelling here changes
             // nothing.
-            if (!ChangePreview.Confirm(caption, $"Create: 1 {(shaft ? "vertical shaft" : "floor opening")}\nGrid bay: {bay.SelectedItem}\nBottom Level: {baseLevel.Name}\nTop Level: {(shaft ? host.Name : "host floor")}\n\nNo existing opening will be removed.")) return Result.Cancelled;
+            if (!ChangePreview.Confirm("Opening & Shaft Manager", $"Create: 1 {(shaft ? "vertical shaft" : "floor opening")}\nGrid bay: {bay.SelectedItem}\nBottom Level: {baseLevel.Name}\nTop Level: {(shaft ? host.Name : "host floor")}\n\nNo existing opening will be removed.")) return Result.Cancelled;
             using var tx = new Transaction(doc, "TalvoLix - Create Opening");
             tx.Start(); var curves = new CurveArray();
             // A floor opening sketch is placed at the floor's lowest bounding-box Z, falling back
@@ -175,8 +174,7 @@ public sealed class OpeningManager : IExternalCommand
                     throw new ArgumentException("Trimmer Bars / Face must be a whole number from 1 to 8.");
                 rebarCover = length.Parse(cover.Text, "Rebar Cover"); if (rebarCover <= 0) throw new ArgumentException("Rebar Cover must be positive.");
             }
-            string captionOpening = "Beam Sleeve / Opening";
-            if (!ChangePreview.Confirm(captionOpening, $"Create: {beams.Length} {(choice.SelectedIndex == 1 ? "beam sleeve(s)" : "beam opening(s)")}\nShape: {(circular ? "Circular" : "Rectangular")}\nPosition: {percent * 100:0.##}% along each beam\n\nEvery opening is checked against its host beam edges.")) return Result.Cancelled;
+            if (!ChangePreview.Confirm("Beam Sleeve / Opening", $"Create: {beams.Length} {(choice.SelectedIndex == 1 ? "beam sleeve(s)" : "beam opening(s)")}\nShape: {(circular ? "Circular" : "Rectangular")}\nPosition: {percent * 100:0.##}% along each beam\n\nEvery opening is checked against its host beam edges.")) return Result.Cancelled;
             int created = 0, unchanged = 0, rebarCreated = 0;
             using var tx = new Transaction(doc, "TalvoLix - Create Beam Openings");
             tx.Start();
