@@ -340,17 +340,17 @@ public sealed class OpeningManager : IExternalCommand
             double step = Math.Max(Creation.Millimeters(50), Math.Floor(Math.Min(pitch / 4, Math.Min(6 * barDiameter, Creation.Millimeters(150))) / Creation.Millimeters(25)) * Creation.Millimeters(25));
             double tieSideMin = section.SideMin + cover + barRadius, tieSideMax = section.SideMax - cover - barRadius;
             double tieMinZ = section.MinZ + cover + barRadius, tieMaxZ = section.MaxZ - cover - barRadius;
-            for (int side2 = 0; side2 < 2; side2++)
+            for (int openingSide = 0; openingSide < 2; openingSide++)
                 for (int i = 0; i < 3; i++)
                 {
                     // Side 0 steps back toward the beam start and side 1 steps forward, starting
                     // one cover from the opening edge.
-                    double station = side2 == 0 ? centerDistance - openingWidth / 2 - cover - i * step : centerDistance + openingWidth / 2 + cover + i * step;
+                    double station = openingSide == 0 ? centerDistance - openingWidth / 2 - cover - i * step : centerDistance + openingWidth / 2 + cover + i * step;
                     XYZ P(double offset, double height) => origin + axis * station + side * offset + XYZ.BasisZ * (height - origin.Z - axis.Z * centerDistance);
                     // Ties that would fall within cover of a beam end are skipped, so their role
                     // keys are never created.
                     if (station > cover && station < line.Length - cover)
-                        Add($"TIE:{side2}:{i}", RebarWorkflow.Loop(P(tieSideMin, tieMinZ), P(tieSideMax, tieMinZ), P(tieSideMax, tieMaxZ), P(tieSideMin, tieMaxZ)), axis, RebarStyle.StirrupTie);
+                        Add($"TIE:{openingSide}:{i}", RebarWorkflow.Loop(P(tieSideMin, tieMinZ), P(tieSideMax, tieMinZ), P(tieSideMax, tieMaxZ), P(tieSideMin, tieMaxZ)), axis, RebarStyle.StirrupTie);
                 }
             return made;
         }
