@@ -20,10 +20,10 @@ var issues = new System.Collections.Generic.List<CheckIssue>();
 // Grids tagged "GX:"/"GY:" are used only when at least one of each prefix exists; otherwise every
 // grid in the document is used, so a half-tagged set never yields intersections along one axis
 // only.
-var gridById = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.OfType<Autodesk.Revit.DB.Grid>(global::System.Linq.Enumerable.Select(global::TalvoLix.SyncTags.Find(doc, new[] { "GX:", "GY:" }).Values, id => doc.GetElement(id)))); if (!global::System.Linq.Enumerable.Any(gridById, grid => global::TalvoLix.SyncTags.Read(grid)?.StartsWith("GX:") == true) || !global::System.Linq.Enumerable.Any(gridById, grid => global::TalvoLix.SyncTags.Read(grid)?.StartsWith("GY:") == true))
-                gridById = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Grid>(new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Grid))));
+var gridElements = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.OfType<Autodesk.Revit.DB.Grid>(global::System.Linq.Enumerable.Select(global::TalvoLix.SyncTags.Find(doc, new[] { "GX:", "GY:" }).Values, id => doc.GetElement(id)))); if (!global::System.Linq.Enumerable.Any(gridElements, grid => global::TalvoLix.SyncTags.Read(grid)?.StartsWith("GX:") == true) || !global::System.Linq.Enumerable.Any(gridElements, grid => global::TalvoLix.SyncTags.Read(grid)?.StartsWith("GY:") == true))
+                gridElements = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Grid>(new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Grid))));
             // Only straight grids take part; curved grids have no Line curve and are dropped.
-            var grids = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Line>(global::System.Linq.Enumerable.Where(global::System.Linq.Enumerable.Select(gridById, g => g.Curve as Autodesk.Revit.DB.Line), x => x != null)));
+            var grids = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Cast<Autodesk.Revit.DB.Line>(global::System.Linq.Enumerable.Where(global::System.Linq.Enumerable.Select(gridElements, g => g.Curve as Autodesk.Revit.DB.Line), x => x != null)));
             var intersections = Intersections(grids);
 
             var columns = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Cast<Autodesk.Revit.DB.FamilyInstance>(new Autodesk.Revit.DB.FilteredElementCollector(doc)
@@ -52,14 +52,14 @@ var gridById = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumer
                     issues.Add(new CheckIssue("Warning", "Column", column.Id, level, "Column is not located at a grid intersection.", CheckFix.SnapColumn, target));
                 }
 
-                var depth = column.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM);
-                var top = column.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM);
+                var baseOffset = column.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM);
+                var topOffset = column.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM);
                 var upper = column.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.AsElementId();
                 bool levelToLevel = upper != null && upper != Autodesk.Revit.DB.ElementId.InvalidElementId;
                 // A missing offset parameter counts as zero; up to 0.1 mm either way is treated as
                 // zero.
-                bool zeroOffsets = Math.Abs(depth?.AsDouble() ?? 0) <= Creation.Millimeters(0.1)
-                    && Math.Abs(top?.AsDouble() ?? 0) <= Creation.Millimeters(0.1);
+                bool zeroOffsets = Math.Abs(baseOffset?.AsDouble() ?? 0) <= Creation.Millimeters(0.1)
+                    && Math.Abs(topOffset?.AsDouble() ?? 0) <= Creation.Millimeters(0.1);
                 // Columns with no top level are reported even when both offsets are zero.
                 if (!levelToLevel || !zeroOffsets)
                     issues.Add(new CheckIssue("Warning", "Column", column.Id, level, "Column does not finish level-to-level with zero offsets.", CheckFix.ResetColumnOffsets, null));
