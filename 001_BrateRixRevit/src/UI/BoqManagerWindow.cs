@@ -25,10 +25,10 @@ public sealed class BoqManagerWindow : Window
     private readonly TextBlock _searchHint, _summary;
     private readonly StackPanel _rows;
 
-    /// <summary>Group → (Family: Type, element ids), as returned by the loader.</summary>
+    /// <summary>Family: Type group → (Category, element ids), as returned by the loader.</summary>
     private ElementTree _tree = new();
 
-    /// <summary>Selected code label per (group, type) row key.</summary>
+    /// <summary>Selected code label per (group, category) row key.</summary>
     public Dictionary<Tuple<string, string>, string> Selection { get; } = new();
 
     /// <summary>Label → code, for the codes passed in when the window opened.</summary>
@@ -204,17 +204,17 @@ public sealed class BoqManagerWindow : Window
             });
             foreach (var pair in matched)
             {
-                // The Selection key is the pair (group, row), so the same Family: Type under two
+                // The Selection key is the pair (group, row), so the same Category under two
                 // groups is picked separately.
                 var key = Tuple.Create(group.Key, pair.Key);
                 var row = new Grid { Margin = new Thickness(20, 2, 4, 2) };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(340) });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(70) });
-                var typeLabel = new TextBlock { Text = $"▸ {pair.Key}", Foreground = System.Windows.Media.Brushes.Gainsboro,
+                var categoryLabel = new TextBlock { Text = $"▸ {pair.Key}", Foreground = System.Windows.Media.Brushes.Gainsboro,
                     VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
-                Grid.SetColumn(typeLabel, 0);
-                row.Children.Add(typeLabel);
+                Grid.SetColumn(categoryLabel, 0);
+                row.Children.Add(categoryLabel);
                 // Rows are rebuilt on each keystroke, so the picker restores its text from
                 // Selection for the key.
                 var combo = BuildCodePicker(key);

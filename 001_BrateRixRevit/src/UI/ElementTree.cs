@@ -4,11 +4,11 @@ namespace BrateRix.Revit.UI;
 
 /// <summary>
 /// Grouped element ids shown by the BOQ tools.
-/// <see cref="Groups"/> is group → (Family: Type, element ids).
+/// <see cref="Groups"/> is Family: Type group → (Category, element ids).
 /// </summary>
 public sealed class ElementTree
 {
-    /// <summary>Group → Family: Type → Element ids.</summary>
+    /// <summary>Family: Type group → Category → Element ids.</summary>
     public SortedDictionary<string, List<KeyValuePair<string, List<ElementId>>>> Groups { get; } =
         new(StringComparer.Ordinal);
 
